@@ -1,0 +1,7 @@
+namespace ALDEREN.KSketch.Util
+{
+    /// <summary>
+    /// Callback reporting a control mode.
+    /// </summary>
+    public delegate void KControlModeDelegate(KControlMode mode);
+}

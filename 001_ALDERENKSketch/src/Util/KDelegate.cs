@@ -1,0 +1,7 @@
+namespace ALDEREN.KSketch.Util
+{
+    /// <summary>
+    /// Callback taking no arguments.
+    /// </summary>
+    public delegate void KDelegate();
+}

@@ -1,0 +1,7 @@
+namespace ALDEREN.KSketch.Util
+{
+    /// <summary>
+    /// Callback that receives a selection.
+    /// </summary>
+    public delegate void KSelectionDelegate(KSelection sel);
+}

@@ -1,0 +1,11 @@
+namespace ALDEREN.KSketch.Util
+{
+    /// <summary>
+    /// Whether the selection holds strokes or motions.
+    /// </summary>
+    public enum KSelectionType
+    {
+        STROKES,
+        MOTIONS
+    }
+}
