@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using ALDEREN.KSketch.Components;
-using ALDEREN.KSketch.Io;
 using ALDEREN.KSketch.Model;
 using ALDEREN.KSketch.Util;
 

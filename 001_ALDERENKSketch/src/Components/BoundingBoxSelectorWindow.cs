@@ -10,7 +10,6 @@ using UMD.HCIL.Piccolo.Util;
 using UMD.HCIL.PiccoloX.Util;
 
 using ALDEREN.KSketch;
-using ALDEREN.KSketch.GridView;
 using ALDEREN.KSketch.Model;
 using ALDEREN.KSketch.Util;
 

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
 
-using ALDEREN.KSketch.Controllers;
 using ALDEREN.KSketch.Util;
 
 namespace ALDEREN.KSketch.Components

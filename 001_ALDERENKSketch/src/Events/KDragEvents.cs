@@ -10,7 +10,6 @@ using UMD.HCIL.PiccoloX.Components;
 using UMD.HCIL.PiccoloX.Util;
 
 using ALDEREN.KSketch.Components;
-using ALDEREN.KSketch.Controller;
 using ALDEREN.KSketch.Model;
 using ALDEREN.KSketch.Util;
 using ALDEREN.KSketch.View;

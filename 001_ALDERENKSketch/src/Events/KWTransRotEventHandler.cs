@@ -14,9 +14,7 @@ using UMD.HCIL.Piccolo.Nodes;
 using UMD.HCIL.Piccolo.Util;
 
 using ALDEREN.KSketch.Components;
-using ALDEREN.KSketch.Inking;
 using ALDEREN.KSketch.Model;
-using ALDEREN.KSketch.Operators;
 using ALDEREN.KSketch.Util;
 
 /// <summary>

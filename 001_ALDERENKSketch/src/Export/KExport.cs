@@ -6,9 +6,6 @@ using System.Drawing.Drawing2D;
 using System.IO;
 
 using ALDEREN.KSketch;
-using ALDEREN.KSketch.Inking;
-using ALDEREN.KSketch.Manager;
-using ALDEREN.KSketch.Operators;
 using ALDEREN.KSketch.Model;
 using ALDEREN.KSketch.Util;
 

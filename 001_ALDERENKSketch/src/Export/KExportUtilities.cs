@@ -2,8 +2,6 @@ namespace ALDEREN.KSketch.Export {
 using System.Drawing;
 
 using ALDEREN.KSketch;
-using ALDEREN.KSketch.Manager;
-using ALDEREN.KSketch.Operators;
 using ALDEREN.KSketch.Model;
 
 using UMD.HCIL.Piccolo.Util;

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Runtime.Serialization;
 using System.Drawing;
 using ALDEREN.KSketch.Util;
-using ALDEREN.KSketch.Sgd;
-using ALDEREN.KSketch.Controller;
 using ALDEREN.KSketch.View;
 
 namespace ALDEREN.KSketch.Model {

@@ -2,7 +2,6 @@ using UMD.HCIL.Piccolo.Nodes;
 using UMD.HCIL.Piccolo.Util;
 using UMD.HCIL.PiccoloX.Events;
 
-using ALDEREN.KSketch.Controller;
 using ALDEREN.KSketch.Util;
 using ALDEREN.KSketch.Components;
 using ALDEREN.KSketch.Operations;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.IO;
 using System.Xml;
 using Microsoft.Ink;
-using ALDEREN.KSketch.Annotation;
 using ALDEREN.KSketch.Model;
 using ALDEREN.KSketch.OpenKsk;
 using ALDEREN.KSketch.Operations;

@@ -8,6 +8,7 @@ namespace ALDEREN.KSketch.Util
         PlanChange,
         Paste,
 		AddStroke,
-        Empty
+        Empty,
+        Style
 	}
 }

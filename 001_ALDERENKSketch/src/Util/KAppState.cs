@@ -6,7 +6,6 @@ using UMD.HCIL.Piccolo.Util;
 
 using ALDEREN.KSketch.Components;
 using ALDEREN.KSketch.Model;
-using ALDEREN.KSketch.Strokes;
 using ALDEREN.KSketch.CutCopyPaste;
 
 namespace ALDEREN.KSketch.Util {

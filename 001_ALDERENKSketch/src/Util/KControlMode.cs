@@ -5,6 +5,6 @@ namespace ALDEREN.KSketch.Util
     /// </summary>
     public enum KControlMode
     {
-        Go, RecordPlay
+        Go, RecordPlay, NO_FRILLS, PEN
     }
 }

@@ -1,4 +1,3 @@
-using ALDEREN.KSketch.Comparers;
 
 namespace ALDEREN.KSketch.Util
 {

@@ -97,6 +97,19 @@ namespace ALDEREN.KSketch.Util
         RecordModeChange,
         // Selection
         Selection,
-        WidgetContextMenu
+        WidgetContextMenu,
+        OpTriggerTranslate,
+        OpTriggerRotate,
+        OpTriggerScale,
+        OpTriggerTranslateScale,
+        OperationDiscarded,
+        MergeStroke,
+        OpTriggerRemoveObject,
+        RemoveChanges,
+        SELECTION_COMPUTE,
+        EnterRecordingMode,
+        KUITimeBarJump,
+        KUITimeBarBeginDrag,
+        KUITimeBarEndDrag
     }
 }

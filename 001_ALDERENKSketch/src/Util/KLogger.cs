@@ -9,7 +9,6 @@ namespace ALDEREN.KSketch.Util
     using System.Runtime.Serialization.Formatters;
     using ALDEREN.KSketch.Operations;
     using ALDEREN.KSketch.Model;
-    using ALDEREN.KSketch.Core;
     using ALDEREN.KSketch.Components;
 
     public class KLogger

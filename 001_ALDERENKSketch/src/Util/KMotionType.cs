@@ -11,6 +11,7 @@ namespace ALDEREN.KSketch.Util
         TRot,
         TScale,
         TTransRot,
-        Other
+        Other,
+        Null
     }
 }

@@ -2110,7 +2110,7 @@ namespace ALDEREN.KSketch.Util
         private ALDEREN.KSketch.Operations.KOperation HookUpChange(
             ALDEREN.KSketch.Model.KChange change,
             Hashtable activeAtStart, ALDEREN.KSketch.Model.KChange matchingChange,
-            ALDEREN.KSketch.Model.KObjectSet hookupChildren, ALDEREN.KSketch.Model.KObjectSet hookupParents,
+            KObjectSet hookupChildren, KObjectSet hookupParents,
             int hookupAddLevels)
         {
             // The change must not have parents yet, because HookUpChange is the one that links it

@@ -7,6 +7,7 @@ namespace ALDEREN.KSketch.Util
     {
         None,
         DrawBlack, DrawRed, DrawGreen, DrawBlue,
-        Erase
+        Erase,
+        Select
     }
 }

@@ -9,6 +9,7 @@ namespace ALDEREN.KSketch.Util
         PreviewPlay,
         RecordingAutoStop, RecordingNoStop, RecordingDragStop, RecordingDragPlay,
         Playing,
-        RecordPossible
+        RecordPossible,
+        PreviewExtruded
     }
 }

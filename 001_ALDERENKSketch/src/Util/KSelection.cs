@@ -3,7 +3,6 @@ using System.Collections;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime.CompilerServices;
-using ALDEREN.KSketch.Behavior;
 using ALDEREN.KSketch.Model;
 using UMD.HCIL.Piccolo.Util;
 

@@ -6,6 +6,7 @@ namespace ALDEREN.KSketch.Util
     public enum KSelectionType
     {
         STROKES,
-        MOTIONS
+        MOTIONS,
+        GROUP
     }
 }

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Drawing;
 
 using ALDEREN.KSketch.Model;
-using ALDEREN.KSketch.Control;
 
 namespace ALDEREN.KSketch.Util
 {

@@ -12,7 +12,6 @@ namespace ALDEREN.KSketch.Util
 	using UMD.HCIL.Piccolo.Util;
 	using ALDEREN.KSketch.Model;
 	using ALDEREN.KSketch;
-	using ALDEREN.KSketch.Ink;
 	
 	public class KLevelPointer
 	{

@@ -4,9 +4,7 @@ using UMD.HCIL.Piccolo;
 using UMD.HCIL.Piccolo.Event;
 using UMD.HCIL.Piccolo.Nodes;
 
-using ALDEREN.KSketch.Control;
 using ALDEREN.KSketch.Model;
-using ALDEREN.KSketch.GUI;
 
 namespace ALDEREN.KSketch.View
 {

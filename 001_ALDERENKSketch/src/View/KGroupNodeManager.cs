@@ -6,7 +6,6 @@ using UMD.HCIL.Piccolo;
 using UMD.HCIL.Piccolo.Nodes;
 using UMD.HCIL.Piccolo.Util;
 
-using ALDEREN.KSketch.Controller;
 using ALDEREN.KSketch.Components;
 using ALDEREN.KSketch.CutCopyPaste;
 using ALDEREN.KSketch.Model;

@@ -10,7 +10,6 @@ using UMD.HCIL.Piccolo.Util;
 using ALDEREN.KSketch.Model;
 using ALDEREN.KSketch.Components;
 using ALDEREN.KSketch.Util;
-using ALDEREN.KSketch.Controller;
 
 namespace ALDEREN.KSketch.View
 {
