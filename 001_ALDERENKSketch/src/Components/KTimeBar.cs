@@ -446,6 +446,40 @@ namespace ALDEREN.KSketch.Components
 		#endregion
 
 		#region GUIOverrides
+		/// <summary>
+		/// A press on the event tics grabs the closest tic, if it is near enough, for retiming;
+		/// a press in the slider beside the thumb jumps to the next or previous event.
+		/// </summary>
+		protected override void OnMouseDown(MouseEventArgs e)
+		{
+			base.OnMouseDown (e);
+			this.mouseDownPt = new Point(e.X, e.Y);
+			this.mousePrevPt = this.mouseDownPt;
+			this.draggedEventTime = -1;
+			if (this.eventTicRect.Contains(this.mouseDownPt))
+			{
+				this.AppState.Log.Add(KLEntryType.TimeBarEventTicMouseDown, e.X.ToString());
+				this.altModeWhenDragStarted = this.AppState.UseAlternateMode;
+				this.dragging = true;
+				this.StartEventDrag(e.X, e.Y);
+			}
+			else if (this.sliderRect.Contains(this.mouseDownPt))
+			{
+				this.AppState.Log.Add(KLEntryType.TimeBarGutterMouseDown, e.X.ToString());
+				this.GotoNextEvent(e.X, e.Y);
+			}
+		}
+
+		protected override void OnMouseMove(MouseEventArgs e)
+		{
+			base.OnMouseMove (e);
+			if (this.dragging && this.draggedEventTime != -1)
+			{
+				this.UpdateEventDrag(e, false);
+				this.mousePrevPt = new Point(e.X, e.Y);
+			}
+		}
+
 		protected override void OnMouseUp(MouseEventArgs e)
 		{
 			base.OnMouseUp (e);
@@ -566,6 +600,15 @@ namespace ALDEREN.KSketch.Components
 					}
 				}
 			}
+		}
+
+		private void thumb_MouseDown(object sender, MouseEventArgs e)
+		{
+			// Thumb coordinates: the thumb follows the pointer, so later moves measure from here.
+			this.mouseDownPt = new Point(e.X, e.Y);
+			this.draggedEventTime = -1;
+			this.dragging = true;
+			this.AppState.Log.Add(KLEntryType.TimeBarSlider, this.AppState.TimeCtrlr.TimeIndex.ToString());
 		}
 
 		private void thumb_MouseMove(object sender, MouseEventArgs e)
@@ -883,6 +926,36 @@ namespace ALDEREN.KSketch.Components
 		#endregion
 
 		#region calculationCode
+
+		/// <summary>
+		/// Lays the control out from its size: the time labels with their tics just above the
+		/// event boxes, the selection bar through the middle of the boxes, and below them the
+		/// slider, whose channel runs through the middle of the thumb. Pixel positions of the
+		/// events and the thumb are recomputed to match.
+		/// </summary>
+		private void Configure()
+		{
+			int sliderTop = KTimeBar.boxTop + KTimeBar.boxHeight + 1;
+			this.numTicBottom = KTimeBar.boxTop - 2;
+			this.lineTop = KTimeBar.boxTop + KTimeBar.boxHeight / 2;
+			this.boxLeft = KTimeBar.borderLeftRight;
+			this.channelLeft = KTimeBar.borderLeftRight;
+			this.channelRight = this.Width - KTimeBar.borderLeftRight - 1;
+			this.channelTop = sliderTop + this.thumb.Height / 2 - 2;
+			this.dragMinX = this.TimeToX(this.minimum);
+			this.dragMaxX = this.TimeToX(this.dragMaximum);
+
+			this.numTicRect = new Rectangle(0, 0, this.Width, this.numTicBottom + 1);
+			this.eventTicRect = new Rectangle(0, KTimeBar.boxTop, this.Width, KTimeBar.boxHeight + 1);
+			this.upperRect = new Rectangle(0, 0, this.Width, sliderTop);
+			this.sliderRect = new Rectangle(0, sliderTop, this.Width, this.Height - sliderTop);
+
+			this.thumb.Location = new Point(this.TimeToThumbLeft(this.time), sliderTop);
+			this.ComputeEventSnaps();
+			this.graphicSelectionEventSnaps = this.ComputeSelectionEventSnaps(this.graphicSelectionEvents);
+			this.changeSelectionEventSnaps = this.ComputeSelectionEventSnaps(this.changeSelectionEvents);
+			this.Invalidate();
+		}
 
 		/**
 		 * Moves the thumb a given number of pixels and invokes the appropriate

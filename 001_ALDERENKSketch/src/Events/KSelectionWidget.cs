@@ -70,7 +70,7 @@ namespace ALDEREN.KSketch.Events
 		private RectangleF trackingRect;
 		
 		private MenuItem miMove, miRotate, miSelNext, miSelMotions;
-		private MenuItem miInsertLevelAbove;
+		private MenuItem miInsertLevelAbove, miRemoveLevel;
 		private MenuItem miFront, miBack, miForward, miBackward;
 		private MenuItem miAddMotion, miFixLastMotion, miFixSelectedMotion;
 		private MenuItem miUngroup;
@@ -167,6 +167,241 @@ namespace ALDEREN.KSketch.Events
 		
 		public event KDragHandlerDelegate ActivateSingleDragHandler;
 
+		public KSelectionWidget(KCanvas canvas)
+		{
+			this.canvas = canvas;
+			updateTime = -1;
+			intrStartTime = -1;
+			nextStartIdx = -1;
+			depthStartIdx = -1;
+
+			// Sizes: R is the half-width of the handle; features, pens and the centre dot scale
+			// with it.
+			float R = 50f;
+			float f = R * FEATURE_SIZE;
+			float pw = R / PEN_WIDTH_DIVISOR;
+			float dot = R / CENTER_DOT_RADIUS_DIVISOR;
+			float br = f / 2;
+
+			sdBlueBrush = new SolidBrush(Color.FromArgb(LINE_ALPHA, 70, 70, 180));
+			dkBlueBrush = new SolidBrush(Color.FromArgb(LINE_ALPHA, 0, 0, 139));
+			dkdkBlueBrush = new SolidBrush(Color.FromArgb(LINE_ALPHA * 3 / 2, 0, 0, 80));
+			mdBlueBrush = new SolidBrush(Color.FromArgb(ALPHA * 2, 65, 105, 225));
+			ltBlueBrush = new SolidBrush(Color.FromArgb(ALPHA, 135, 206, 250));
+			dkdkGreenBrush = new SolidBrush(Color.FromArgb(LINE_ALPHA * 3 / 2, 0, 80, 0));
+			dkGreenBrush = new SolidBrush(Color.FromArgb(LINE_ALPHA, 0, 120, 0));
+			mdGreenBrush = new SolidBrush(Color.FromArgb(ALPHA, 60, 179, 113));
+			clearBrush = new SolidBrush(Color.FromArgb(1, 255, 255, 255));
+			dkRedBrush = new SolidBrush(Color.FromArgb(LINE_ALPHA, 180, 0, 0));
+			ltRedBrush = new SolidBrush(Color.FromArgb(ALPHA * 2, 255, 120, 120));
+
+			dkBluePen = new Pen(Color.FromArgb(LINE_ALPHA, 0, 0, 139), pw);
+			mdBluePen = new Pen(Color.FromArgb(LINE_ALPHA, 65, 105, 225), pw);
+			ltBluePen = new Pen(Color.FromArgb(LINE_ALPHA, 135, 206, 250), pw);
+			dkGreenPen = new Pen(Color.FromArgb(LINE_ALPHA, 0, 120, 0), pw);
+			mdGreenPen = new Pen(Color.FromArgb(LINE_ALPHA, 60, 179, 113), pw);
+
+			// Own instances of the stock cursors, so the finalizer may dispose them.
+			arrowCursor = new Cursor(Cursors.Arrow.Handle);
+			mvcenterCursor = new Cursor(Cursors.Cross.Handle);
+			rotateCursor = new Cursor(Cursors.Hand.Handle);
+			scalehCursor = new Cursor(Cursors.SizeWE.Handle);
+			scalevCursor = new Cursor(Cursors.SizeNS.Handle);
+			scaleneCursor = new Cursor(Cursors.SizeNESW.Handle);
+			scaleseCursor = new Cursor(Cursors.SizeNWSE.Handle);
+			translateCursor = new Cursor(Cursors.SizeAll.Handle);
+			transrotCursor = new Cursor(Cursors.SizeAll.Handle);
+
+			mvcenterRegionBrush = dkdkBlueBrush;
+			translateIRegionBrush = ltBlueBrush;
+			translateORegionBrush = dkBlueBrush;
+			rotateSERegionBrush = rotateNERegionBrush = rotateSWRegionBrush = rotateNWRegionBrush = dkBlueBrush;
+			rotateSEDiskBrush = rotateNEDiskBrush = rotateSWDiskBrush = rotateNWDiskBrush = clearBrush;
+			transrotIRegionBrush = mdGreenBrush;
+			transrotORegionBrush = dkGreenBrush;
+			uscaleSERegionBrush = uscaleNERegionBrush = uscaleSWRegionBrush = uscaleNWRegionBrush = dkGreenBrush;
+			outlineRegionBrush = dkBlueBrush;
+			scaleERegionBrush = scaleWRegionBrush = scaleNRegionBrush = scaleSRegionBrush = ltBlueBrush;
+			mbCircleBrush = nbCircleBrush = rbCircleBrush = dkBlueBrush;
+			mbDiskBrush = nbDiskBrush = rbDiskBrush = ltBlueBrush;
+
+			// Handle: the rotate quadrants lie at the bottom, the scale bands and corners over
+			// them, then the trans-rot ring, the translate disk and the centre dot on top.
+			rotateSEDisk = __Region(PPath.CreateRectangle(0, 0, R, R), rotateSEDiskBrush, null, true);
+			rotateNEDisk = __Region(PPath.CreateRectangle(0, -R, R, R), rotateNEDiskBrush, null, true);
+			rotateSWDisk = __Region(PPath.CreateRectangle(-R, 0, R, R), rotateSWDiskBrush, null, true);
+			rotateNWDisk = __Region(PPath.CreateRectangle(-R, -R, R, R), rotateNWDiskBrush, null, true);
+			rotateSERegion = __Region(PPath.CreatePolygon(__Ring(R - 2 * pw, R, 20, 70)), rotateSERegionBrush, null, false);
+			rotateNERegion = __Region(PPath.CreatePolygon(__Ring(R - 2 * pw, R, -70, -20)), rotateNERegionBrush, null, false);
+			rotateSWRegion = __Region(PPath.CreatePolygon(__Ring(R - 2 * pw, R, 110, 160)), rotateSWRegionBrush, null, false);
+			rotateNWRegion = __Region(PPath.CreatePolygon(__Ring(R - 2 * pw, R, 200, 250)), rotateNWRegionBrush, null, false);
+			scaleERegion = __Region(PPath.CreateRectangle(R, -R + br, br, 2 * (R - br)), scaleERegionBrush, mdGreenPen, true);
+			scaleWRegion = __Region(PPath.CreateRectangle(-R - br, -R + br, br, 2 * (R - br)), scaleWRegionBrush, mdGreenPen, true);
+			scaleNRegion = __Region(PPath.CreateRectangle(-R + br, -R - br, 2 * (R - br), br), scaleNRegionBrush, mdGreenPen, true);
+			scaleSRegion = __Region(PPath.CreateRectangle(-R + br, R, 2 * (R - br), br), scaleSRegionBrush, mdGreenPen, true);
+			uscaleSERegion = __Region(PPath.CreateRectangle(R - br, R - br, 2 * br, 2 * br), uscaleSERegionBrush, dkGreenPen, true);
+			uscaleNERegion = __Region(PPath.CreateRectangle(R - br, -R - br, 2 * br, 2 * br), uscaleNERegionBrush, dkGreenPen, true);
+			uscaleSWRegion = __Region(PPath.CreateRectangle(-R - br, R - br, 2 * br, 2 * br), uscaleSWRegionBrush, dkGreenPen, true);
+			uscaleNWRegion = __Region(PPath.CreateRectangle(-R - br, -R - br, 2 * br, 2 * br), uscaleNWRegionBrush, dkGreenPen, true);
+			transrotIRegion = __Region(PPath.CreatePolygon(__Ring(f, 1.6f * f, 0, 360)), transrotIRegionBrush, null, true);
+			transrotORegion = __Region(PPath.CreatePolygon(__Ring(1.6f * f, 1.6f * f + pw, 0, 360)), transrotORegionBrush, null, false);
+			translateIRegion = __Region(PPath.CreatePolygon(__Ring(0, f, 0, 360)), translateIRegionBrush, null, true);
+			translateORegion = __Region(PPath.CreatePolygon(__Ring(f - pw, f, 0, 360)), translateORegionBrush, null, false);
+			mvcenterRegion = __Region(PPath.CreatePolygon(__Ring(0, dot, 0, 360)), mvcenterRegionBrush, null, true);
+			mvcenterIntRegion = __Region(PPath.CreatePolygon(__Ring(0, 2 * dot, 0, 360)), clearBrush, null, true);
+			mvcenterNodeActive = false;
+
+			handleNode = new PNode();
+			foreach (PNode n in new PNode[] {rotateSEDisk, rotateNEDisk, rotateSWDisk, rotateNWDisk,
+				rotateSERegion, rotateNERegion, rotateSWRegion, rotateNWRegion,
+				scaleERegion, scaleWRegion, scaleNRegion, scaleSRegion,
+				uscaleSERegion, uscaleNERegion, uscaleSWRegion, uscaleNWRegion,
+				transrotIRegion, transrotORegion, translateIRegion, translateORegion, mvcenterRegion})
+			{
+				handleNode.AddChild(n);
+			}
+
+			// Buttons sit right of the handle and do not turn with it: one menu button for the
+			// new handle, menu, next and relative (depth) buttons for the old one.
+			float bx = R + 2 * br + 4;
+			mboCircle = __Region(PPath.CreatePolygon(__Ring(br - pw, br, 0, 360)), dkBlueBrush, null, false);
+			mboDisk = __Region(PPath.CreatePolygon(__Ring(0, br, 0, 360)), ltBlueBrush, null, true);
+			mbCircle = __Region(PPath.CreatePolygon(__Ring(br - pw, br, 0, 360)), mbCircleBrush, null, false);
+			mbDisk = __Region(PPath.CreatePolygon(__Ring(0, br, 0, 360)), mbDiskBrush, null, true);
+			nbCircle = __Region(PPath.CreatePolygon(__Ring(br - pw, br, 0, 360)), nbCircleBrush, null, false);
+			nbDisk = __Region(PPath.CreatePolygon(__Ring(0, br, 0, 360)), nbDiskBrush, null, true);
+			rbCircle = __Region(PPath.CreatePolygon(__Ring(br - pw, br, 0, 360)), rbCircleBrush, null, false);
+			rbDisk = __Region(PPath.CreatePolygon(__Ring(0, br, 0, 360)), rbDiskBrush, null, true);
+			rbText = new PText("0");
+			rbText.Pickable = false;
+			rbText.TranslateBy(-br / 2, -br);
+			rbDisk.AddChild(rbText);
+			mboDisk.AddChild(mboCircle);
+			mbDisk.AddChild(mbCircle);
+			nbDisk.AddChild(nbCircle);
+			rbDisk.AddChild(rbCircle);
+			mboDisk.TranslateBy(bx, 0);
+			mbDisk.TranslateBy(bx, -2.5f * br);
+			nbDisk.TranslateBy(bx, 0);
+			rbDisk.TranslateBy(bx, 2.5f * br);
+			oldMenuPos = new Point((int)bx, 0);
+			newMenuPos = new Point((int)bx, (int)(-2.5f * br));
+
+			oneButtonNode = new PNode();
+			oneButtonNode.AddChild(mboDisk);
+			theeButtonNode = new PNode();
+			theeButtonNode.AddChild(mbDisk);
+			theeButtonNode.AddChild(nbDisk);
+			theeButtonNode.AddChild(rbDisk);
+
+			// The tracking area only takes input in floating mode; the canvas hands it its pen
+			// handlers.
+			trackingRect = new RectangleF(-3 * R, -3 * R, 6 * R, 6 * R);
+			trackingNode = __Region(PPath.CreateRectangle(trackingRect.X, trackingRect.Y, trackingRect.Width, trackingRect.Height), null, null, false);
+
+			manipulatorNode = new PNode();
+			manipulatorNode.AddChild(handleNode);
+			manipulatorNode.AddChild(oneButtonNode);
+			manipulatorNode.AddChild(theeButtonNode);
+			manipulatorNode.AddChild(trackingNode);
+
+			// The outline ring is round, so it need not turn with the handle.
+			outlineRegion = __Region(PPath.CreatePolygon(__Ring(R - pw / 2, R + pw / 2, 0, 360)), outlineRegionBrush, null, false);
+			PNode rbNode = new PNode();
+			rbNode.Pickable = false;
+			rbNode.AddChild(outlineRegion);
+			mainNode = new PNode();
+			mainNode.Pickable = false;
+			mainNode.AddChild(rbNode);
+
+			AddChild(mainNode);
+			AddChild(manipulatorNode);
+
+			// Handlers start disabled; Show enables them. The rotate-handle drag is only armed
+			// through the menu, so it stays enabled.
+			translateHandler = __Listen(translateIRegion, new KWTranslateEventHandler(false, canvas, this, translateCursor, translateCursor, translateIRegion, mdBlueBrush, ltRedBrush));
+			transrotHandler = __Listen(transrotIRegion, new KWTransRotEventHandler(false, canvas, this, transrotCursor, transrotCursor, transrotIRegion, dkGreenBrush, ltRedBrush));
+			rotateseHandler = __Listen(rotateSEDisk, new KWRotateEventHandler(false, canvas, this, rotateCursor, rotateCursor, rotateSEDisk, ltBlueBrush, ltRedBrush));
+			rotateneHandler = __Listen(rotateNEDisk, new KWRotateEventHandler(false, canvas, this, rotateCursor, rotateCursor, rotateNEDisk, ltBlueBrush, ltRedBrush));
+			rotateswHandler = __Listen(rotateSWDisk, new KWRotateEventHandler(false, canvas, this, rotateCursor, rotateCursor, rotateSWDisk, ltBlueBrush, ltRedBrush));
+			rotatenwHandler = __Listen(rotateNWDisk, new KWRotateEventHandler(false, canvas, this, rotateCursor, rotateCursor, rotateNWDisk, ltBlueBrush, ltRedBrush));
+			scaleeHandler = __Listen(scaleERegion, new KWScaleEventHandler(false, canvas, this, scalehCursor, scalehCursor, scaleERegion, mdBlueBrush, ltRedBrush, KScaleType.Horizontal));
+			scalewHandler = __Listen(scaleWRegion, new KWScaleEventHandler(false, canvas, this, scalehCursor, scalehCursor, scaleWRegion, mdBlueBrush, ltRedBrush, KScaleType.Horizontal));
+			scalenHandler = __Listen(scaleNRegion, new KWScaleEventHandler(false, canvas, this, scalevCursor, scalevCursor, scaleNRegion, mdBlueBrush, ltRedBrush, KScaleType.Vertical));
+			scalesHandler = __Listen(scaleSRegion, new KWScaleEventHandler(false, canvas, this, scalevCursor, scalevCursor, scaleSRegion, mdBlueBrush, ltRedBrush, KScaleType.Vertical));
+			scaleseHandler = __Listen(uscaleSERegion, new KWScaleEventHandler(false, canvas, this, scaleseCursor, scaleseCursor, uscaleSERegion, dkdkGreenBrush, dkRedBrush, KScaleType.Uniform));
+			scalenwHandler = __Listen(uscaleNWRegion, new KWScaleEventHandler(false, canvas, this, scaleseCursor, scaleseCursor, uscaleNWRegion, dkdkGreenBrush, dkRedBrush, KScaleType.Uniform));
+			scaleneHandler = __Listen(uscaleNERegion, new KWScaleEventHandler(false, canvas, this, scaleneCursor, scaleneCursor, uscaleNERegion, dkdkGreenBrush, dkRedBrush, KScaleType.Uniform));
+			scaleswHandler = __Listen(uscaleSWRegion, new KWScaleEventHandler(false, canvas, this, scaleneCursor, scaleneCursor, uscaleSWRegion, dkdkGreenBrush, dkRedBrush, KScaleType.Uniform));
+			mvcenterHandler = __Listen(mvcenterRegion, new KMvcenterEventHandler(false, this, mvcenterCursor, mvcenterCursor, mvcenterRegion, sdBlueBrush));
+			rotHandleHandler = new KRotateHandleEventHandler(true, this, rotateCursor, rotateCursor, null, null);
+
+			oldMenuHandler = (KWButtonEventHandler)__Listen(mboDisk, new KWButtonEventHandler(false, this, arrowCursor, mboDisk, mdBlueBrush));
+			oldMenuHandler.ButtonClicked += new KDelegate(menuHandler_ButtonClicked);
+			menuHandler = (KWButtonEventHandler)__Listen(mbDisk, new KWButtonEventHandler(false, this, arrowCursor, mbDisk, mdBlueBrush));
+			menuHandler.ButtonClicked += new KDelegate(menuHandler_ButtonClicked);
+			nextHandler = (KWButtonEventHandler)__Listen(nbDisk, new KWButtonEventHandler(false, this, scalehCursor, nbDisk, mdBlueBrush));
+			nextHandler.ButtonClicked += new KDelegate(nextHandler_ButtonClicked);
+			nextHandler.MouseDown += new KInputDelegate(nextHandler_MouseDown);
+			nextHandler.MouseUp += new KInputDelegate(nextHandler_MouseUp);
+			nextHandler.MouseDrag += new KInputDelegate(nextHandler_MouseDrag);
+			relativeHandler = (KWButtonEventHandler)__Listen(rbDisk, new KWButtonEventHandler(false, this, scalevCursor, rbDisk, mdBlueBrush));
+			relativeHandler.ButtonClicked += new KDelegate(relativeHandler_ButtonClicked);
+			relativeHandler.MouseDown += new KInputDelegate(relativeHandler_MouseDown);
+			relativeHandler.MouseUp += new KInputDelegate(relativeHandler_MouseUp);
+			relativeHandler.MouseDrag += new KInputDelegate(relativeHandler_MouseDrag);
+
+			trackingHandler = new KMouseMoveEventHandler(mainNode);
+			trackingHandler.MouseMoved += new KPointFDelegate(trackingHandler_MouseMoved);
+			trackingNode.AddInputEventListener(trackingHandler);
+
+			miMove = new MenuItem("Move", new EventHandler(miMove_Click));
+			miRotate = new MenuItem("Rotate", new EventHandler(miRotate_Click));
+			miSelNext = new MenuItem("Select next", new EventHandler(miSelNext_Click));
+			miSelMotions = new MenuItem("Select motions", new EventHandler(miSelMotions_Click));
+			miInsertLevelAbove = new MenuItem("Insert level above", new EventHandler(miInsertLevelAbove_Click));
+			miRemoveLevel = new MenuItem("Remove level", new EventHandler(miRemoveLevel_Click));
+			miFixLastMotion = new MenuItem("Fix last motion", new EventHandler(miFixLastMotion_Click));
+			miFront = new MenuItem("Front", new EventHandler(miFront_Click));
+			miBack = new MenuItem("Back", new EventHandler(miBack_Click));
+			miForward = new MenuItem("Forward", new EventHandler(miForward_Click));
+			miBackward = new MenuItem("Backward", new EventHandler(miBackward_Click));
+
+			enabled = true;
+			active = false;
+		}
+
+		/// <summary>
+		/// Points of a ring sector between radii r1 and r2 from angle a1 to a2 (degrees, 10-degree
+		/// steps): the outer arc forward, then the inner arc back. r1 = 0 gives a disk.
+		/// </summary>
+		private static PointF[] __Ring(float r1, float r2, float a1, float a2)
+		{
+			int n = (int)Math.Ceiling((a2 - a1) / 10f);
+			PointF[] pts = new PointF[2 * (n + 1)];
+			for (int i = 0; i <= n; i++)
+			{
+				double a = (a1 + (a2 - a1) * i / n) * Math.PI / 180;
+				pts[i] = new PointF((float)(r2 * Math.Cos(a)), (float)(r2 * Math.Sin(a)));
+				pts[2 * n + 1 - i] = new PointF((float)(r1 * Math.Cos(a)), (float)(r1 * Math.Sin(a)));
+			}
+			return pts;
+		}
+
+		private static PPath __Region(PPath path, Brush brush, Pen pen, bool pickable)
+		{
+			path.Brush = brush;
+			path.Pen = pen;
+			path.Pickable = pickable;
+			return path;
+		}
+
+		private static PStylusDragSequenceEventHandler __Listen(PNode node, PStylusDragSequenceEventHandler handler)
+		{
+			node.AddInputEventListener(handler);
+			return handler;
+		}
+
 		~KSelectionWidget()
 		{
 				sdBlueBrush.Dispose();
@@ -208,6 +443,26 @@ namespace ALDEREN.KSketch.Events
 			if(miRotate != null)
 			{
 				menuItems.Add(miRotate);
+			}
+			if(miSelNext != null)
+			{
+				menuItems.Add(miSelNext);
+			}
+			if(miSelMotions != null)
+			{
+				menuItems.Add(miSelMotions);
+			}
+			if(miInsertLevelAbove != null)
+			{
+				menuItems.Add(miInsertLevelAbove);
+			}
+			if(miRemoveLevel != null)
+			{
+				menuItems.Add(miRemoveLevel);
+			}
+			if(miFixLastMotion != null)
+			{
+				menuItems.Add(miFixLastMotion);
 			}
 	        if(canvas.AppState.ShowLayerControls)
          	{
@@ -799,12 +1054,51 @@ namespace ALDEREN.KSketch.Events
 		{
 		}
 
+		/// <summary>
+		/// The possibilities are built from the state before the last operation: it is reverted
+		/// for the moment, and the revert is undone once they are built.
+		/// </summary>
 		private void miShowPossibilities_Click(object sender, System.EventArgs ev)
 		{
+			KAppState appState = canvas.AppState;
+			KFixModel fix = appState.OpCtrlr.HeadFixModel;
+			if (fix.Mode == FixMode.Empty)
+			{
+				return;
+			}
+			int opId = fix.PreLastPlannedChangeOperationId;
+			KSelection sel = appState.SelMgr.SelectionObject;
+			ICollection graphics = sel.Graphics;
+			bool reverted = appState.OpCtrlr.Revert(opId);
+			KPossible[] possibilities = KSuggestions.GeneratePossibilities(appState, appState.Model.Freshen(graphics), fix.LastPlannedChanges, sel.DepthIndex, opId);
+			if (reverted)
+			{
+				appState.OpCtrlr.Undo();
+			}
+
+			KSuggestionWindow kswin = new KSuggestionWindow(appState, possibilities);
+			kswin.AcceptHandler = new KSuggestionWindow.Suggestion_AcceptHandler(AcceptPossibility);
+			kswin.CloseHandler = new KSuggestionWindow.Suggestion_CloseHandler(CancelPossibilities);
+			appState.Log.Add(KLEntryType.OperationFixDialog, fix.Mode.ToString(), possibilities.Length.ToString());
+			kswin.Show();
 		}
 
 		private void AcceptPossibility(KSuggestionWindow kswin, KCanvas __kpos_canvas, KPossible kpos)
 		{
+			KAppState appState = canvas.AppState;
+			appState.Log.Add(KLEntryType.OperationFixChoose, kpos.Depth.ToString(), kpos.InsertLevel.ToString(), kpos.InsertAboveMetas.ToString());
+			appState.OpCtrlr.Revert(kpos.OpId);
+			kpos.Apply(appState, true);
+			appState.OpCtrlr.PushOperations();
+
+			// Closed without the close handler, so the choice is not logged as a cancel.
+			kswin.CloseHandler = null;
+			kswin.Close();
+		}
+
+		private void CancelPossibilities(KSuggestionWindow kswin)
+		{
+			canvas.AppState.Log.Add(KLEntryType.OperationFixCancel);
 		}
 
 		private void miFixLastMotion_Click(object sender, System.EventArgs e)

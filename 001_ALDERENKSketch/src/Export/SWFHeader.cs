@@ -1,12 +1,13 @@
 namespace ALDEREN.KSketch.Export
 {
+	using System.Drawing;
 	using System.IO;
 
 	public class SWFHeader
 	{
 		private SWF_RECT	frame;
 		/// <summary>
-		/// Frame rate in 8.8 fixed point, set here to one frame per second.
+		/// Frame rate in 8.8 fixed point; the constructor sets it.
 		/// </summary>
 		private SWF_FIXED8	fps = new SWF_FIXED8((float)1);
 		
@@ -15,6 +16,17 @@ namespace ALDEREN.KSketch.Export
 		/// </summary>
 		private SWF_UI32	fileLength;	// Uncompressed file length
 		private SWF_UI16	frameCount;
+
+		/// <summary>
+		/// frame is the stage in pixels. The file length starts at the header's own size, and
+		/// SWFExporter.AddTag adds each tag to it.
+		/// </summary>
+		public SWFHeader(RectangleF frame, float fps)
+		{
+			this.frame	= new SWF_RECT(frame);
+			this.fps	= new SWF_FIXED8(fps);
+			fileLength	= new SWF_UI32((uint)Bytes);
+		}
 
 		public uint FileLength
 		{

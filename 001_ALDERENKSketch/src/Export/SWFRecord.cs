@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
 
@@ -139,6 +140,11 @@ namespace ALDEREN.KSketch.Export {
     private SWF_UI8 red;
     private SWF_UI8 green;
     private SWF_UI8 blue;
+    public SWF_RGB(Color color) {
+      red = new SWF_UI8(color.R);
+      green = new SWF_UI8(color.G);
+      blue = new SWF_UI8(color.B);
+    }
     public int Bytes {
       get {return 3;}
     }
@@ -159,6 +165,25 @@ namespace ALDEREN.KSketch.Export {
   public struct SWF_RECT : SWFRecord
   {
     private SWFBitValueChain bitChain;
+    /// <summary>
+    /// Takes the rectangle in pixels and stores it in twips (20 per pixel); the four values share
+    /// the widest bit count.
+    /// </summary>
+    public SWF_RECT(RectangleF rect) {
+      SWF_SB[] values = new SWF_SB[] {
+        new SWF_SB((int)Math.Round(rect.Left*20)), new SWF_SB((int)Math.Round(rect.Right*20)),
+        new SWF_SB((int)Math.Round(rect.Top*20)), new SWF_SB((int)Math.Round(rect.Bottom*20))};
+      int nBits = 0;
+      foreach(SWF_SB value in values) {
+        nBits = Math.Max(nBits, value.BitsNeeded);
+      }
+      bitChain = new SWFBitValueChain(5);
+      bitChain.Add(new SWF_UB((uint)nBits, 5));
+      foreach(SWF_SB value in values) {
+        value.Bits = nBits;
+        bitChain.Add(value);
+      }
+    }
     public SWF_UB NBits {
       get {return (SWF_UB) bitChain[0];}
     } 
@@ -425,6 +450,37 @@ namespace ALDEREN.KSketch.Export {
   {
     private SWFBitValueChain bitChain;
     public SWF_MATRIX(Matrix m) : this(m, false, false) {
+    }
+    /// <summary>
+    /// The translation is taken in pixels and stored in twips. Scale and rotate/skew are written
+    /// when they differ from the identity, or always when alwaysScale or alwaysRotate is set.
+    /// </summary>
+    public SWF_MATRIX(Matrix m, bool alwaysScale, bool alwaysRotate) {
+      float[] e = m.Elements;
+      bitChain = new SWFBitValueChain(9);
+      bool hasScale = alwaysScale || e[0] != 1 || e[3] != 1;
+      bitChain.Add(new SWF_UB(hasScale ? 1u : 0u, 1));
+      if(hasScale) {
+        AddPair(new SWF_FB(e[0]), new SWF_FB(e[3]));
+      }
+      // RotateSkew0 is M12 and RotateSkew1 is M21, as SWF and .NET both multiply row vectors.
+      bool hasRotate = alwaysRotate || e[1] != 0 || e[2] != 0;
+      bitChain.Add(new SWF_UB(hasRotate ? 1u : 0u, 1));
+      if(hasRotate) {
+        AddPair(new SWF_FB(e[1]), new SWF_FB(e[2]));
+      }
+      AddPair(new SWF_SB((int)Math.Round(e[4]*20)), new SWF_SB((int)Math.Round(e[5]*20)));
+    }
+    /// <summary>
+    /// Adds a 5-bit count and then both values at that count, the wider of the two.
+    /// </summary>
+    private void AddPair(SWFBitValue a, SWFBitValue b) {
+      int nBits = Math.Max(a.BitsNeeded, b.BitsNeeded);
+      a.Bits = nBits;
+      b.Bits = nBits;
+      bitChain.Add(new SWF_UB((uint)nBits, 5));
+      bitChain.Add(a);
+      bitChain.Add(b);
     }
     public int Bytes {
       get {return this.bitChain.Bytes;}

@@ -1,6 +1,8 @@
 namespace ALDEREN.KSketch.Export
 {
 	using System;
+	using System.Drawing;
+	using System.Drawing.Drawing2D;
 	using System.IO;
 
 	/// <summary>
@@ -84,6 +86,13 @@ namespace ALDEREN.KSketch.Export
 
 		private SWF_RGB color;
 
+		public SWFTagSetBackgroundColor(Color color)
+		{
+			tagCode = SWFTagSetBackgroundColor.TagType;
+			this.color = new SWF_RGB(color);
+			length = this.color.Bytes;
+		}
+
 		public override void Write(BinaryWriter writer)
 		{
 			// The tag length in the header must cover the colour bytes written after it.
@@ -110,6 +119,35 @@ namespace ALDEREN.KSketch.Export
 		private	SWF_UI16	depth;
 		private	SWF_UI16	charID;
 		private	SWF_MATRIX	m;
+
+		/// <summary>
+		/// Places character charId at an empty depth.
+		/// </summary>
+		public SWFTagPlaceObject2(ushort depth, ushort charId, Matrix matrix) : this(depth, charId, true, matrix)
+		{
+		}
+
+		/// <summary>
+		/// Moves the character already at the depth to the given matrix.
+		/// </summary>
+		public SWFTagPlaceObject2(ushort depth, Matrix matrix) : this(depth, 0, false, matrix)
+		{
+		}
+
+		private SWFTagPlaceObject2(ushort depth, ushort charId, bool hasCharacter, Matrix matrix)
+		{
+			tagCode = SWFTagPlaceObject2.TagType;
+
+			placeFlags = new SWFBitValueChain(8);
+			uint[] flags = { 0, 0, 0, 0, 0, 1, hasCharacter ? 1u : 0u, hasCharacter ? 0u : 1u };
+			foreach (uint flag in flags)
+				placeFlags.Add(new SWF_UB(flag, 1));
+
+			this.depth	= new SWF_UI16(depth);
+			charID		= new SWF_UI16(charId);
+			m			= new SWF_MATRIX(matrix);
+			length		= placeFlags.Bytes + this.depth.Bytes + (hasCharacter ? charID.Bytes : 0) + m.Bytes;
+		}
 
 		private SWF_UB HasClipActions
 		{
@@ -186,6 +224,13 @@ namespace ALDEREN.KSketch.Export
 
 		private SWF_UI16	depth;
 
+		public SWFTagRemoveObject2(ushort depth)
+		{
+			tagCode		= SWFTagRemoveObject2.TagType;
+			this.depth	= new SWF_UI16(depth);
+			length		= this.depth.Bytes;
+		}
+
 		public override void Write(BinaryWriter writer)
 		{
 			base.Write(writer);
@@ -206,6 +251,22 @@ namespace ALDEREN.KSketch.Export
 		private SWF_UI16				shapeID;
 		private SWF_RECT				bounds;
 		private SWF_SHAPEWITHSTYLE		shapeWithStyle;
+
+		/// <summary>
+		/// A polyline through points (pixels) drawn with one line style of the given pixel width.
+		/// </summary>
+		public SWFTagDefineShape(ushort id, float width, Color color, PointF[] points)
+		{
+			tagCode			= SWFTagDefineShape.TagType;
+			shapeID			= new SWF_UI16(id);
+			shapeWithStyle	= new SWF_SHAPEWITHSTYLE(width, color);
+
+			// The bounds cover the pen as well as the points.
+			RectangleF box = shapeWithStyle.AddLine(1, points);
+			box.Inflate(width / 2, width / 2);
+			bounds	= new SWF_RECT(box);
+			length	= shapeID.Bytes + bounds.Bytes + shapeWithStyle.Bytes;
+		}
 
 		/// <summary>
 		/// The length field must equal the bytes written after the header: shape id, bounds and
@@ -236,6 +297,18 @@ namespace ALDEREN.KSketch.Export
 		private SWF_UI8					bitmapFormat;
 		private	SWF_UI16				bitmapWidth;
 		private SWF_UI16				bitmapHeight;
+
+		public SWFTagDefineImage(ushort id, Image image)
+		{
+			tagCode			= SWFTagDefineImage.TagType;
+			shapeID			= new SWF_UI16(id);
+			// Format 5: 32-bit ARGB pixels.
+			bitmapFormat	= new SWF_UI8(5);
+			bitmapWidth		= new SWF_UI16((ushort)image.Width);
+			bitmapHeight	= new SWF_UI16((ushort)image.Height);
+			alphaBitMapData	= new SWF_ALPHABITMAPDATA(image);
+			length			= shapeID.Bytes + bitmapFormat.Bytes + bitmapWidth.Bytes + bitmapHeight.Bytes + alphaBitMapData.Bytes;
+		}
 
 		public override void Write(BinaryWriter writer)
 		{
@@ -268,6 +341,28 @@ namespace ALDEREN.KSketch.Export
 		private SWF_RECT				bounds;
 		private SWF_SHAPEWITHSTYLE		shapeWithStyle;
 
+		/// <summary>
+		/// A rectangle over bounds (pixels) filled with bitmap bitmapId placed by matrix, without
+		/// a line.
+		/// </summary>
+		public SWFTagDefineImageHolder(ushort id, RectangleF bounds, ushort bitmapId, Matrix matrix)
+		{
+			tagCode			= SWFTagDefineImageHolder.TagType;
+			shapeID			= new SWF_UI16(id);
+			shapeWithStyle	= new SWF_SHAPEWITHSTYLE(1, 0);
+			shapeWithStyle.AddFillStyle(bitmapId, matrix);
+
+			SWFGraphicsPath path = new SWFGraphicsPath();
+			path.MoveTo(new PointF(bounds.Left, bounds.Top));
+			path.LineTo(new PointF(bounds.Right, bounds.Top));
+			path.LineTo(new PointF(bounds.Right, bounds.Bottom));
+			path.LineTo(new PointF(bounds.Left, bounds.Bottom));
+			path.Close();
+
+			this.bounds	= new SWF_RECT(shapeWithStyle.AddSWFGraphicsPath(1, KExport.NEG_ONE, path));
+			length		= shapeID.Bytes + this.bounds.Bytes + shapeWithStyle.Bytes;
+		}
+
 		public override void Write(BinaryWriter writer)
 		{
 			base.Write(writer);
@@ -291,6 +386,32 @@ namespace ALDEREN.KSketch.Export
 		private SWF_UI16				shapeID;
 		private SWF_RECT				bounds;
 		private SWF_SHAPEWITHSTYLE		shapeWithStyle;
+
+		/// <summary>
+		/// The pressure KStrokeData reports when the tablet gives none; at it the outline is as
+		/// wide as the pen.
+		/// </summary>
+		private const float NORMAL_PRESSURE = 100f;
+
+		/// <summary>
+		/// A filled outline around points (pixels) whose width follows the pressures.
+		/// </summary>
+		public AlternateSWFTagDefineShape(ushort id, float width, Color color, PointF[] points, float[] pressures)
+		{
+			tagCode			= AlternateSWFTagDefineShape.TagType;
+			shapeID			= new SWF_UI16(id);
+			shapeWithStyle	= new SWF_SHAPEWITHSTYLE(1, 0);
+			shapeWithStyle.AddFillStyle(color);
+
+			// Half the width on each side; points closer than half a pixel are merged. The negative
+			// multiplier makes the outline run clockwise on screen, so its inside is on the right,
+			// the side of the FillStyle1 index that AddStyleChange writes.
+			QuadEnvelopeFitter fitter = new QuadEnvelopeFitter(0, 1f, 0.5f, 1f, -width / 2 / NORMAL_PRESSURE, 0f, 0.5f, false);
+			SWFGraphicsPath path = fitter.fit(points, pressures, points.Length);
+
+			bounds	= new SWF_RECT(shapeWithStyle.AddSWFGraphicsPath(1, KExport.NEG_ONE, path));
+			length	= shapeID.Bytes + bounds.Bytes + shapeWithStyle.Bytes;
+		}
 
 		public override void Write(BinaryWriter writer)
 		{

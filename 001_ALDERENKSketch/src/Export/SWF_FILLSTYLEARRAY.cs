@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Collections;
+using System.Drawing;
+using System.Drawing.Drawing2D;
 
 namespace ALDEREN.KSketch.Export
 {
@@ -98,6 +100,11 @@ namespace ALDEREN.KSketch.Export
 	{
 		private	SWF_UI8	fillType;
 
+		protected SWF_FILLSTYLE(byte fillType)
+		{
+			this.fillType = new SWF_UI8(fillType);
+		}
+
 		public virtual int Bytes
 		{
 			get
@@ -120,6 +127,14 @@ namespace ALDEREN.KSketch.Export
 	public class SWF_FILLSTYLE_RGB : SWF_FILLSTYLE
 	{
 		private	SWF_RGB			rgb;
+
+		/// <summary>
+		/// Fill type 0x00, solid colour.
+		/// </summary>
+		public SWF_FILLSTYLE_RGB(Color color) : base(0x00)
+		{
+			rgb = new SWF_RGB(color);
+		}
 
 		public override int Bytes
 		{
@@ -144,6 +159,15 @@ namespace ALDEREN.KSketch.Export
 	{
 		private	SWF_UI16	bitmapId;
 		private SWF_MATRIX	matrix;
+
+		/// <summary>
+		/// Fill type 0x41, clipped bitmap; the matrix maps bitmap pixels to the shape.
+		/// </summary>
+		public SWF_FILLSTYLE_BITMAP_CLIPPED(ushort bitmapId, Matrix matrix) : base(0x41)
+		{
+			this.bitmapId	= new SWF_UI16(bitmapId);
+			this.matrix		= new SWF_MATRIX(matrix);
+		}
 
 		public override int Bytes
 		{

@@ -12,6 +12,14 @@ namespace ALDEREN.KSketch.Export
 		private	ArrayList		lineStyles;
 
 		/// <summary>
+		/// An empty array with room for capacity styles.
+		/// </summary>
+		public SWF_LINESTYLEARRAY(int capacity) : this()
+		{
+			lineStyles = new ArrayList(capacity);
+		}
+
+		/// <summary>
 		/// Style array preset with one entry for the given width and colour.
 		/// </summary>
 		public SWF_LINESTYLEARRAY(ushort width, Color color) : this(1)
@@ -100,6 +108,12 @@ namespace ALDEREN.KSketch.Export
 	{
 		private SWF_UI16	width;
 		private SWF_RGB		color;
+
+		public SWF_LINESTYLE(ushort width, Color color)
+		{
+			this.width	= new SWF_UI16(width);
+			this.color	= new SWF_RGB(color);
+		}
 
 		public int Bytes
 		{

@@ -14,6 +14,20 @@ namespace ALDEREN.KSketch.Export
 		private SWF_SHAPERECORDS	shapeRecords;
 		
 		/// <summary>
+		/// An empty shape with both index counts at 0. The line array is made with room for
+		/// lineStyleCapacity styles, since its Bytes needs it even when empty; the fill array is
+		/// made on its first Add.
+		/// </summary>
+		public SWF_SHAPEWITHSTYLE(int fillStyleCapacity, int lineStyleCapacity) : this()
+		{
+			lineStyles	= new SWF_LINESTYLEARRAY(lineStyleCapacity);
+			indexBits	= new SWFBitValueChain(2);
+			indexBits.Add(new SWF_UB(0, 4));
+			indexBits.Add(new SWF_UB(0, 4));
+			shapeRecords = new SWF_SHAPERECORDS();
+		}
+
+		/// <summary>
 		/// Starts with no fill styles and one line style, so the single line style added here gets
 		/// index 1.
 		/// </summary>

@@ -102,7 +102,8 @@ namespace ALDEREN.KSketch.Model
 		
 		public override int GetView( int time )
 		{        
-			// Invisible times keep INVALID_VIEW; otherwise a point index is chosen.
+			// The base gives 0 or 1, never INVALID_VIEW, so a point index is always chosen; a
+			// stroke shown faded at its hide time is therefore drawn whole.
 			int ret = base.GetView( time );
 
 			if( ret != INVALID_VIEW )
@@ -256,6 +257,28 @@ namespace ALDEREN.KSketch.Model
 					(float) image.Width,
 					(float) image.Height
 				);
+			}
+		}
+
+		/// <summary>
+		///  No view: GetView never yields it for a stroke, since a stroke's views are point indices.
+		/// </summary>
+		public const int INVALID_VIEW = -1;
+
+		/// <summary>
+		///  The attached image is centered on the stroke; the center is cached until the image
+		///  holder changes.
+		/// </summary>
+		public PointF HACK_ImageCenter
+		{
+			get
+			{
+				if( PointF.Empty == HACK_imageCenter )
+				{
+					RectangleF b = Bounds;
+					HACK_imageCenter = new PointF( b.X + b.Width / 2f, b.Y + b.Height / 2f );
+				}
+				return HACK_imageCenter;
 			}
 		}
 	}

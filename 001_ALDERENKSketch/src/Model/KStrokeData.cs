@@ -568,5 +568,32 @@ namespace ALDEREN.KSketch.Model
 				Transform();
 			}
 		}
+
+		/// <summary>
+		///  The transform is not serialized, so the deserialized data stands as it is.
+		/// </summary>
+		private KStrokeData( SerializationInfo info, StreamingContext context )
+		{
+			this.data = (int[]) info.GetValue( "Data", typeof( int[] ) );
+			this.sourceData = (int[]) info.GetValue( "SourceData", typeof( int[] ) );
+			this.bounds = (Rectangle) info.GetValue( "Bounds", typeof( Rectangle ) );
+			this.inkAttributes = (PInkAttributes) info.GetValue( "InkAttributes", typeof( PInkAttributes ) );
+			this.tabletProperties = (PTabletProperties) info.GetValue( "TabletProperties", typeof( PTabletProperties ) );
+			this.inkToPixelScale = (PointF) info.GetValue( "InkToPixelScale", typeof( PointF ) );
+			this.transformValid = false;
+		}
+
+		/// <summary>
+		///  Shifts the packet times in the data so that the first packet is at time 0.
+		/// </summary>
+		public static void NormalizeTime( PTabletProperties props, int[] data )
+		{
+			int count = props.PropertiesCount;
+			int t0 = data[props.TimerTickIndex];
+			for( int i = props.TimerTickIndex; i < data.Length; i += count )
+			{
+				data[i] -= t0;
+			}
+		}
 	}
 }

@@ -588,5 +588,18 @@ namespace ALDEREN.KSketch.OpenKsk
             // else.
             return Boolean.Parse(boolFormat);
         }
+
+        public static PointF[] UnFormatPoints(string pointsFormat)
+        {
+            // The inverse of Format(PointF[]): x0;y0;x1;y1 gives two points. An odd value at the
+            // end (an empty list reads as one 0) is dropped.
+            float[] floats = UnFormatFloats(pointsFormat);
+            PointF[] points = new PointF[floats.Length / 2];
+            for (int i = 0; i < points.Length; i++)
+            {
+                points[i] = new PointF(floats[i*2], floats[i*2+1]);
+            }
+            return points;
+        }
     }
 }

@@ -398,5 +398,14 @@ namespace ALDEREN.KSketch.Util {
         CHPoint[] pts;
 
         #endregion
+
+        private static PointF[] CHPointsToPointFs (CHPoint[] chPts) {
+            if (chPts == null) return null;
+            PointF[] outPts = new PointF [chPts.Length];
+            for (int i = 0; i < chPts.Length; i++) {
+                outPts [i] = new PointF ((float)chPts [i].X, (float)chPts [i].Y);
+            }
+            return outPts;
+        }
     }
 }

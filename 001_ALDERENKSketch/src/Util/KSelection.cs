@@ -2564,6 +2564,52 @@ namespace ALDEREN.KSketch.Util
             private int numCandidates;
 
             public int Count { get { return numCandidates; } }
+
+            /// One candidate per level from lowerBound to upperBound (none when lowerBound is
+            /// -1). MatchTypes gives the motion type of the change at that level that moves
+            /// exactly the selection (Null when there is none). Each ratio is the share of the
+            /// selected graphics that the level's changes of that type, started by the time, move.
+            public SelectionProfile(KSelection sel, int time, int lowerBound, int upperBound)
+            {
+                numCandidates = (lowerBound < 0) ? 0 : upperBound - lowerBound + 1;
+                IXformLevelRatios = new float[numCandidates];
+                TTransLevelRatios = new float[numCandidates];
+                TRotLevelRatios = new float[numCandidates];
+                TScaleLevelRatios = new float[numCandidates];
+                TTransRotLevelRatios = new float[numCandidates];
+                MatchTypes = new KMotionType[numCandidates];
+                int graphicsCount = sel.GraphicsCount;
+                for (int k = 0; k < numCandidates; k++)
+                {
+                    int level = lowerBound + k;
+                    KChange match = sel.FindMatchingChange(time, level);
+                    MatchTypes[k] = (match == null) ? KMotionType.Null : MotionTypeOf(match);
+                    foreach (KChange change in sel.GetStripeSetChanges(level))
+                    {
+                        if (change.StartTime > time || graphicsCount == 0) { continue; }
+                        float share = (float)sel.GetSelectedGraphicsCount(change) / graphicsCount;
+                        switch (MotionTypeOf(change))
+                        {
+                            case KMotionType.Instant: IXformLevelRatios[k] += share; break;
+                            case KMotionType.TTrans: TTransLevelRatios[k] += share; break;
+                            case KMotionType.TRot: TRotLevelRatios[k] += share; break;
+                            case KMotionType.TScale: TScaleLevelRatios[k] += share; break;
+                            case KMotionType.TTransRot: TTransRotLevelRatios[k] += share; break;
+                        }
+                    }
+                }
+            }
+
+            private static KMotionType MotionTypeOf(KChange change)
+            {
+                if (change is KInstantTransform) { return KMotionType.Instant; }
+                if (change is KPathTransRot) { return KMotionType.TTransRot; }
+                if (change is KPathTranslate) { return KMotionType.TTrans; }
+                if (change is KPathRotate) { return KMotionType.TRot; }
+                if (change is KPathScale) { return KMotionType.TScale; }
+                if (change.Blank) { return KMotionType.None; }
+                return KMotionType.Other;
+            }
         }
 
         /// Return true iff this selection is the same in its selected

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.IO;
+using System.Diagnostics;
 
 namespace ALDEREN.KSketch.Util
 {
@@ -23,7 +24,16 @@ namespace ALDEREN.KSketch.Util
         {
             // Shell verb "open" with show command 5, run from DefaultDirectory, which is the
             // working directory when the class was first used.
-            int res = (int)ShellExecute(IntPtr.Zero, "open", file, "", DefaultDirectory, 5);
+            int res;
+            try
+            {
+                res = (int)ShellExecute(IntPtr.Zero, "open", file, "", DefaultDirectory, 5);
+            }
+            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
+            {
+                // Without shell32 (Mono), the file or address is opened through Process.Start.
+                return OpenWithProcess(file);
+            }
 
             // ShellExecute returns a value above 32 on success; 32 or less means an error code.
             if (res > 32)
@@ -32,6 +42,22 @@ namespace ALDEREN.KSketch.Util
                 return true;
             }
             else
+            {
+                return false;
+            }
+        }
+
+        private static bool OpenWithProcess(String file)
+        {
+            try
+            {
+                ProcessStartInfo info = new ProcessStartInfo(file);
+                info.UseShellExecute = true;
+                info.WorkingDirectory = DefaultDirectory;
+                Process.Start(info);
+                return true;
+            }
+            catch (Exception)
             {
                 return false;
             }

@@ -1,0 +1,121 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using ALDEREN.KSketch.Components;
+using ALDEREN.KSketch.Model;
+using ALDEREN.KSketch.Util;
+using Xunit;
+
+namespace KSketch.Tests
+{
+    [Collection("UI")]
+    public class FileTests
+    {
+        private static int Count(System.Collections.IList objects, Type type)
+        {
+            int n = 0;
+            foreach (object obj in objects)
+                if (type.IsInstanceOfType(obj))
+                    n++;
+            return n;
+        }
+
+        [Theory]
+        [InlineData(".ksk")]
+        [InlineData(".openksk")]
+        public void SavedModelOpensWithSameStrokesAndMotions(string extension)
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            ALDEREN.KSketch.Components.KSketch window = new ALDEREN.KSketch.Components.KSketch(appState);
+            KStroke stroke = MainWindowTests.Draw(appState);
+            appState.SelMgr.Selection = new KGraphic[] { stroke };
+            KSelection sel = appState.SelMgr.SelectionObject;
+            appState.OpCtrlr.StartSelectionOperation(0, sel);
+            appState.OpCtrlr.AddTTranslate(sel, 0, 1000, DrTest.CreateStrokeData(new PointF(100, 100), new PointF(200, 150), 1));
+            int endTime = appState.Model.EndTime;
+            Assert.Equal(1, Count(appState.Model.ChangeObjects, typeof(KPathTranslate)));
+
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
+            Assert.True(window.SaveFile(file));
+            window.NewModel();
+            Assert.True(window.OpenFile(file));
+
+            Assert.Equal(1, Count(appState.Model.GraphicalObjects, typeof(KStroke)));
+            Assert.Equal(1, Count(appState.Model.ChangeObjects, typeof(KPathTranslate)));
+            Assert.Equal(endTime, appState.Model.EndTime);
+            Assert.Equal(file, appState.FileName);
+            Assert.Null(appState.ServerPassKey);
+            File.Delete(file);
+            MainWindowTests.Close(window, appState);
+        }
+
+        [Fact]
+        public void MissingFileGivesNullModel()
+        {
+            KLoadResult result = ALDEREN.KSketch.Components.KSketch.LoadFromFileOrWeb(null, Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ksk"));
+            Assert.Null(result.Model);
+        }
+
+        [Fact]
+        public void WebAddressLoadsWithPassKey()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            ALDEREN.KSketch.Components.KSketch window = new ALDEREN.KSketch.Components.KSketch(appState);
+            MainWindowTests.Draw(appState);
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ksk");
+            Assert.True(window.SaveFile(file));
+            byte[] bytes = File.ReadAllBytes(file);
+            File.Delete(file);
+            MainWindowTests.Close(window, appState);
+
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string prefix = String.Format("http://{0}:{1}/", IPAddress.Loopback, port);
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            Thread server = new Thread(() =>
+            {
+                try
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+                catch (Exception) { } // the listener stopped without a request
+            });
+            server.Start();
+
+            string address = prefix + "drawing.ksk";
+            KLoadResult result = ALDEREN.KSketch.Components.KSketch.LoadFromFileOrWeb(null, address);
+            listener.Stop();
+            server.Join();
+            Assert.NotNull(result.Model);
+            Assert.Equal(1, result.Model.GraphicalObjects.Count);
+            Assert.Equal(address, result.PassKey);
+        }
+
+        [Fact]
+        public void ModelModifiedFollowsOperationAndSave()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            ALDEREN.KSketch.Components.KSketch window = new ALDEREN.KSketch.Components.KSketch(appState);
+            Assert.False(appState.ModelModified);
+            MainWindowTests.Draw(appState);
+            Assert.True(appState.ModelModified);
+            Assert.EndsWith("*", window.Text);
+
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ksk");
+            Assert.True(window.SaveFile(file));
+            Assert.False(appState.ModelModified);
+            Assert.Equal(Path.GetFileName(file), window.Text);
+            File.Delete(file);
+            MainWindowTests.Close(window, appState);
+        }
+    }
+}

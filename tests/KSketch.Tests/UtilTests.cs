@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
+using System.Windows.Forms;
+using ALDEREN.KSketch.Model;
+using ALDEREN.KSketch.Util;
+using Xunit;
+
+namespace KSketch.Tests
+{
+    [Collection("UI")]
+    public class UtilTests
+    {
+        private static void Pump(double seconds, Func<bool> done)
+        {
+            DateTime until = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        [Fact]
+        public void AutoSaveWritesALoadableBackupOnlyWhenOn()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            ALDEREN.KSketch.Components.KSketch window = new ALDEREN.KSketch.Components.KSketch(appState);
+            string backup = appState.AutoSaveManager.BackupFileName;
+            File.Delete(backup);
+
+            MainWindowTests.Draw(appState);
+            Pump(1.5, () => File.Exists(backup));
+            Assert.False(File.Exists(backup));
+
+            appState.AutoSaveInterval = 1;
+            MainWindowTests.Draw(appState);
+            Pump(5, () => File.Exists(backup));
+            KModel saved;
+            using (FileStream fs = File.OpenRead(backup))
+                saved = (KModel)new BinaryFormatter().Deserialize(fs);
+            Assert.Equal(2, saved.GraphicalObjects.Count);
+            MainWindowTests.Close(window, appState);
+        }
+
+        [Fact]
+        public void SessionIsWrittenBesideTheDrawingAndSteppedThroughByOperation()
+        {
+            KAppState appState = new KAppState(new KModel(true, true, false, false, 1), KControlMode.RecordPlay,
+                false, false, true, false, false, 0, false, false, true, 2, true);
+            MainWindowTests.Draw(appState);
+            appState.Log.Add(KLEntryType.ButtonSave);
+
+            string[] step = appState.OpCtrlr.SessionStepForward();
+            Assert.Contains("OperationApply", step[step.Length - 1]);
+            Assert.DoesNotContain(step, s => s.Contains("ButtonSave"));
+
+            appState.FileName = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ksk");
+            appState.Log.SaveSession();
+            string text = File.ReadAllText(Path.ChangeExtension(appState.FileName, ".txt"));
+            Assert.Contains("OperationApply", text);
+            Assert.Contains("ButtonSave", text);
+        }
+
+        [Fact]
+        public void FurtherTranslationOfAMovedStrokeJoinsItsMotionLevel()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            ALDEREN.KSketch.Components.KSketch window = new ALDEREN.KSketch.Components.KSketch(appState);
+            KStroke stroke = MainWindowTests.Draw(appState);
+            appState.SelMgr.Selection = new KGraphic[] { stroke };
+            KSelection sel = appState.SelMgr.SelectionObject;
+            appState.OpCtrlr.StartSelectionOperation(0, sel);
+            appState.OpCtrlr.AddTTranslate(sel, 0, 1000, ALDEREN.KSketch.Components.DrTest.CreateStrokeData(
+                new System.Drawing.PointF(100, 100), new System.Drawing.PointF(200, 150), 1));
+
+            sel = appState.SelMgr.SelectionObject;
+            Assert.Equal(0, sel.SuggestInteractLocation(500, KMotionType.TTrans).Level);
+            MainWindowTests.Close(window, appState);
+        }
+    }
+}
