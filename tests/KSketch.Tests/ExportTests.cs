@@ -13,6 +13,7 @@ using Xunit;
 
 namespace KSketch.Tests
 {
+    [Collection("UI")]
     public class ExportTests
     {
         private class Tag
@@ -27,7 +28,7 @@ namespace KSketch.Tests
         private static KAppState StrokeModel(out KStroke stroke)
         {
             KAppState appState = new KAppState(new KModel(true, true, false, false, 1f), KControlMode.Go,
-                false, false, false, false, false, 60, false, false, true, 2, true);
+                false, false, false, false, false, 0, false, false, true, 2, true);
             stroke = appState.OpCtrlr.AddStroke(0, DrTest.CreateStrokeData(new PointF(10, 10), new PointF(60, 30), .1));
             KSelection selection = new KSelection(appState.Model, KSelectionType.STROKES, new object[] { stroke });
             appState.OpCtrlr.StartSelectionOperation(0, selection);

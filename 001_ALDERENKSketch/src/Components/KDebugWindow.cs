@@ -7,6 +7,7 @@ using UMD.HCIL.Piccolo;
 using UMD.HCIL.Piccolo.Nodes;
 
 using ALDEREN.KSketch.Model;
+using ALDEREN.KSketch.Util;
 using ALDEREN.KSketch.View;
 
 namespace ALDEREN.KSketch.Components

@@ -730,9 +730,10 @@ namespace ALDEREN.KSketch.Model
 			}
 			if(null == curCom || curCom.Count == 0) // No common changes
 				return null;
-			// If only one object is given, this can return that object itself, and the cast throws
-			// when it is not a KChange.
-			return (KChange)curCom[curCom.Count-1];
+			// A single graphic ends its own list, so its deepest change is the element before it.
+			int last = curCom.Count-1;
+			if(!(curCom[last] is KChange)) last--;
+			return last < 0 ? null : (KChange)curCom[last];
 		}
 
 		/// <summary>

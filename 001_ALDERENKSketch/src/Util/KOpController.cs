@@ -1800,15 +1800,15 @@ namespace ALDEREN.KSketch.Util
                 bool pickMatch = true;
                 foreach (KObject kobj in childStripes)
                 {
-                    KChange change = kobj as KChange;
-                    if (change == null)
+                    KChange childChange = kobj as KChange;
+                    if (childChange == null)
                     {
                         matchChildren = false;
                         break;
                     }
                     if (pickMatch)
                     {
-                        matchChange = change;
+                        matchChange = childChange;
                         pickMatch = false;
                     }
                     else
@@ -1816,9 +1816,9 @@ namespace ALDEREN.KSketch.Util
                         // The children's interactor data is reused only when every child is a
                         // change with the same centre, rotation and type. A mix falls back to the
                         // parents' data or to a centroid.
-                        if (change.InteractorData.Center != matchChange.InteractorData.Center
-                            || change.InteractorData.Rotation != matchChange.InteractorData.Rotation
-                            || change.InteractorData.Type != matchChange.InteractorData.Type)
+                        if (childChange.InteractorData.Center != matchChange.InteractorData.Center
+                            || childChange.InteractorData.Rotation != matchChange.InteractorData.Rotation
+                            || childChange.InteractorData.Type != matchChange.InteractorData.Type)
                         {
                             matchChildren = false;
                             break;

@@ -651,7 +651,7 @@ namespace ALDEREN.KSketch.Util
             KObjectSet children = new KObjectSet();
             foreach (KChange change in GetStripeSetChanges(level))
             {
-                children.AddRange(includeMetaChanges ? change.Targets : change.MetaTargets);
+                children.AddRange(includeMetaChanges ? (ICollection)change.Targets : change.MetaTargets);
             }
             return children;
         }

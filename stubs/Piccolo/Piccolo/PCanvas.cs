@@ -201,8 +201,15 @@ namespace UMD.HCIL.Piccolo
 			Dispatch(route, PInputType.MOUSE_UP, p, SystemGesture.None);
 			captured = null;
 			if (!moved) Dispatch(route, PInputType.CLICK, p, SystemGesture.None);
-			if (ClientRectangle.Contains(e.X, e.Y)) UpdateHover(Route(p), p);
-			else UpdateHover(null, p);
+			if (ClientRectangle.Contains(e.X, e.Y))
+			{
+				UpdateHover(Route(p), p);
+			}
+			else
+			{
+				UpdateHover(null, p);
+				Dispatch(Route(p), PInputType.STYLUS_OUT_OF_RANGE, p, SystemGesture.None);
+			}
 			Invalidate();
 		}
 

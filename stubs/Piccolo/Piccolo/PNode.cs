@@ -192,7 +192,8 @@ namespace UMD.HCIL.Piccolo
 		/// <summary>The topmost visible, pickable node under a point given in the parent's coordinates.</summary>
 		internal PNode Pick(PointF p)
 		{
-			if (!visible) return null;
+			// A node scaled to nothing covers no point.
+			if (!visible || !matrix.MatrixReference.IsInvertible) return null;
 			PMatrix inv = (PMatrix)matrix.Clone();
 			inv.Invert();
 			PointF local = inv.Transform(p);
