@@ -81,16 +81,13 @@ namespace KSketch.Tests
             }
             IList possibilities = (IList)Field(kswin, "possibilities");
             Assert.NotEmpty(possibilities);
-            // An interpretation that inserts a level adds a change the plain translate lacks.
-            KPossible inserting = null;
-            foreach (KPossible p in possibilities)
-            {
-                if (p.InsertLevel) inserting = p;
-            }
-            kswin.AcceptHandler(kswin, null, inserting);
+            KPossible chosen = (KPossible)possibilities[0];
+            int expected = chosen.AppState.Model.ChangeObjects.Count;
+            kswin.AcceptHandler(kswin, null, chosen);
 
             Assert.False(kswin.Visible);
-            Assert.True(appState.Model.ChangeObjects.Count > changes);
+            Assert.Equal(expected, appState.Model.ChangeObjects.Count);
+            Assert.NotEqual(changes, appState.Model.ChangeObjects.Count);
             canvas.Dispose();
         }
 

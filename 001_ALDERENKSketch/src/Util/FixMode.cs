@@ -9,6 +9,6 @@ namespace ALDEREN.KSketch.Util
         Paste,
 		AddStroke,
         Empty,
-        Style
+        Style = PlanChange
 	}
 }
