@@ -938,7 +938,6 @@ namespace ALDEREN.KSketch.Components
 			int sliderTop = KTimeBar.boxTop + KTimeBar.boxHeight + 1;
 			this.numTicBottom = KTimeBar.boxTop - 2;
 			this.lineTop = KTimeBar.boxTop + KTimeBar.boxHeight / 2;
-			this.boxLeft = KTimeBar.borderLeftRight;
 			this.channelLeft = KTimeBar.borderLeftRight;
 			this.channelRight = this.Width - KTimeBar.borderLeftRight - 1;
 			this.channelTop = sliderTop + this.thumb.Height / 2 - 2;

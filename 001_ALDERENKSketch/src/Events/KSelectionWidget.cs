@@ -1069,11 +1069,12 @@ namespace ALDEREN.KSketch.Events
 			int opId = fix.PreLastPlannedChangeOperationId;
 			KSelection sel = appState.SelMgr.SelectionObject;
 			ICollection graphics = sel.Graphics;
+			int revertId = appState.OpCtrlr.CurrentOperationId();
 			bool reverted = appState.OpCtrlr.Revert(opId);
 			KPossible[] possibilities = KSuggestions.GeneratePossibilities(appState, appState.Model.Freshen(graphics), fix.LastPlannedChanges, sel.DepthIndex, opId);
 			if (reverted)
 			{
-				appState.OpCtrlr.Undo();
+				appState.OpCtrlr.Discard(revertId);
 			}
 
 			KSuggestionWindow kswin = new KSuggestionWindow(appState, possibilities);
