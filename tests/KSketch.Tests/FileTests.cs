@@ -101,6 +101,21 @@ namespace KSketch.Tests
         }
 
         [Fact]
+        public void ExportFlashWritesSwfMovie()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            ALDEREN.KSketch.Components.KSketch window = new ALDEREN.KSketch.Components.KSketch(appState);
+            MainWindowTests.Draw(appState);
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".swf");
+            window.ExportFlash(file);
+            byte[] bytes = File.ReadAllBytes(file);
+            File.Delete(file);
+            Assert.Equal("FWS", System.Text.Encoding.ASCII.GetString(bytes, 0, 3));
+            Assert.Equal(bytes.Length, BitConverter.ToInt32(bytes, 4));
+            MainWindowTests.Close(window, appState);
+        }
+
+        [Fact]
         public void ModelModifiedFollowsOperationAndSave()
         {
             KAppState appState = MainWindowTests.NewAppState();

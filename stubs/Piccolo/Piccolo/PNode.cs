@@ -123,7 +123,7 @@ namespace UMD.HCIL.Piccolo
 		}
 
 		/// <summary>The local-to-global transform: the parents' transforms act after this node's.</summary>
-		public PMatrix GlobalMatrix
+		internal PMatrix GlobalMatrix
 		{
 			get
 			{
@@ -178,7 +178,7 @@ namespace UMD.HCIL.Piccolo
 		}
 
 		/// <summary>Paints this node and its subtree in child order, under the node's transform.</summary>
-		public void FullPaint(PPaintContext paintContext)
+		internal void FullPaint(PPaintContext paintContext)
 		{
 			if (!visible) return;
 			Graphics g = paintContext.Graphics;

@@ -79,10 +79,10 @@ namespace UMD.HCIL.PiccoloX.Util
 	public class PTabletProperties
 	{
 		// Packet property GUIDs of the tablet layout.
-		public static readonly Guid X = new Guid("598a6a8f-52c0-4ba0-93af-af357411a561");
-		public static readonly Guid Y = new Guid("b53f9f75-04e0-4498-a7ee-c30dbb5a9011");
-		public static readonly Guid NormalPressure = new Guid("7307502d-f9f4-4e18-b3f2-2ce1b1a3610c");
-		public static readonly Guid TimerTick = new Guid("436510c5-fed3-45d1-8b76-71d3ea7a829d");
+		internal static readonly Guid X = new Guid("598a6a8f-52c0-4ba0-93af-af357411a561");
+		internal static readonly Guid Y = new Guid("b53f9f75-04e0-4498-a7ee-c30dbb5a9011");
+		internal static readonly Guid NormalPressure = new Guid("7307502d-f9f4-4e18-b3f2-2ce1b1a3610c");
+		internal static readonly Guid TimerTick = new Guid("436510c5-fed3-45d1-8b76-71d3ea7a829d");
 
 		private PointF inkToDeviceScale;
 		private IList propertiesList = new ArrayList();

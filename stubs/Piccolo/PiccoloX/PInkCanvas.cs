@@ -198,7 +198,7 @@ namespace UMD.HCIL.PiccoloX.Components
 		}
 
 		/// <summary>The PStrokes with at least half their points inside the closed loop (canvas coordinates).</summary>
-		public PStroke[] StrokesInLasso(PointF[] loop)
+		internal PStroke[] StrokesInLasso(PointF[] loop)
 		{
 			ArrayList hits = new ArrayList();
 			if (loop.Length < 3) return new PStroke[0];

@@ -126,7 +126,7 @@ namespace UMD.HCIL.PiccoloX.Nodes
 		}
 
 		/// <summary>Draws a polyline with round caps and joins; a single point becomes a dot.</summary>
-		public static void DrawLines(Graphics g, Color color, float width, PointF[] pts)
+		internal static void DrawLines(Graphics g, Color color, float width, PointF[] pts)
 		{
 			if (pts.Length == 1)
 			{
