@@ -101,6 +101,32 @@ namespace KSketch.Tests
         }
 
         [Fact]
+        public void SessionPlayerStepsThroughLogOfOpenedFile()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            ALDEREN.KSketch.Components.KSketch window = new ALDEREN.KSketch.Components.KSketch(appState);
+            MainWindowTests.Draw(appState);
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ksk");
+            Assert.True(window.SaveFile(file));
+            window.NewModel();
+            Assert.True(window.OpenFile(file));
+            File.Delete(file);
+
+            KSessionPlayer player = new KSessionPlayer(appState);
+            player.Show();
+            string text = null;
+            foreach (System.Windows.Forms.Control c in player.Controls)
+                if (c.Text == "Step ->")
+                    ((System.Windows.Forms.Button)c).PerformClick();
+            foreach (System.Windows.Forms.Control c in player.Controls)
+                if (c is System.Windows.Forms.TextBox)
+                    text = c.Text;
+            Assert.Contains(KLEntryType.OpTriggerDrawInk.ToString(), text);
+            player.Close();
+            MainWindowTests.Close(window, appState);
+        }
+
+        [Fact]
         public void ExportFlashWritesSwfMovie()
         {
             KAppState appState = MainWindowTests.NewAppState();

@@ -99,8 +99,8 @@ namespace ALDEREN.KSketch.Components
         private void ReadFromAppState()
         {
             // The enum value is used as the list index, so its order must match the items: Go
-            // Button is 0 and Play/Stop/Record is 1. An out-of-range value throws.
-            recCtrl_cbx.SelectedIndex = (int) appState.ControlMode;
+            // Button is 0 and Play/Stop/Record is 1. A mode with no item leaves the list unselected.
+            recCtrl_cbx.SelectedIndex = (int) appState.ControlMode < recCtrl_cbx.Items.Count ? (int) appState.ControlMode : -1;
             showTTics_cb.Checked = appState.ShowTimeTics;
             saveLogs_cb.Checked = appState.SaveLogs;
 			saveSessions_cb.Checked = appState.SaveSessions;
@@ -123,7 +123,7 @@ namespace ALDEREN.KSketch.Components
         private void WriteToAppState()
         {        
             // This is the reverse of the index mapping in ReadFromAppState.
-            appState.ControlMode = (KControlMode) recCtrl_cbx.SelectedIndex;
+            if (recCtrl_cbx.SelectedIndex >= 0) appState.ControlMode = (KControlMode) recCtrl_cbx.SelectedIndex;
             appState.ShowTimeTics = showTTics_cb.Checked;
                       
             //Logging and Sessons
