@@ -40,6 +40,7 @@ namespace KSketch.Tests
             KModel saved;
             using (FileStream fs = File.OpenRead(backup))
                 saved = (KModel)new BinaryFormatter().Deserialize(fs);
+            File.Delete(backup);
             Assert.Equal(2, saved.GraphicalObjects.Count);
             MainWindowTests.Close(window, appState);
         }
