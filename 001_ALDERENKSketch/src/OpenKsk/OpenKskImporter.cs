@@ -501,9 +501,8 @@ namespace ALDEREN.KSketch.OpenKsk
 
                         KChange change = (KChange)dependent;
 
-                        // Replaces the change's dependencies with just this source and keeps its
-                        // centre, interactor data and starting matrix. For a dependent with
-                        // several incoming edges, each edge overwrites the previous one.
+                        // Adds this source to the change's dependencies and keeps its centre,
+                        // interactor data and starting matrix, so each incoming edge adds a target.
                         this.model.ModifyChange(change, new KObject[] { target }, new KObject[] { }, change.Center, change.InteractorData, change.StartingMatrix);
 					}
 				}
