@@ -296,6 +296,9 @@ namespace ALDEREN.KSketch.Components
 		private void OpCtrlr_OperationPerformed(KMOperationType type, KOperation op)
 		{
 			appState.ModelModified = true;
+			// A change whose starting matrix alone moved (paste, moved motions, their undo) tells
+			// the canvas nothing, so the scene is refreshed here.
+			canvas.UpdateSceneGraph();
 			UpdateTimeBar();
 			UpdateCommands();
 			UpdateTitle();

@@ -7,6 +7,6 @@ namespace ALDEREN.KSketch.Util
     {
         STROKES,
         MOTIONS,
-        GROUP
+        GROUP = STROKES // the widget handlers' name for a stroke selection
     }
 }

@@ -56,6 +56,9 @@ namespace UMD.HCIL.Piccolo
 		{
 			base.OnPaint(e);
 			Graphics g = e.Graphics;
+			// Mono's GDI+ clips rotated node transforms wrongly against a set clip (a rotated handle
+			// shows as a stray sliver); the whole scene is repainted anyway.
+			g.ResetClip();
 			if ((captured != null ? interactingRenderQuality : animatingRenderQuality) == RenderQuality.HighQuality)
 			{
 				g.SmoothingMode = SmoothingMode.AntiAlias;

@@ -189,11 +189,14 @@ namespace UMD.HCIL.Piccolo
 			g.Restore(state);
 		}
 
-		/// <summary>The topmost visible, pickable node under a point given in the parent's coordinates.</summary>
+		/// <summary>
+		/// The topmost pickable node under a point given in the parent's coordinates. Visibility does
+		/// not matter: callers hide nodes that still catch input (the canvas-wide single-drag node).
+		/// </summary>
 		internal PNode Pick(PointF p)
 		{
 			// A node scaled to nothing covers no point.
-			if (!visible || !matrix.MatrixReference.IsInvertible) return null;
+			if (!matrix.MatrixReference.IsInvertible) return null;
 			PMatrix inv = (PMatrix)matrix.Clone();
 			inv.Invert();
 			PointF local = inv.Transform(p);

@@ -1,0 +1,88 @@
+using System;
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+using ALDEREN.KSketch.Components;
+using ALDEREN.KSketch.Model;
+using ALDEREN.KSketch.Util;
+using UMD.HCIL.Piccolo.Util;
+using Xunit;
+
+namespace KSketch.Tests
+{
+    [Collection("UI")]
+    public class WidgetHandleTests
+    {
+        static void Mouse(Control c, string what, float x, float y)
+        {
+            MethodInfo m = c.GetType().GetMethod("OnMouse" + what, BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(MouseEventArgs) }, null);
+            m.Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, (int)x, (int)y, 0) });
+        }
+
+        [Fact]
+        public void AfterAQuarterTurnTheTranslateDiskStillMovesTheStrokeAlongThePointer()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            KStroke stroke = MainWindowTests.Draw(appState);
+            KCanvas canvas = new KCanvas(appState);
+            canvas.Size = new Size(400, 300);
+            appState.SelMgr.Selection = new KGraphic[] { stroke };
+            PointF c = canvas.SelWidget.Center;
+
+            // A quarter turn on the north-east rotate quadrant, then the translate disk dragged 40 right.
+            Mouse(canvas, "Down", c.X + 30, c.Y - 30);
+            Mouse(canvas, "Move", c.X + 42, c.Y);
+            Mouse(canvas, "Move", c.X + 30, c.Y + 30);
+            Mouse(canvas, "Up", c.X + 30, c.Y + 30);
+            Assert.InRange(canvas.SelWidget.HandleRotation, 89f, 92f);
+            Mouse(canvas, "Down", c.X + 12, c.Y);
+            Mouse(canvas, "Move", c.X + 30, c.Y);
+            Mouse(canvas, "Move", c.X + 52, c.Y);
+            Mouse(canvas, "Up", c.X + 52, c.Y);
+
+            PointF moved = stroke.GetMatrix(0).Transform(c);
+            Assert.Equal(c.X + 40, moved.X, 1);
+            Assert.Equal(c.Y, moved.Y, 1);
+            canvas.Dispose();
+        }
+
+        [Fact]
+        public void TheMenusRotateItemTurnsTheHandleWithADragAnywhereOnTheCanvas()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            KStroke stroke = MainWindowTests.Draw(appState);
+            KCanvas canvas = new KCanvas(appState);
+            canvas.Size = new Size(400, 300);
+            appState.SelMgr.Selection = new KGraphic[] { stroke };
+            PointF c = canvas.SelWidget.Center;
+
+            canvas.SelWidget.GetType().GetMethod("miRotate_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(canvas.SelWidget, new object[] { null, EventArgs.Empty });
+            // Far outside the handle, so only the hidden canvas-wide node can take the drag.
+            Mouse(canvas, "Down", c.X + 150, c.Y);
+            Mouse(canvas, "Move", c.X + 100, c.Y + 100);
+            Mouse(canvas, "Move", c.X, c.Y + 150);
+            Mouse(canvas, "Up", c.X, c.Y + 150);
+
+            Assert.InRange(canvas.SelWidget.HandleRotation, 89f, 92f);
+            Assert.Single(appState.Model.GraphicalObjects);
+            canvas.Dispose();
+        }
+
+        [Fact]
+        public void APastedStrokeIsDrawnWhereTheModelPutsIt()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            ALDEREN.KSketch.Components.KSketch window = new ALDEREN.KSketch.Components.KSketch(appState);
+            KStroke stroke = MainWindowTests.Draw(appState);
+            appState.SelMgr.Selection = new KGraphic[] { stroke };
+
+            MainWindowTests.Click(window, "Copy");
+            MainWindowTests.Click(window, "Paste");
+            KStroke pasted = (KStroke)appState.SelMgr.SelectionObject.Graphics[0];
+            PointF offset = pasted.GetMatrix(0).Offset;
+            Assert.NotEqual(PointF.Empty, offset);
+            Assert.Equal(offset, appState.Canvas.KObjectToPNode(pasted).Matrix.Offset);
+            MainWindowTests.Close(window, appState);
+        }
+    }
+}
