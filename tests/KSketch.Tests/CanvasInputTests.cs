@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Reflection;
 using System.Windows.Forms;
 using ALDEREN.KSketch.Components;
 using ALDEREN.KSketch.Model;
@@ -17,16 +16,10 @@ namespace KSketch.Tests
     {
         static void Drag(Control c, params Point[] points)
         {
-            Mouse(c, "Down", points[0]);
+            WidgetTimeBarTests.Mouse(c, "Down", points[0].X, points[0].Y);
             for (int i = 1; i < points.Length; i++)
-                Mouse(c, "Move", points[i]);
-            Mouse(c, "Up", points[points.Length - 1]);
-        }
-
-        static void Mouse(Control c, string what, Point p)
-        {
-            MethodInfo m = c.GetType().GetMethod("OnMouse" + what, BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(MouseEventArgs) }, null);
-            m.Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0) });
+                WidgetTimeBarTests.Mouse(c, "Move", points[i].X, points[i].Y);
+            WidgetTimeBarTests.Mouse(c, "Up", points[points.Length - 1].X, points[points.Length - 1].Y);
         }
 
         [Fact]

@@ -13,12 +13,6 @@ namespace KSketch.Tests
     [Collection("UI")]
     public class WidgetHandleTests
     {
-        static void Mouse(Control c, string what, float x, float y)
-        {
-            MethodInfo m = c.GetType().GetMethod("OnMouse" + what, BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(MouseEventArgs) }, null);
-            m.Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, (int)x, (int)y, 0) });
-        }
-
         [Fact]
         public void AfterAQuarterTurnTheTranslateDiskStillMovesTheStrokeAlongThePointer()
         {
@@ -30,15 +24,15 @@ namespace KSketch.Tests
             PointF c = canvas.SelWidget.Center;
 
             // A quarter turn on the north-east rotate quadrant, then the translate disk dragged 40 right.
-            Mouse(canvas, "Down", c.X + 30, c.Y - 30);
-            Mouse(canvas, "Move", c.X + 42, c.Y);
-            Mouse(canvas, "Move", c.X + 30, c.Y + 30);
-            Mouse(canvas, "Up", c.X + 30, c.Y + 30);
+            WidgetTimeBarTests.Mouse(canvas, "Down", c.X + 30, c.Y - 30);
+            WidgetTimeBarTests.Mouse(canvas, "Move", c.X + 42, c.Y);
+            WidgetTimeBarTests.Mouse(canvas, "Move", c.X + 30, c.Y + 30);
+            WidgetTimeBarTests.Mouse(canvas, "Up", c.X + 30, c.Y + 30);
             Assert.InRange(canvas.SelWidget.HandleRotation, 89f, 92f);
-            Mouse(canvas, "Down", c.X + 12, c.Y);
-            Mouse(canvas, "Move", c.X + 30, c.Y);
-            Mouse(canvas, "Move", c.X + 52, c.Y);
-            Mouse(canvas, "Up", c.X + 52, c.Y);
+            WidgetTimeBarTests.Mouse(canvas, "Down", c.X + 12, c.Y);
+            WidgetTimeBarTests.Mouse(canvas, "Move", c.X + 30, c.Y);
+            WidgetTimeBarTests.Mouse(canvas, "Move", c.X + 52, c.Y);
+            WidgetTimeBarTests.Mouse(canvas, "Up", c.X + 52, c.Y);
 
             PointF moved = stroke.GetMatrix(0).Transform(c);
             Assert.Equal(c.X + 40, moved.X, 1);
@@ -58,10 +52,10 @@ namespace KSketch.Tests
 
             canvas.SelWidget.GetType().GetMethod("miRotate_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(canvas.SelWidget, new object[] { null, EventArgs.Empty });
             // Far outside the handle, so only the hidden canvas-wide node can take the drag.
-            Mouse(canvas, "Down", c.X + 150, c.Y);
-            Mouse(canvas, "Move", c.X + 100, c.Y + 100);
-            Mouse(canvas, "Move", c.X, c.Y + 150);
-            Mouse(canvas, "Up", c.X, c.Y + 150);
+            WidgetTimeBarTests.Mouse(canvas, "Down", c.X + 150, c.Y);
+            WidgetTimeBarTests.Mouse(canvas, "Move", c.X + 100, c.Y + 100);
+            WidgetTimeBarTests.Mouse(canvas, "Move", c.X, c.Y + 150);
+            WidgetTimeBarTests.Mouse(canvas, "Up", c.X, c.Y + 150);
 
             Assert.InRange(canvas.SelWidget.HandleRotation, 89f, 92f);
             Assert.Single(appState.Model.GraphicalObjects);

@@ -21,7 +21,7 @@ namespace KSketch.Tests
             return m.Invoke(target, args);
         }
 
-        static void Mouse(Control c, string what, float x, float y)
+        internal static void Mouse(Control c, string what, float x, float y)
         {
             Call(c, "OnMouse" + what, new MouseEventArgs(MouseButtons.Left, 1, (int)x, (int)y, 0));
         }
