@@ -14,7 +14,7 @@ namespace KSketch.Tests
     [Collection("UI")]
     public class CanvasInputTests
     {
-        static void Drag(Control c, params Point[] points)
+        internal static void Drag(Control c, params Point[] points)
         {
             WidgetTimeBarTests.Mouse(c, "Down", points[0].X, points[0].Y);
             for (int i = 1; i < points.Length; i++)

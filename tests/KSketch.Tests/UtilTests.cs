@@ -65,6 +65,31 @@ namespace KSketch.Tests
         }
 
         [Fact]
+        public void ASecondRunsLoggerKeepsTheEarlierSessionsInTheLog()
+        {
+            string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+            try
+            {
+                KAppState appState = null;
+                foreach (KLEntryType type in new[] { KLEntryType.ButtonSave, KLEntryType.ButtonOptions })
+                {
+                    appState = new KAppState(new KModel(true, true, false, false, 1), KControlMode.RecordPlay,
+                        false, true, false, false, false, 0, false, false, true, 2, true);
+                    new ALDEREN.KSketch.Components.KCanvas(appState).Dispose();
+                    appState.Log.Add(type);
+                    appState.Log.Save();
+                }
+                string text = File.ReadAllText(appState.Log.ExportLogFileName);
+                Assert.Matches("(?s)Session 1.*ButtonSave.*Session 2.*ButtonOptions", text);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            }
+        }
+
+        [Fact]
         public void FurtherTranslationOfAMovedStrokeJoinsItsMotionLevel()
         {
             KAppState appState = MainWindowTests.NewAppState();

@@ -118,6 +118,34 @@ namespace KSketch.Tests
             MainWindowTests.Close(window, appState);
         }
 
+        static int DarkPixelsAboveTheEvents(KTimeBar timeBar)
+        {
+            Rectangle labels = (Rectangle)Field(timeBar, "numTicRect");
+            using (Bitmap bmp = new Bitmap(timeBar.Width, timeBar.Height))
+            {
+                timeBar.DrawToBitmap(bmp, new Rectangle(0, 0, timeBar.Width, timeBar.Height));
+                int dark = 0;
+                for (int x = labels.Left; x < labels.Right; x++)
+                    for (int y = labels.Top; y < labels.Bottom; y++)
+                        if (bmp.GetPixel(x, y).GetBrightness() < .5f) dark++;
+                return dark;
+            }
+        }
+
+        [Fact]
+        public void ShowTimeTicsShowsAndHidesTheSecondLabelsAtOnce()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            ALDEREN.KSketch.Components.KSketch window = new ALDEREN.KSketch.Components.KSketch(appState);
+            KTimeBar timeBar = (KTimeBar)Field(window, "timeBar");
+            Assert.Equal(0, DarkPixelsAboveTheEvents(timeBar));
+            appState.ShowTimeTics = true;
+            Assert.NotEqual(0, DarkPixelsAboveTheEvents(timeBar));
+            appState.ShowTimeTics = false;
+            Assert.Equal(0, DarkPixelsAboveTheEvents(timeBar));
+            MainWindowTests.Close(window, appState);
+        }
+
         [Fact]
         public void APressBesideTheThumbJumpsToTheNextEvent()
         {

@@ -208,8 +208,8 @@ namespace ALDEREN.KSketch.Components
 			System.Reflection.Assembly executingAssembly = System.Reflection.Assembly.GetExecutingAssembly();
 
 			// The guide is looked for in the directory of the executing assembly, taken from its
-			// CodeBase.
-			string helpFilePath = System.IO.Path.GetDirectoryName( executingAssembly.GetName().CodeBase ) + @"\K-Sketch-1.0-User-Guide.pdf";
+			// Location.
+			string helpFilePath = System.IO.Path.Combine( System.IO.Path.GetDirectoryName( executingAssembly.Location ), "K-Sketch-1.0-User-Guide.pdf" );
 			if( ALDEREN.KSketch.Util.KLogger.PRINT_DEBUGGING_INFO ) {
 				Console.Out.WriteLine( String.Format( "  Quick start guide path: {0}", helpFilePath ) );
 			}

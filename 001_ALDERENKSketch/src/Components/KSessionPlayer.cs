@@ -145,8 +145,8 @@ namespace ALDEREN.KSketch.Components
         private void reset_btn_Click(object sender, System.EventArgs e)
         {
             appState.OpCtrlr.ResetSessionPlayback();
-            // Setting Lines to null empties the output box.
-            output_tb.Lines = null;
+            // An empty array empties the output box.
+            output_tb.Lines = new string[0];
         }
 
         private void forward_btn_Click(object sender, System.EventArgs e)
@@ -163,8 +163,8 @@ namespace ALDEREN.KSketch.Components
 
         private void all_btn_Click(object sender, System.EventArgs e)
         {
-            // All shows the lines of the whole session at once.
-            output_tb.Lines = appState.OpCtrlr.FullSessionPlayback();
+            // All shows the lines of the whole session at once; none once playback is at the end.
+            output_tb.Lines = appState.OpCtrlr.FullSessionPlayback() ?? new string[0];
         }
         #endregion
     }

@@ -47,6 +47,7 @@ namespace ALDEREN.KSketch.Components
 			appState.SelMgr.SelectionChanged += new KSelectionDelegate(SelMgr_SelectionChanged);
 			appState.OpCtrlr.OperationPerformed += new KModelOperationDelegate(OpCtrlr_OperationPerformed);
 			appState.Clipboard.Model.ContentsChanged += new KClipboardModelDelegate(Clipboard_ContentsChanged);
+			appState.ShowTimeTicsChanged += new KBoolDelegate(appState_ShowTimeTicsChanged);
 
 			appState.Log.Add(KLEntryType.AppStart, VersionText);
 			UpdateTimeBar();
@@ -65,6 +66,7 @@ namespace ALDEREN.KSketch.Components
 
 			timeBar = new KTimeBar();
 			timeBar.AppState = appState;
+			timeBar.ShowTimeTics = appState.ShowTimeTics;
 			timeBar.Dock = DockStyle.Bottom;
 			timeBar.TimeChanged += new EventHandler(timeBar_TimeChanged);
 			timeBar.Scroll += new EventHandler(timeBar_TimeChanged);
@@ -282,6 +284,11 @@ namespace ALDEREN.KSketch.Components
 			timeBar.Time = time;
 		}
 
+		private void appState_ShowTimeTicsChanged(bool show)
+		{
+			timeBar.ShowTimeTics = show;
+		}
+
 		private void timeBar_TimeChanged(object sender, EventArgs e)
 		{
 			appState.TimeCtrlr.GotoRequest(timeBar.Time);
@@ -494,7 +501,6 @@ namespace ALDEREN.KSketch.Components
 		/// </summary>
 		public bool SaveFile(string fileName)
 		{
-			appState.Log.Add(KLEntryType.AppSaveAnimation, fileName);
 			try
 			{
 				using (FileStream stream = File.Create(fileName))
@@ -516,6 +522,7 @@ namespace ALDEREN.KSketch.Components
 				MessageBox.Show(this, String.Format("Could not save {0}: {1}", fileName, ex.Message), "Save", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return false;
 			}
+			appState.Log.Add(KLEntryType.AppSaveAnimation, fileName);
 			// The animation now has a local file, so later saves go to it.
 			appState.FileName = fileName;
 			appState.ServerPassKey = null;
@@ -528,7 +535,6 @@ namespace ALDEREN.KSketch.Components
 
 		public void ExportFlash(string fileName)
 		{
-			appState.Log.Add(KLEntryType.AppExportFlash, fileName);
 			try
 			{
 				using (FileStream stream = File.Create(fileName))
@@ -538,6 +544,7 @@ namespace ALDEREN.KSketch.Components
 					KExport.ExportSWF(g, writer, appState.Model, 1000f / appState.FrameLength, canvas.Width, canvas.Height,
 						new KExportSettings().SetUseVarWidth(appState.UseVarWidthExporter));
 				}
+				appState.Log.Add(KLEntryType.AppExportFlash, fileName);
 			}
 			catch (Exception ex)
 			{

@@ -31,6 +31,7 @@ namespace ALDEREN.KSketch.Components
 		// Graphic Selection
 		private bool showGraphicSelection = false;
 		private bool showChangeSelection = false;
+		private bool showTimeTics = true;
 		private KEventList graphicSelectionEvents = null;
 		private KEventList changeSelectionEvents = null;
 		private KEventList events = null;
@@ -290,6 +291,25 @@ namespace ALDEREN.KSketch.Components
 				{
 					this.showGraphicSelection = value;
 					this.Invalidate(this.eventTicRect);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Whether the second labels and their tics are drawn; the event tics are drawn either way.
+		/// </summary>
+		public bool ShowTimeTics
+		{
+			get
+			{
+				return this.showTimeTics;
+			}
+			set
+			{
+				if (this.showTimeTics != value)
+				{
+					this.showTimeTics = value;
+					this.Invalidate(this.numTicRect);
 				}
 			}
 		}
@@ -657,7 +677,7 @@ namespace ALDEREN.KSketch.Components
 			{
 				this.DrawEventTics(g);
 			}
-			if (e.ClipRectangle.IntersectsWith(this.numTicRect))
+			if (this.showTimeTics && e.ClipRectangle.IntersectsWith(this.numTicRect))
 			{
 				this.DrawTimeTics(g);
 			}

@@ -43,7 +43,7 @@ namespace ALDEREN.KSketch.Util
         public KLogger(KAppState appState)
         {
             _appState = appState;
-            log = new KLog();
+            log = LoadLog();
             _sessionStartTime = DateTime.Now;
             _dirty = false;
         }

@@ -694,9 +694,12 @@ namespace ALDEREN.KSketch.Util
             if (graphics != null && graphics.Length != 0)
             {
                 KObjectSet newlist = new KObjectSet();
-                // The base is the whole previous preview added as a single set entry; tapped
-                // graphics are then toggled against that set.
-                newlist.Add(lastTogglePreview);
+                // The base is the previous preview's graphics, if any; tapped graphics are then
+                // toggled against that set.
+                if (lastTogglePreview != null)
+                {
+                    newlist.AddRange(lastTogglePreview.Graphics);
+                }
 
                 foreach (KGraphic graphic in graphics)
                 {
@@ -733,11 +736,17 @@ namespace ALDEREN.KSketch.Util
 
         /// <summary>
         /// Uses lastTogglePreview, which is null after an empty first tap or after a previous
-        /// SelectEnd has run.
+        /// SelectEnd has run; then the selection ends empty.
         /// </summary>
         private void SelectEnd()
         {
-            SelectEnd(lastTogglePreview.Graphics, lastTogglePreview.Type, lastTogglePreview.Changes);
+            KSelection preview = lastTogglePreview;
+            if (preview == null)
+            {
+                preview = new KSelection();
+                selectionInProgress = true;
+            }
+            SelectEnd(preview.Graphics, preview.Type, preview.Changes);
         }
 
         private void SelectEnd(KGraphic[] graphics, KSelectionType type,
@@ -757,7 +766,16 @@ namespace ALDEREN.KSketch.Util
                     // carry the earlier selection's configuration into the new one.
                     appState.Canvas.SelWidget.Reset();
                 }
-                SelectionObject = sel;
+                // With selection groups on, a stroke selection goes through the Selection setter,
+                // which computes the groups that Select next steps through.
+                if (appState.SelectionGroups && type == KSelectionType.STROKES)
+                {
+                    Selection = sel.Graphics;
+                }
+                else
+                {
+                    SelectionObject = sel;
+                }
             }
         }
 
