@@ -68,7 +68,8 @@ namespace KSketch.Tests
         public void ASecondRunsLoggerKeepsTheEarlierSessionsInTheLog()
         {
             string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+            string home = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
             try
             {
                 KAppState appState = null;
@@ -86,6 +87,7 @@ namespace KSketch.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+                Directory.Delete(home, true);
             }
         }
 

@@ -736,7 +736,8 @@ namespace ALDEREN.KSketch.Util
 
         /// <summary>
         /// Uses lastTogglePreview, which is null after an empty first tap or after a previous
-        /// SelectEnd has run; then the selection ends empty.
+        /// SelectEnd has run; then the selection ends empty, even when no gesture is in progress
+        /// (a bare Shift press and release).
         /// </summary>
         private void SelectEnd()
         {
