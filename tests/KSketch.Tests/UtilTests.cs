@@ -1,10 +1,14 @@
 using System;
+using System.Collections;
+using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using System.Windows.Forms;
 using ALDEREN.KSketch.Model;
 using ALDEREN.KSketch.Util;
+using ALDEREN.KSketch.View;
 using Xunit;
 
 namespace KSketch.Tests
@@ -106,6 +110,38 @@ namespace KSketch.Tests
             sel = appState.SelMgr.SelectionObject;
             Assert.Equal(0, sel.SuggestInteractLocation(500, KMotionType.TTrans).Level);
             MainWindowTests.Close(window, appState);
+        }
+
+        [Fact]
+        public void ClonedSubgraphKeepsBothChangesOfASharedTarget()
+        {
+            KObject target = new KObject(101, 0, 200);
+            KChange early = new KChange(102, 0, 10, new KObject[] { target });
+            KChange late = new KChange(103, 100, 110, new KObject[] { target });
+            target.Changes.Add(early);
+            target.Changes.Add(late);
+            KObjectSet set = new KObjectSet();
+            set.AddRange(new KObject[] { target, early, late });
+
+            Hashtable clones = KCloneUtils.CloneEntireSubgraph(set, new KModel(true, true, false, false, 1));
+            Assert.Equal(2, ((KObject)clones[target]).Changes.Count);
+            Assert.Same(clones[target], ((KChange)clones[early]).Targets[0]);
+            Assert.Same(clones[target], ((KChange)clones[late]).Targets[0]);
+        }
+
+        [Fact]
+        public void MotionPathKeepsItsLastPointPastTheLastSpacing()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            ALDEREN.KSketch.Components.KCanvas canvas = new ALDEREN.KSketch.Components.KCanvas(appState);
+            KStrokeData data = ALDEREN.KSketch.Components.DrTest.CreateStrokeData(new PointF(0, 0), new PointF(0, 3400), .125);
+            KMotionPathPStroke path = new KMotionPathPStroke(data, canvas);
+            using (Bitmap bmp = new Bitmap(1, 1))
+            using (Graphics g = Graphics.FromImage(bmp))
+                typeof(KMotionPathPStroke).GetMethod("ProcessPoints", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(path, new object[] { g });
+            int[] kept = (int[])typeof(KMotionPathPStroke).GetField("processedIndices", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(path);
+            Assert.Equal(data.Count - 1, kept[kept.Length - 1]);
+            canvas.Dispose();
         }
     }
 }

@@ -522,6 +522,7 @@ namespace ALDEREN.KSketch.Util {
             state.canvas = null;
             state.timeCtrlr = new KTimeController(state);// not in event queue
             state.opCtrlr = new KOpController(state);// not in event queue
+            state.opCtrlr.SessionPlaybackReset += new KDelegate(state.opCtrlr_SessionPlaybackReset);
             state.selMgr = new KSelectionManager(state);
 
             return state;

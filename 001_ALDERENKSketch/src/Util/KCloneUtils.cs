@@ -231,8 +231,7 @@ namespace ALDEREN.KSketch.Util
 
                 foreach (KObject obj in orderedTargets) {
                     // Objects already cloned from an earlier root's downward walk are skipped, so
-                    // a shared descendant gets one clone linked to the first parent that reached
-                    // it.
+                    // a shared descendant gets one clone, linked to each cloned parent.
                     if (cloneTable[obj] == null) {
                         KObjectSet tempSet;
                         CloneAndLinkDown(obj, exploreSet, cloneTable, idgen, resolver, line, nextLine, out tempSet);
@@ -246,8 +245,8 @@ namespace ALDEREN.KSketch.Util
 
         /// <summary>
         /// Clones root, then walks its children level by level and clones each child reached in
-        /// exploreSet that has no clone yet, linking the clone to its parent's clone in both
-        /// directions. Returns the root's clone; lastLine receives the last buffer swapped out.
+        /// exploreSet that has no clone yet, linking the child's clone to its parent's clone in
+        /// both directions. Returns the root's clone; lastLine receives the last buffer swapped out.
         /// line and nextLine are caller buffers cleared on entry.
         /// </summary>
         private static KObject CloneAndLinkDown(KObject root, KObjectSet exploreSet, Hashtable cloneTable, KIdGenerator idgen, NodeResolver resolver, KObjectSet line, KObjectSet nextLine, out KObjectSet lastLine)
@@ -273,18 +272,20 @@ namespace ALDEREN.KSketch.Util
                 {
                     foreach (KObject child in resolver.GetChildren(obj))
                     {
-                        if (exploreSet.Contains(child) && cloneTable[child] == null)
+                        if (exploreSet.Contains(child))
                         {
                             // The parent is always a KChange here, because only a change yields
                             // children through the resolver.
                             KChange oldParent = (KChange)cloneTable[obj];
-                            KObject newChild = (KObject)child.Clone(idgen);
-
-                            cloneTable[child] = newChild;
+                            KObject newChild = (KObject)cloneTable[child];
+                            if (newChild == null)
+                            {
+                                newChild = (KObject)child.Clone(idgen);
+                                cloneTable[child] = newChild;
+                                nextLine.Add(child);
+                            }
                             oldParent.Targets.Add(newChild);
                             newChild.Changes.Add(oldParent);
-
-                            nextLine.Add(child);
                         }
                     }
                 }

@@ -45,7 +45,7 @@ namespace ALDEREN.KSketch.View
         {
             get
             {
-                return strokeData.GetTime(endIndex);
+                return strokeData.GetTime(strokeData.Count - 1);
             }
             // The setter ignores the value; the end time always comes from the last point of the
             // data.
@@ -204,7 +204,7 @@ namespace ALDEREN.KSketch.View
             }
             PointF lastInputPt = canvas.InkSpaceToPixel(g, (PointF)strokeData.GetPoint(inputCount - 1));
             // Adds the final point only when the loop did not already keep it.
-            if (prevInputPt != lastInputPt)
+            if ((int)indexList[indexList.Count - 1] != inputCount - 1)
             {
                 pointList.Add(lastInputPt);
                 indexList.Add(inputCount - 1);
