@@ -125,6 +125,38 @@ namespace KSketch.Tests
                 Translation(moves[moves.Count - 1].Body, 3));
         }
 
+        /// <summary>
+        /// The corners of a fitted outline of at most three points a side, which it draws as lines.
+        /// </summary>
+        private static List<PointF> Outline(PointF[] points)
+        {
+            // Ten pixels a side at the normal pressure of 100, as a 20 pixel pen exports.
+            SWFGraphicsPath path = new QuadEnvelopeFitter(0, 1f, 0.5f, 1f, -0.1f, 0f, 0.5f, false)
+                .fit(points, points.Select(p => 100f).ToArray(), points.Length);
+            List<PointF> corners = new List<PointF>();
+            PointF[] coords = new PointF[2];
+            for (int i = 0; i < path.Size; i++)
+                if (path.GetCoords(i, coords) != SWFGraphicsPath.CLOSE)
+                    corners.Add(new PointF((float)Math.Round(coords[0].X, 2), (float)Math.Round(coords[0].Y, 2)));
+            return corners;
+        }
+
+        [Fact]
+        public void EnvelopeOutlineKeepsStraightSidesAndTrimsCrossingNormals()
+        {
+            // A straight stroke away from the origin keeps a corner beside each point on both sides.
+            Assert.Equal(new PointF[] { new PointF(100, 90), new PointF(110, 90), new PointF(120, 90),
+                new PointF(120, 110), new PointF(110, 110), new PointF(100, 110) },
+                Outline(new PointF[] { new PointF(100, 100), new PointF(110, 100), new PointF(120, 100) }));
+
+            // On a bend of radius 3 the inner normals cross, so the inner side keeps only its first
+            // point while the outer side keeps all three.
+            PointF[] arc = new PointF[3];
+            for (int i = 0; i < 3; i++)
+                arc[i] = new PointF(100 + 3 * (float)Math.Cos(i * Math.PI / 6), 100 + 3 * (float)Math.Sin(i * Math.PI / 6));
+            Assert.Equal(4, Outline(arc).Count);
+        }
+
         [Fact]
         public void ImageOnStrokeExportsItsPixelsAsZlibBitmap()
         {

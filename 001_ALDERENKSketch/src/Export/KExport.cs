@@ -200,7 +200,7 @@ public class KExport {
                     SWFStrokeCharInfo ssci = (SWFStrokeCharInfo)strokeCharTableEnum.Value;
 
                     // The clock is already past the last shown frame here.
-                    if (ks.GetVisible(clock)) {
+                    if (ks.GetVisible(lastClock)) {
                         for(int k = 0; k < ssci.LastSegmentPlaced; k++) {
                             exporter.AddTag(new SWFTagRemoveObject2((ushort)(ssci.Seg1Depth + k)));
                         }

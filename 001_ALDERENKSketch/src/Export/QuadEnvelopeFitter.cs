@@ -33,11 +33,10 @@ namespace ALDEREN.KSketch.Export
         float ax0, float ay0, float ax1, float ay1,
         float bx0, float by0, float bx1, float by1) {
 
-      // The array starts as zeros. If intersection bails out, both entries stay 0, isUnity accepts
-      // them, and the result is true.
+      // When intersection gives up on equal or opposite directions, the segments do not count as
+      // crossing.
       float[] us = new float[2];
-      intersection(ax0, ay0, ax1, ay1, bx0, by0, bx1, by1, us);
-      return isUnity(us[0]) && isUnity(us[1]);
+      return intersection(ax0, ay0, ax1, ay1, bx0, by0, bx1, by1, us) && isUnity(us[0]) && isUnity(us[1]);
     }
     public static bool intersection(
         float ax0, float ay0, float ax1, float ay1,
@@ -219,8 +218,8 @@ namespace ALDEREN.KSketch.Export
             int jj = j<<1;
 
             //Look ahead to next point j: ox,oy,ex,ey
-            float ox2 = x1+env[jj  ];
-            float oy2 = y1+env[jj+1];
+            float ox2 = env[jj  ];
+            float oy2 = env[jj+1];
 
             // With fillern 0, jj is 0, so ii is 2*(i+outSamplesOffset). Output point i lands at
             // pair i of this side.

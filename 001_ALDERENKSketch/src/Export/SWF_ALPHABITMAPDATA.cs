@@ -44,6 +44,9 @@ namespace ALDEREN.KSketch.Export
 							writer.Write(pixel.G);
 							writer.Write(pixel.B);
 						}
+
+					if (bitmap != image)
+						bitmap.Dispose();
 				}
 
 				// Read only after the writer is disposed, since disposing flushes the buffer and

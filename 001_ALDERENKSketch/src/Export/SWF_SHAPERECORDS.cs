@@ -43,9 +43,9 @@ namespace ALDEREN.KSketch.Export
 			dx.Bits = nBits;
 			dy.Bits = nBits;
 
-			// The move flag is set only for a non-zero delta, so a move to the origin is written
-			// without coordinates.
-			SWF_UB patternBit		= new SWF_UB(delta == Point.Empty ? 0u : 1u, 1);
+			// The move flag is left out only for a move to the origin in the first record, where
+			// the pen already is.
+			SWF_UB patternBit		= new SWF_UB(delta == Point.Empty && count == 0 ? 0u : 1u, 1);
 			SWF_UB nBitsValue		= new SWF_UB((uint)nBits, 5);
 			SWF_UB fillStyle0Active = new SWF_UB(0, 1);
 			// A line index equal to NEG_ONE leaves the line style unchanged and writes no line
@@ -95,7 +95,7 @@ namespace ALDEREN.KSketch.Export
 			dx.Bits = nBits;
 			dy.Bits = nBits;
 
-			SWF_UB patternBit		= new SWF_UB(delta == Point.Empty ? 0u : 1u, 1);
+			SWF_UB patternBit		= new SWF_UB(delta == Point.Empty && count == 0 ? 0u : 1u, 1);
 			SWF_UB nBitsValue		= new SWF_UB((uint)nBits, 5);
 			SWF_UB fillStyle0Active = new SWF_UB(0, 1);
 			SWF_UB lineStyleActive	= new SWF_UB(KExport.NEG_ONE == lineStyleIdx ? 0u : 1u, 1);
