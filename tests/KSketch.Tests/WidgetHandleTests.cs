@@ -63,6 +63,48 @@ namespace KSketch.Tests
         }
 
         [Fact]
+        public void AHandleTurnAcrossTheLeftOfTheCentreIsRecordedAsASmallTurn()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            KStroke stroke = appState.OpCtrlr.AddStroke(0, DrTest.CreateStrokeData(new PointF(250, 150), new PointF(340, 220), .1));
+            KCanvas canvas = new KCanvas(appState);
+            canvas.Size = new Size(400, 300);
+            appState.SelMgr.Selection = new KGraphic[] { stroke };
+            PointF c = canvas.SelWidget.Center;
+
+            // From above to below the line left of the centre: a turn of about -15 degrees.
+            canvas.SelWidget.GetType().GetMethod("miRotate_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(canvas.SelWidget, new object[] { null, EventArgs.Empty });
+            WidgetTimeBarTests.Mouse(canvas, "Down", c.X - 150, c.Y - 20);
+            WidgetTimeBarTests.Mouse(canvas, "Move", c.X - 150, c.Y);
+            WidgetTimeBarTests.Mouse(canvas, "Move", c.X - 150, c.Y + 20);
+            WidgetTimeBarTests.Mouse(canvas, "Up", c.X - 150, c.Y + 20);
+
+            Assert.InRange(((KChange)stroke.Changes[0]).InteractorData.Rotation, -16f, -14f);
+            canvas.Dispose();
+        }
+
+        [Fact]
+        public void ARecordedTransRotDragAcrossTheLeftOfTheCentreTurnsALittle()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            KStroke stroke = MainWindowTests.Draw(appState);
+            KCanvas canvas = new KCanvas(appState);
+            canvas.Size = new Size(400, 300);
+            appState.SelMgr.Selection = new KGraphic[] { stroke };
+            PointF c = canvas.SelWidget.Center;
+
+            // Across the line left of the centre, inside the trans-rot ring: a turn of about -0.24 radians.
+            appState.TimeCtrlr.RecordMode = KRecordMode.RecordReady;
+            WidgetTimeBarTests.Mouse(canvas, "Down", c.X - 25, c.Y - 3);
+            WidgetTimeBarTests.Mouse(canvas, "Move", c.X - 25, c.Y + 3);
+            WidgetTimeBarTests.Mouse(canvas, "Up", c.X - 25, c.Y + 3);
+
+            double[] rotations = ((KPathTransRot)stroke.Changes[0]).Rotations;
+            Assert.InRange(rotations[rotations.Length - 1], -0.3, -0.1);
+            canvas.Dispose();
+        }
+
+        [Fact]
         public void APastedStrokeIsDrawnWhereTheModelPutsIt()
         {
             KAppState appState = MainWindowTests.NewAppState();

@@ -159,9 +159,9 @@ namespace ALDEREN.KSketch.Events {
             double angleStart  = System.Math.Atan2 (vStart.Y, vStart.X);
             double angleCur    = System.Math.Atan2 (vCur.Y, vCur.X);
             // Degrees turned since drag start, angleCur minus angleStart. Start pointing along +X
-            // and end along +Y: atan2 gives 0 and pi/2, so 90 degrees. No wrapping is applied, so
-            // crossing the -X axis can jump by 360.
-            float angleDiff    = (float) (-(angleStart - angleCur) / System.Math.PI * 180);
+            // and end along +Y: atan2 gives 0 and pi/2, so 90 degrees. The difference is wrapped
+            // into -180..180, so crossing the -X axis does not jump by 360.
+            float angleDiff    = (float) (-System.Math.IEEERemainder (angleStart - angleCur, 2 * System.Math.PI) / System.Math.PI * 180);
 
             // Added to the start angle, not the live one, so repeated drag events do not compound.
             this.widget.HandleRotation = this.widgetHandleRotation + angleDiff;

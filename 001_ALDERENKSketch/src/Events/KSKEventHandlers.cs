@@ -583,14 +583,14 @@ namespace ALDEREN.KSketch.Events{
 				// A zero start component would divide by zero, so that axis is left unscaled.
 				// Ratios are held at least 0.0001 away from zero so the matrix stays invertible; a
 				// negative ratio flips the object.
-				case KScaleType.Horizontal: if(mouseDownVect.X != 0){
+				case KScaleType.Horizontal: if(transDownVect.X != 0){
 						double realScaleAmt = (transMoveVect.X) / (transDownVect.X);
 						realScaleAmt = realScaleAmt > 0 ? 
 							System.Math.Max(realScaleAmt, 0.0001) : 
 							System.Math.Min(realScaleAmt, -0.0001);
 						scaleMatrix.Scale((float)(realScaleAmt), 1f, MatrixOrder.Append);
 					}break;
-				case KScaleType.Vertical: if(mouseDownVect.Y != 0){
+				case KScaleType.Vertical: if(transDownVect.Y != 0){
 						double realScaleAmt = (transMoveVect.Y) / (transDownVect.Y);
 						realScaleAmt = realScaleAmt > 0 ? 
 							System.Math.Max(realScaleAmt, 0.0001) : 

@@ -147,20 +147,20 @@ public class KWTransRotEventHandler : KWidgetEventHandler {
                         double finalCurDist = Math.Sqrt((double)(finalCurVec.X * finalCurVec.X + finalCurVec.Y * finalCurVec.Y));
                         // Ratio of how far the pen moved radially; for example, 50 to 60 pixels
                         // from the center gives 0.2, so the pivot slides by 0.2 of the previous
-                        // vector. If the previous distance is zero, this divides by zero.
-                        double finalDistMultiple = ((finalCurDist / finalPrevDist) - 1);
+                        // vector. If the previous distance is zero, the pivot stays put.
+                        double finalDistMultiple = finalPrevDist == 0 ? 0 : ((finalCurDist / finalPrevDist) - 1);
                         PointF finalDelta = new PointF((float)(finalPoint.X + (finalPrevVec.X * finalDistMultiple)), (float)(finalPoint.Y + (finalPrevVec.Y * finalDistMultiple)));
 
                         PointF translatedPrevPt = new PointF(prevPt.X - finalDelta.X, prevPt.Y - finalDelta.Y);
                         PointF translatedCurPt = new PointF(curPt.X - finalDelta.X, curPt.Y - finalDelta.Y);
 
-                        // Atan2 returns values in minus pi to pi, so the difference can jump by 2
-                        // pi when the pen crosses the negative X axis.
+                        // Atan2 returns values in minus pi to pi, so the difference is wrapped into
+                        // that range; it does not jump by 2 pi when the pen crosses the negative X axis.
                         double prevAngle = Math.Atan2(translatedPrevPt.Y, translatedPrevPt.X);
                         double curAngle = Math.Atan2(translatedCurPt.Y, translatedCurPt.X);
 
                         deltaTrans = new PointF(finalDelta.X - center.X, finalDelta.Y - center.Y);
-                        deltaRot = lastRot + (curAngle - prevAngle);
+                        deltaRot = lastRot + Math.IEEERemainder(curAngle - prevAngle, 2 * Math.PI);
                     }
 
                     translations.Add((object)deltaTrans);

@@ -49,9 +49,8 @@ namespace ALDEREN.KSketch.Model {
 
 			switch(type) {
 				case KScaleType.Horizontal:
-					// The guard checks the unrotated diff, but the division uses the rotated
-					// start, which can still be zero.
-					if(diff.X!=0f) {
+					// The guard checks the rotated start, the value the division uses.
+					if(start.X!=0f) {
 						double scaleX=stop.X/start.X;
 						// The scale is kept at least 0.0001 away from zero and keeps its sign, so
 						// the matrix stays invertible; for example, 0.00002 becomes 0.0001.
@@ -60,7 +59,7 @@ namespace ALDEREN.KSketch.Model {
 					}
 					break;
 				case KScaleType.Vertical:
-					if(diff.Y!=0f) {
+					if(start.Y!=0f) {
 						double scaleY=stop.Y/start.Y;
 						scaleY=scaleY>0d?Math.Max(scaleY,0.0001):Math.Min(scaleY,-0.0001);
 						matrix.Scale(1f,(float)scaleY,MatrixOrder.Append);
