@@ -270,11 +270,12 @@ namespace ALDEREN.KSketch
 
 		//##
 		/// <summary>
-		/// Resets the mode and the time index to their starting values.
+		/// Stops the clock and resets the mode and the time index to their starting values.
 		/// </summary>
 		//##
 		public void Reset()
         {
+			Driver.Stop();
 			SetTimeIndex(initialTimeIndex);
 			RecordMode = initialRecordMode;
 		}

@@ -46,5 +46,20 @@ namespace KSketch.Tests
             Assert.Empty(appState.Model.GraphicalObjects);
             canvas.Dispose();
         }
+
+        [Fact]
+        public void AReplacedModelNoLongerReachesTheCanvas()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            KCanvas canvas = new KCanvas(appState);
+            KModel old = appState.Model;
+            KStroke stroke = MainWindowTests.Draw(appState);
+            appState.Model = new KModel(true, true, false, false, 1);
+
+            old.RemoveObject(stroke);
+            old.AddObject(stroke);
+            Assert.Equal(0, canvas.DrawingNode.ChildrenCount);
+            canvas.Dispose();
+        }
     }
 }

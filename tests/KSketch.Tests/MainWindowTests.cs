@@ -142,6 +142,10 @@ namespace KSketch.Tests
             }
             Assert.Equal(stopped, appState.TimeCtrlr.TimeIndex);
             Assert.False(appState.TimeCtrlr.Playing);
+
+            Click(window, "Play");
+            appState.TimeCtrlr.Reset();
+            Assert.False(appState.TimeCtrlr.Driver.Active);
             Close(window, appState);
         }
     }

@@ -147,6 +147,22 @@ namespace KSketch.Tests
         }
 
         [Fact]
+        public void TheSelectionViewsPaintWithoutSelectionEvents()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            ALDEREN.KSketch.Components.KSketch window = new ALDEREN.KSketch.Components.KSketch(appState);
+            KTimeBar timeBar = (KTimeBar)Field(window, "timeBar");
+            timeBar.ShowGraphicSelection = true;
+            DarkPixelsAboveTheEvents(timeBar);
+            timeBar.GraphicSelectionEvents = new KEventList(0);
+            DarkPixelsAboveTheEvents(timeBar);
+            timeBar.ShowGraphicSelection = false;
+            timeBar.ShowChangeSelection = true;
+            DarkPixelsAboveTheEvents(timeBar);
+            MainWindowTests.Close(window, appState);
+        }
+
+        [Fact]
         public void APressBesideTheThumbJumpsToTheNextEvent()
         {
             KAppState appState = MainWindowTests.NewAppState();

@@ -130,6 +130,7 @@ namespace ALDEREN.KSketch.Components
 				TimeCtrlr_TimeIndexChanged);
 			
 			appState.ModelChanged += new KModelDelegate(appState_ModelChanged);
+			appState.ModelChanging += new KModelDelegate(appState_ModelChanging);
 			
 			appState.TimeCtrlr.RecordModeChanged +=
 				new KDelegate(TimeCtrlr_RecordModeChanged);
@@ -382,6 +383,9 @@ namespace ALDEREN.KSketch.Components
 				// method.
 				appState.ModelChanged -= new KModelDelegate(
 					appState_ModelChanged);
+				appState.ModelChanging -= new KModelDelegate(appState_ModelChanging);
+				appState.TimeCtrlr.RecordModeChanged -= new KDelegate(TimeCtrlr_RecordModeChanged);
+				appState.UseAlternateModeChanged -= new KBoolDelegate(appState_UseAlternateModeChanged);
 	
 				// Clean up model event listeners
 				appState.Model.KObjectAdded -= new KObjectDelegate(ObjectAdded);
@@ -1196,6 +1200,21 @@ namespace ALDEREN.KSketch.Components
 			UpdateSceneGraph();
 		}
 
+		///<summary>
+		///stops listening to the model that is being replaced
+		///</summary>
+		///<param name="model">old model</param>
+		private void appState_ModelChanging(KModel model)
+		{
+			model.KObjectAdded -= new KObjectDelegate(ObjectAdded);
+			model.KObjectRemoved -= new KObjectDelegate(ObjectRemoved);
+			model.KObjectModified -= new KObjectModifiedDelegate(ObjectModified);
+			model.KChangeModified -= new KChangeModifiedDelegate(ChangeModified);
+			model.KPathTransformModified -= new KPathTransformDelegate(PathTransformModified);
+			model.KInteractorDataModified -= new KInteractorDataModifiedDelegate(InteractorDataModified);
+			model.ShowMotionPathsChanged -= new KBoolDelegate(ShowMotionPathsModified);
+		}
+		
 		///<summary>
 		///changes model and initializes from model
 		///</summary>

@@ -456,10 +456,16 @@ namespace ALDEREN.KSketch.Components
 			{
 				if (this.appState != value)
 				{
+					if (this.appState != null)
+					{
+						this.appState.UseAlternateModeChanged -= new KBoolDelegate(appState_UseAlternateModeChanged);
+					}
 					this.appState = value;
-					// The handler is attached to each new state, but not detached from the old
-					// one.
-					this.appState.UseAlternateModeChanged += new KBoolDelegate(appState_UseAlternateModeChanged);
+					// The handler is detached from the old state and attached to the new one.
+					if (this.appState != null)
+					{
+						this.appState.UseAlternateModeChanged += new KBoolDelegate(appState_UseAlternateModeChanged);
+					}
 				}
 			}
 		}
@@ -748,15 +754,14 @@ namespace ALDEREN.KSketch.Components
 		
 		private void DrawAllEventTics(Graphics g, KEventList drawEvents, Color color)
 		{
-			if (drawEvents != null)
+			if (drawEvents != null && drawEvents.Count > 0)
 			{
 				Pen pLine = new Pen(color, 1);
 				Pen pDash = new Pen(color, 1);
 				pDash.DashStyle = DashStyle.Dash;
 
 				int lastTime;
-				// Assumes the list is not empty. The dashed line runs from time 0 to the last
-				// event.
+				// The dashed line runs from time 0 to the last event.
 				lastTime = drawEvents.GetTime(drawEvents.Count - 1);
 				g.DrawLine(pDash, this.TimeToX(0), this.lineTop, this.TimeToX(lastTime), this.lineTop);
 
@@ -877,7 +882,7 @@ namespace ALDEREN.KSketch.Components
 
 			// Requires events to be non-null and non-empty. OnPaint checks only for null.
 			int absEndTime = this.events.GetTime(this.events.Count - 1);
-			int highlightEndTime = highlightEvents.GetTime(highlightEvents.Count - 1);
+			int highlightEndTime = (highlightEvents != null && highlightEvents.Count > 0) ? highlightEvents.GetTime(highlightEvents.Count - 1) : 0;
 			if (this.showChangeSelection && highlightEvents != null && highlightEvents.Count > 0)
 			{
 				this.DrawAllEventTics(g, this.events, base_color);

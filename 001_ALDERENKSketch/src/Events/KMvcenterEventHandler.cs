@@ -152,6 +152,8 @@ namespace ALDEREN.KSketch.Events {
             // canvas units whatever the widget's rotation.
             newMatrix.Multiply (translationMtx, MatrixOrder.Append); // POST
             this.widget.Matrix = new PMatrix (newMatrix);
+            translationMtx.Dispose ();
+            newMatrix.Dispose ();
 
             // Returned so that the drag end can record the same offset it last showed.
             return delta;
