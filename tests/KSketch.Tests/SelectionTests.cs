@@ -70,6 +70,23 @@ namespace KSketch.Tests
         }
 
         [Fact]
+        public void WithSelectOnShiftUpTwoEmptyTapsEndWithNoSelection()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            appState.NewSelection = true;
+            KStroke first, second;
+            KCanvas canvas = TwoStrokes(appState, out first, out second);
+            ShiftLasso(canvas, 40, 90);
+
+            canvas.SetOverrideLasso();
+            Tap(canvas, 300, 250);
+            Tap(canvas, 300, 250);
+            canvas.ClearOverridePenMode();
+            Assert.False(appState.SelMgr.SelectionExists);
+            canvas.Dispose();
+        }
+
+        [Fact]
         public void WithSelectionGroupsSelectNextStepsFromTheStrokeToTheGroupMovedWithIt()
         {
             KAppState appState = MainWindowTests.NewAppState();
@@ -86,6 +103,41 @@ namespace KSketch.Tests
             appState.SelMgr.SelectNext();
             Assert.Equal(new KGraphic[] { first }, appState.SelMgr.Selection);
             canvas.Dispose();
+        }
+
+        [Fact]
+        public void AChangeWithoutInteractorDataBelowAStripedChangeGetsADepth()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            KStroke stroke = MainWindowTests.Draw(appState);
+            KModel model = appState.Model;
+            KChange plain = new KChange(model.GenerateUniqueID(), 0, int.MaxValue, new KObject[] { stroke });
+            model.AddObject(plain);
+            model.AddObject(new KChange(model.GenerateUniqueID(), 0, int.MaxValue, PointF.Empty, new KObject[] { plain }, new KInteractorData(PointF.Empty, 0)));
+            KSelection sel = new KSelection(model, KSelectionType.STROKES, new KObject[] { stroke });
+            Assert.Equal(1, sel.GetDepth(plain));
+            appState.SelMgr.Selection = new KGraphic[] { stroke };
+            appState.SelMgr.CycleNext();
+        }
+
+        [Fact]
+        public void CyclingAStrokeToTheStripeMovingItWithAnotherKeepsTheStripesDepth()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            KStroke stroke = MainWindowTests.Draw(appState);
+            KStroke other = MainWindowTests.Draw(appState);
+            appState.SelMgr.Selection = new KGraphic[] { stroke };
+            appState.OpCtrlr.AddITranslate(appState.SelMgr.SelectionObject, 0, new UMD.HCIL.Piccolo.Util.PMatrix(1, 0, 0, 1, 30, 0));
+            appState.TimeCtrlr.GotoRequest(500);
+            appState.SelMgr.Selection = new KGraphic[] { stroke, other };
+            appState.OpCtrlr.AddITranslate(appState.SelMgr.SelectionObject, 500, new UMD.HCIL.Piccolo.Util.PMatrix(1, 0, 0, 1, 0, 30));
+
+            appState.SelMgr.Selection = new KGraphic[] { stroke };
+            KSelection seed = appState.SelMgr.SelectionObject;
+            for (int i = 0; i < 3; i++) { appState.SelMgr.CycleNext(); }
+            KSelection stripe = appState.SelMgr.SelectionObject;
+            Assert.Equal(1, stripe.ChangesCount);
+            Assert.Equal(seed.GetDepth(stripe.Changes[0]), stripe.DepthIndex);
         }
     }
 }

@@ -1028,11 +1028,12 @@ namespace ALDEREN.KSketch.Util
                                 
                                 // A stripe's depth is one more than the stripe of the parent that
                                 // reaches it. The stripe only ever moves deeper. For example,
-                                // stripes reached at depths 1 and 3 end at 3.
+                                // stripes reached at depths 1 and 3 end at 3. A child without
+                                // interactor data keeps its change depth but has no stripe entry.
                                 int newChildStripeDepth = stripeDepth + 1;
                                 KInteractorData newChildStripe = childChange.InteractorData;
-                                object existingChildStripeDepth = stripeToDepthMap[newChildStripe];
-                                if (existingChildStripeDepth == null || (int)existingChildStripeDepth < newChildStripeDepth)
+                                object existingChildStripeDepth = (newChildStripe == null) ? null : stripeToDepthMap[newChildStripe];
+                                if (newChildStripe != null && (existingChildStripeDepth == null || (int)existingChildStripeDepth < newChildStripeDepth))
                                 {
                                     stripeToDepthMap[newChildStripe] = newChildStripeDepth;
                                 }
@@ -2337,7 +2338,7 @@ namespace ALDEREN.KSketch.Util
                     buffer += string.Format("Set {0} of {1} Interaction center: ({2}, {3}), Hookup center: ({4}, {5}).  ", i + 1, newHookupSets.Count, intrOffset.X, intrOffset.Y, hookupOffset.X, hookupOffset.Y);
                 }
             }
-            return true;
+            return buffer.Length == 0;
         }
 
         /// Return true if and only if every change at the indicated depth

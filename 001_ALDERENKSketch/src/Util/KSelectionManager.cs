@@ -725,7 +725,7 @@ namespace ALDEREN.KSketch.Util
             }
             if (!firstDrag)
             {
-                PStroke[] strokes = appState.Canvas.KObjectsToPStrokes(lastTogglePreview.Graphics);
+                PStroke[] strokes = (lastTogglePreview == null) ? null : appState.Canvas.KObjectsToPStrokes(lastTogglePreview.Graphics);
                 appState.Canvas.InkSelectionEventHandler.SelectedStrokes = strokes;
             }
             else
@@ -1321,7 +1321,7 @@ namespace ALDEREN.KSketch.Util
             {
                 KSelection cur = (KSelection)possibleSelections[i];
                 //should never be touch-looping, so use comparison
-                if (currSelection.Graphics == cur.Graphics)
+                if (currSelection.GraphicsSet.SameAs(cur.GraphicsSet))
                 {
                     return i;
                 }

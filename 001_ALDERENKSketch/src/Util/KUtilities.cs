@@ -199,7 +199,8 @@ namespace ALDEREN.KSketch.Util
         /// <summary>
         /// Groups the input into stripes. Each non-change object becomes its own one-element stripe
         /// and comes first in input order. Changes are grouped by InteractorData, one stripe per
-        /// key, and these follow in the multimap's enumeration order.
+        /// key (a change without one is its own key), and these follow in the multimap's
+        /// enumeration order.
         /// </summary>
         public static IList ComputeStripes(ICollection changes)
         {
@@ -214,7 +215,7 @@ namespace ALDEREN.KSketch.Util
                 else
                 {
                     KChange kchange = (KChange) kobj;
-                    objectToRegStripeMap.Add(kchange.InteractorData, kchange);
+                    objectToRegStripeMap.Add((kchange.InteractorData == null) ? (object)kchange : kchange.InteractorData, kchange);
                 }
             }
             foreach (DictionaryEntry de in objectToRegStripeMap)
@@ -600,9 +601,8 @@ namespace ALDEREN.KSketch.Util
             if (useCycleIndex - stripeIndexBase < stripes.Count)
             {
                 ICollection stripe = (ICollection) stripes[useCycleIndex - stripeIndexBase];
-                // Starts at int.MaxValue, so the greater-than test never succeeds and the loop
-                // never changes depthIndex.
-                int depthIndex = int.MaxValue;
+                // The deepest change of the stripe gives the depth; 0 when none is catalogued.
+                int depthIndex = 0;
                 foreach (KChange kc in stripe)
                 {
                     int depth = useSeed.GetDepth(kc);
