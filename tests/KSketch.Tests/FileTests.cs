@@ -1,11 +1,16 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml;
 using ALDEREN.KSketch.Components;
 using ALDEREN.KSketch.Model;
+using ALDEREN.KSketch.OpenKsk;
 using ALDEREN.KSketch.Util;
 using Xunit;
 
@@ -50,6 +55,65 @@ namespace KSketch.Tests
             Assert.Null(appState.ServerPassKey);
             File.Delete(file);
             MainWindowTests.Close(window, appState);
+        }
+
+        private static KModel ReadOpenKsk(string text)
+        {
+            return new OpenKskImporter(OpenKskEnvironment.CreateDefaultOpenKsk(), new StringReader(text),
+                new KModel(true, true, false, false, 1)).ImportOpenKsk();
+        }
+
+        [Fact]
+        public void OpenKskReadsCommaCultureSaveAndGraphsWithoutEdgesOrWithEmptyElements()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            KStroke stroke = MainWindowTests.Draw(appState);
+            StringWriter writer = new StringWriter();
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                new OpenKskExporter(OpenKskEnvironment.CreateDefaultOpenKsk(), writer, appState.Model).ExportOpenKSK();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            Assert.Equal(1, ReadOpenKsk(writer.ToString()).IDToKObject(stroke.ID).Changes.Count);
+            KModel read = ReadOpenKsk(Regex.Replace(writer.ToString(), "<edge [^>]*></edge>", ""));
+            Assert.Equal(1, Count(read.GraphicalObjects, typeof(KStroke)));
+            read = ReadOpenKsk(Regex.Replace(writer.ToString(), @"<(\w+)([^<>]*)></\1>", "<$1$2/>"));
+            Assert.Equal(1, read.IDToKObject(stroke.ID).Changes.Count);
+            Assert.Equal(1, read.ChangeObjects.Count);
+        }
+
+        [Fact]
+        public void OpenKskTextItemIsEscaped()
+        {
+            StringWriter writer = new StringWriter();
+            OpenKskExporter exporter = new OpenKskExporter(OpenKskEnvironment.CreateDefaultOpenKsk(), writer, new KModel(true, true, false, false, 1));
+            exporter.Item("name", "<a> & b");
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(writer.ToString());
+            Assert.Equal("<a> & b", doc.DocumentElement.InnerText);
+        }
+
+        [Fact]
+        public void CommaDecimalListKeepsItsDecimals()
+        {
+            FieldInfo field = typeof(OpenKskEnvironment).GetField("EUROPEAN_DECIMALS", BindingFlags.NonPublic | BindingFlags.Static);
+            object old = field.GetValue(null);
+            field.SetValue(null, true);
+            try
+            {
+                Assert.Equal(new float[] { 1.5f, 2.25f }, OpenKskEnvironment.UnFormatFloats("1,5,2,25"));
+                Assert.Equal(new double[] { 0.5 }, OpenKskEnvironment.UnFormatDoubles("0,5"));
+            }
+            finally
+            {
+                field.SetValue(null, old);
+            }
         }
 
         [Fact]

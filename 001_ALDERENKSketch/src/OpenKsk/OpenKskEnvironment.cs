@@ -236,6 +236,11 @@ namespace ALDEREN.KSketch.OpenKsk
                         // replace comma (parse confusion, delimiter confusion) w/ alternative ...
                         builder.Append(DELIM_2);
                     }
+                    else
+                    {
+                        // keep the decimal comma; UNINTL turns it into '.'
+                        builder.Append(ch);
+                    }
 
                     skip = !skip;
                 }

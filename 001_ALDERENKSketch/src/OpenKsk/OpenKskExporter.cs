@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
+using System.Security;
 
 using ALDEREN.KSketch.Model;
 using ALDEREN.KSketch.Util;
@@ -464,13 +466,13 @@ namespace ALDEREN.KSketch.OpenKsk
 
         /// <summary>
         /// A null body writes nothing, not even an empty tag. Any other body is written using its
-        /// ToString form.
+        /// invariant-culture ToString form, with XML's special characters escaped.
         /// </summary>
         public void Item(string tagName, object body)
         {
             if (body == null) return;
             this.OpenTag(tagName);
-            writer.Write(String.Format("{0}", body));
+            writer.Write(SecurityElement.Escape(String.Format(CultureInfo.InvariantCulture, "{0}", body)));
             this.CloseTag(tagName);
         }
 		/// <summary>

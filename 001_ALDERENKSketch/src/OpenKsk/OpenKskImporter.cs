@@ -33,6 +33,7 @@ namespace ALDEREN.KSketch.OpenKsk
 		/// <summary>
 		/// Set by ReadBody. ReadString consumes the element's text and leaves the reader on its end
 		/// tag, so the next Advance must drop one level itself.
+		/// Advance sets it too for an empty element, which has no end tag.
 		/// </summary>
 		private bool readOnPass = false;
 		/// <summary>
@@ -122,6 +123,9 @@ namespace ALDEREN.KSketch.OpenKsk
 
 				if ( ( XmlNodeType.Element == xmlReader.NodeType ) )
 				{
+					// An empty element skipped as deeper drops its level at once, below.
+					readOnPass = xmlReader.IsEmptyElement;
+
 					// A shallower element means the parent scope has closed. The reader is left on
 					// that element so the enclosing loop's Next can report it.
 					if ( currentLevel < targetLevel )
@@ -132,6 +136,12 @@ namespace ALDEREN.KSketch.OpenKsk
 					if ( targetLevel == currentLevel )
 					{
 						return true;
+					}
+
+					if ( readOnPass )
+					{
+						readOnPass = false;
+						currentLevel -= 1;
 					}
 				}
 			}
@@ -505,6 +515,12 @@ namespace ALDEREN.KSketch.OpenKsk
                         // interactor data and starting matrix, so each incoming edge adds a target.
                         this.model.ModifyChange(change, new KObject[] { target }, new KObject[] { }, change.Center, change.InteractorData, change.StartingMatrix);
 					}
+				}
+
+				// With no edges, the declared objects are committed here instead.
+				if ( !finishedDeclArea )
+				{
+					CommitObjectBag();
 				}
 			}
 			StepOut();
