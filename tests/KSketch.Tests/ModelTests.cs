@@ -1,12 +1,14 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using ALDEREN.KSketch.Components;
 using ALDEREN.KSketch.Model;
 using ALDEREN.KSketch.OpenKsk;
 using ALDEREN.KSketch.Operations;
 using ALDEREN.KSketch.Util;
+using UMD.HCIL.Piccolo.Util;
 using Xunit;
 
 namespace KSketch.Tests
@@ -131,6 +133,48 @@ namespace KSketch.Tests
             Assert.True(read.InvariantsObserved());
             Assert.Null(read.IDToKObject(read.GenerateUniqueID()));
             canvas.Dispose();
+        }
+
+        [Fact]
+        public void ImageThatCannotBeEncodedFailsTheSave()
+        {
+            Bitmap image = new Bitmap(2, 2);
+            image.Dispose();
+            Assert.Throws<SerializationException>(() => new BinaryFormatter().Serialize(new MemoryStream(), new KImageHolder(image)));
+        }
+
+        [Fact]
+        public void DerivedStrokeDataKeepsItsTransformAndEmptyDataIndexesToZero()
+        {
+            KStrokeData drawn = DrTest.CreateStrokeData(new PointF(100, 100), new PointF(200, 150), .1);
+            PMatrix turn = new PMatrix();
+            turn.RotateBy(90);
+            KStrokeData turned = new KStrokeData(drawn.Data, drawn.Bounds, drawn.InkAttributes, drawn.TabletProperties, drawn.InkToPixelScale, turn);
+            BinaryFormatter formatter = new BinaryFormatter();
+            MemoryStream stream = new MemoryStream();
+            formatter.Serialize(stream, turned);
+            stream.Position = 0;
+            foreach (KStrokeData data in new KStrokeData[] { turned, (KStrokeData)formatter.Deserialize(stream) })
+            {
+                PointF p = turned.GetPixelPoint(4);
+                Near(p.X + 10, p.Y + 20, data.Derive(new PMatrix(1, 0, 0, 1, 10, 20)).GetPixelPoint(4));
+            }
+            Assert.Equal(0, KStrokeData.CreateDefaultStrokeData().GetIndex(5, 0, 10));
+        }
+
+        [Fact]
+        public void CleanupRepairsAOneSidedLinkBeforeJudgingOrphans()
+        {
+            KAppState appState = MainWindowTests.NewAppState();
+            KStroke stroke = MainWindowTests.Draw(appState);
+            KChange change = stroke.Changes[0];
+            change.Targets.Remove(stroke);
+
+            new ModelCleanup().Cleanup(appState.Model);
+            Assert.True(appState.Model.ChangeObjects.Contains(change));
+            Assert.True(change.Targets.Contains(stroke));
+            Assert.Equal(1, stroke.Changes.Count);
+            Assert.True(appState.Model.InvariantsObserved());
         }
 
         [Fact]

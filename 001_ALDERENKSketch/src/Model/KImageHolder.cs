@@ -34,10 +34,8 @@ namespace ALDEREN.KSketch.Model
             try
             {
                 byte[] imagebytes = (byte[])info.GetValue("image", typeof(byte[]));
-                using (MemoryStream mStream = new MemoryStream(imagebytes))
-                {
-                    image = Image.FromStream(mStream);
-                }
+                // The stream stays open for the image's lifetime, as Image.FromStream requires.
+                image = Image.FromStream(new MemoryStream(imagebytes));
             }
             catch(SerializationException)
             {
@@ -65,9 +63,10 @@ namespace ALDEREN.KSketch.Model
                     }
                     catch (Exception e)
                     {                        
-                        // A failed encode is logged and the "image" entry is skipped, so the
-                        // picture is silently lost on reload.
+                        // A failed encode is logged and fails the save, so the picture is not
+                        // silently lost on reload.
                         Console.Error.WriteLine(e.ToString());
+                        throw new SerializationException(e.Message, e);
                     }
                 }
             }   
@@ -96,7 +95,7 @@ namespace ALDEREN.KSketch.Model
                 try
                 {
                     // A null image throws here. The exception is caught below, and no
-                    // "image_bytes" item is written.
+                    // "image_bytes" item is written; any other image's failure fails the export.
                     using (Bitmap bitmap = new Bitmap(this.image))
                     {
                         bitmap.Save(mStream, ImageFormat.Png);
@@ -106,6 +105,8 @@ namespace ALDEREN.KSketch.Model
                 catch (Exception e)
                 {
                     Console.Error.WriteLine(e.ToString());
+                    if (this.image != null)
+                        throw;
                 }
             }
         }
@@ -120,10 +121,8 @@ namespace ALDEREN.KSketch.Model
                 {
                     String body = importer.ReadBody();
                     byte[] imagebytes = OpenKskEnvironment.UnFormatBytes(body);
-                    using (MemoryStream mStream = new MemoryStream(imagebytes))
-                    {
-                        this.Image = Image.FromStream(mStream);
-                    }
+                    // The stream stays open for the image's lifetime, as Image.FromStream requires.
+                    this.Image = Image.FromStream(new MemoryStream(imagebytes));
                 }
                 else
                 {

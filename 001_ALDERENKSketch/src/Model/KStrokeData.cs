@@ -126,17 +126,22 @@ namespace ALDEREN.KSketch.Model
 
 		/// <summary>
 		/// used to perform partial clones
+		/// The copy's own transform acts first, then the given one; data without a valid
+		/// transform stands in as the source.
 		/// </summary>
 		public KStrokeData( KStrokeData copy, PMatrix _transformMatrix ) 
 		
 			: this( 
 			copy.Data, 
-			copy.SourceData, 
+			copy.TransformValid ? copy.SourceData : copy.Data, 
 			copy.Bounds, 
 			copy.InkAttributes, 
 			copy.TabletProperties, 
 			copy.InkToPixelScale, 
-			_transformMatrix ) {}
+			_transformMatrix ) 
+		{
+			this.Transform( copy.TransformMatrix );
+		}
 
 		private bool TransformValid {
 			get {
@@ -331,7 +336,7 @@ namespace ALDEREN.KSketch.Model
 		public int GetIndex( int time, int startTime, int endTime )
 		{
 			int localTime = time - startTime;
-			int lastStrokeTime = GetTime( Count - 1 );
+			int lastStrokeTime = Count == 0 ? 0 : GetTime( Count - 1 );
 
 			// Maps local time onto the stroke's own drawing time: with a last time of 500 over a
 			// 1000 span, time 400 after start looks up 200. endTime equal to startTime makes the
@@ -506,6 +511,7 @@ namespace ALDEREN.KSketch.Model
 		public void OpenKskImport( OpenKskImporter importer )
 		{
 			object level = importer.StartLevel();
+			this.transformMatrix = null;
 			while( importer.Next( level ) )
 			{
 				string tag = importer.Name;
@@ -549,6 +555,7 @@ namespace ALDEREN.KSketch.Model
 			if( this.transformMatrix == null ) 
 			{
 				// Without a matrix the "data" points read from the stream are kept as they are.
+				this.transformMatrix = new PMatrix();
 				this.transformValid = false;
 			}
 			else 

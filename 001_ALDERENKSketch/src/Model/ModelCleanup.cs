@@ -14,11 +14,11 @@ namespace ALDEREN.KSketch.Model
 		public void Cleanup( KModel model )
 		{
 			// Order matters: collections gain all reachable objects first, so orphan checks and
-			// link repair see the whole graph.
+			// link repair see the whole graph, and links are repaired before orphans are judged.
 			CleanupCollections( model );
+			CleanupLinks( model );
 			CleanupOrphanedChanges( model );
 			CleanupOrphanedGraphics( model );
-			CleanupLinks( model );
 		}
 		
 		private void CleanupCollections( KModel model )

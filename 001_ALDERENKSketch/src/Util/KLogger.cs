@@ -214,10 +214,11 @@ namespace ALDEREN.KSketch.Util
             {
                 // File.Create truncates any earlier binary log, so the file always holds the whole
                 // serialized KLog.
-                FileStream fs = File.Create(this.LogFileName);
-                BinaryFormatter bf = new BinaryFormatter();
-                bf.Serialize(fs, l);
-                fs.Close();
+                using (FileStream fs = File.Create(this.LogFileName))
+                {
+                    BinaryFormatter bf = new BinaryFormatter();
+                    bf.Serialize(fs, l);
+                }
             }
             catch (UnauthorizedAccessException)
             {
@@ -244,10 +245,11 @@ namespace ALDEREN.KSketch.Util
             KLog l = null;
             try
             {
-                FileStream fs = File.OpenRead(this.LogFileName);
-                BinaryFormatter bf = new BinaryFormatter();
-                l = (KLog)bf.Deserialize(fs);
-                fs.Close();
+                using (FileStream fs = File.OpenRead(this.LogFileName))
+                {
+                    BinaryFormatter bf = new BinaryFormatter();
+                    l = (KLog)bf.Deserialize(fs);
+                }
             }
             catch (FileNotFoundException)
             { // We always expect this error at first to happen.
