@@ -388,13 +388,7 @@ namespace ALDEREN.KSketch.Components
 				appState.UseAlternateModeChanged -= new KBoolDelegate(appState_UseAlternateModeChanged);
 	
 				// Clean up model event listeners
-				appState.Model.KObjectAdded -= new KObjectDelegate(ObjectAdded);
-				appState.Model.KObjectRemoved -= new KObjectDelegate(ObjectRemoved);
-				appState.Model.KObjectModified -= new KObjectModifiedDelegate(ObjectModified);
-				appState.Model.KChangeModified -= new KChangeModifiedDelegate(ChangeModified);
-				appState.Model.KPathTransformModified -= new KPathTransformDelegate(PathTransformModified);
-				appState.Model.KInteractorDataModified -= new KInteractorDataModifiedDelegate(InteractorDataModified);
-				appState.Model.ShowMotionPathsChanged -= new KBoolDelegate(ShowMotionPathsModified);	
+				appState_ModelChanging(appState.Model);
 			}
 			
 			// Call base
