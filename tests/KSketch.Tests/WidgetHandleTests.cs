@@ -40,6 +40,13 @@ namespace KSketch.Tests
             canvas.Dispose();
         }
 
+        /// <summary>The widget menu's Rotate item, then a drag from the first point through the others.</summary>
+        private static void RotateWithTheMenu(KCanvas canvas, params PointF[] points)
+        {
+            canvas.SelWidget.GetType().GetMethod("miRotate_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(canvas.SelWidget, new object[] { null, EventArgs.Empty });
+            CanvasInputTests.Drag(canvas, Array.ConvertAll(points, Point.Truncate));
+        }
+
         [Fact]
         public void TheMenusRotateItemTurnsTheHandleWithADragAnywhereOnTheCanvas()
         {
@@ -50,12 +57,8 @@ namespace KSketch.Tests
             appState.SelMgr.Selection = new KGraphic[] { stroke };
             PointF c = canvas.SelWidget.Center;
 
-            canvas.SelWidget.GetType().GetMethod("miRotate_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(canvas.SelWidget, new object[] { null, EventArgs.Empty });
             // Far outside the handle, so only the hidden canvas-wide node can take the drag.
-            WidgetTimeBarTests.Mouse(canvas, "Down", c.X + 150, c.Y);
-            WidgetTimeBarTests.Mouse(canvas, "Move", c.X + 100, c.Y + 100);
-            WidgetTimeBarTests.Mouse(canvas, "Move", c.X, c.Y + 150);
-            WidgetTimeBarTests.Mouse(canvas, "Up", c.X, c.Y + 150);
+            RotateWithTheMenu(canvas, new PointF(c.X + 150, c.Y), new PointF(c.X + 100, c.Y + 100), new PointF(c.X, c.Y + 150));
 
             Assert.InRange(canvas.SelWidget.HandleRotation, 89f, 92f);
             Assert.Single(appState.Model.GraphicalObjects);
@@ -73,11 +76,7 @@ namespace KSketch.Tests
             PointF c = canvas.SelWidget.Center;
 
             // From above to below the line left of the centre: a turn of about -15 degrees.
-            canvas.SelWidget.GetType().GetMethod("miRotate_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(canvas.SelWidget, new object[] { null, EventArgs.Empty });
-            WidgetTimeBarTests.Mouse(canvas, "Down", c.X - 150, c.Y - 20);
-            WidgetTimeBarTests.Mouse(canvas, "Move", c.X - 150, c.Y);
-            WidgetTimeBarTests.Mouse(canvas, "Move", c.X - 150, c.Y + 20);
-            WidgetTimeBarTests.Mouse(canvas, "Up", c.X - 150, c.Y + 20);
+            RotateWithTheMenu(canvas, new PointF(c.X - 150, c.Y - 20), new PointF(c.X - 150, c.Y), new PointF(c.X - 150, c.Y + 20));
 
             Assert.InRange(((KChange)stroke.Changes[0]).InteractorData.Rotation, -16f, -14f);
             canvas.Dispose();
