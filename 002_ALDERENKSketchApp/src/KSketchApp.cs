@@ -43,10 +43,8 @@ public class KSketchApp {
 
     	// Command-line arguments
     	Queue<String> argQueue = new Queue<string>(args);
-    	String arg;
     	while (argQueue.Count != 0) {
-    		arg = argQueue.Dequeue();
-        fileToLoad = arg;
+        fileToLoad = argQueue.Dequeue();
 
       }
       // Initialize the model
@@ -55,7 +53,7 @@ public class KSketchApp {
     	// Try to load an initial model
     	String passKey = null;
       if (fileToLoad != null) {
-      	ALDEREN.KSketch.Util.KLoadResult result = ALDEREN.KSketch.Components.KSketch.LoadFromFileOrWeb(null, fileToLoad);
+      	KLoadResult result = ALDEREN.KSketch.Components.KSketch.LoadFromFileOrWeb(null, fileToLoad);
 				modelToLoad = result.Model;
 				passKey = result.PassKey;
       }
