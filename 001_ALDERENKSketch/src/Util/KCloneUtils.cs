@@ -50,12 +50,12 @@ namespace ALDEREN.KSketch.Util
 
             KObjectSet visited = new KObjectSet();
 
-            KObjectSet a = new KObjectSet();
-            KObjectSet b = new KObjectSet();
-            a.AddRange(targets);
-            while (0 < a.Count)
+            KObjectSet line = new KObjectSet();
+            KObjectSet nextLine = new KObjectSet();
+            line.AddRange(targets);
+            while (0 < line.Count)
             {
-                foreach (KObject obj in a)
+                foreach (KObject obj in line)
                 {
                     if (!visited.Contains(obj))
                     {
@@ -65,17 +65,17 @@ namespace ALDEREN.KSketch.Util
                         if (parents.Count <= 0)
                             result.Add(obj);
                         else
-                            b.AddRange(parents);
+                            nextLine.AddRange(parents);
                     }
                 }
 
-                a.Clear();
+                line.Clear();
 
                 // Swaps the two buffers so the parents gathered here become the next level while
                 // the old buffer, already cleared, is reused.
-                KObjectSet temp = a;
-                a = b;
-                b = temp;
+                KObjectSet temp = line;
+                line = nextLine;
+                nextLine = temp;
             }
 
             return result;
@@ -233,9 +233,9 @@ namespace ALDEREN.KSketch.Util
                     // Objects already cloned from an earlier root's downward walk are skipped, so
                     // a shared descendant gets one clone, linked to each cloned parent.
                     if (cloneTable[obj] == null) {
-                        KObjectSet tempSet;
-                        CloneAndLinkDown(obj, exploreSet, cloneTable, idgen, resolver, line, nextLine, out tempSet);
-                        clones.AddRange(tempSet);
+                        KObjectSet lastLine;
+                        CloneAndLinkDown(obj, exploreSet, cloneTable, idgen, resolver, line, nextLine, out lastLine);
+                        clones.AddRange(lastLine);
                     }
                 }
 
@@ -276,7 +276,7 @@ namespace ALDEREN.KSketch.Util
                         {
                             // The parent is always a KChange here, because only a change yields
                             // children through the resolver.
-                            KChange oldParent = (KChange)cloneTable[obj];
+                            KChange newParent = (KChange)cloneTable[obj];
                             KObject newChild = (KObject)cloneTable[child];
                             if (newChild == null)
                             {
@@ -284,8 +284,8 @@ namespace ALDEREN.KSketch.Util
                                 cloneTable[child] = newChild;
                                 nextLine.Add(child);
                             }
-                            oldParent.Targets.Add(newChild);
-                            newChild.Changes.Add(oldParent);
+                            newParent.Targets.Add(newChild);
+                            newChild.Changes.Add(newParent);
                         }
                     }
                 }
