@@ -67,7 +67,7 @@ namespace ALDEREN.KSketch.Util
 
             // initialize context data for each model
             int modelCounter = 0;
-            Hashtable intMultiMap = new Hashtable();
+            Hashtable contextsById = new Hashtable();
             foreach (KModel model in models)
             {
                 int id = modelCounter++;
@@ -81,7 +81,7 @@ namespace ALDEREN.KSketch.Util
                 }
 
                 FilterContext context = new FilterContext(id, model, gobjects);
-                intMultiMap[id] = context;
+                contextsById[id] = context;
             }
 
             ArrayList result = new ArrayList(models.Count);
@@ -93,7 +93,7 @@ namespace ALDEREN.KSketch.Util
             ArrayList topLines = new ArrayList();
             ArrayList middleLines = new ArrayList();
 
-            topLine.Add(new ArrayList(intMultiMap.Keys));
+            topLine.Add(new ArrayList(contextsById.Keys));
 
             for (int depth = 0; depth < maxDepth && 0 < topLine.Count; depth++)
             {
@@ -131,7 +131,7 @@ namespace ALDEREN.KSketch.Util
 
                                     for (int contextIndex = 0; contextIndex < line.Count; contextIndex++)
                                     {
-                                        filterContexts[contextIndex] = (FilterContext)intMultiMap[line[contextIndex]];
+                                        filterContexts[contextIndex] = (FilterContext)contextsById[line[contextIndex]];
                                     }
 
                                     foreach (FilterContext context in filterContexts)
@@ -172,9 +172,9 @@ namespace ALDEREN.KSketch.Util
 
                 topLine.Clear();
 
-                ArrayList temp1 = topLine;
+                ArrayList clearedLine = topLine;
                 topLine = middleLines;
-                middleLines = temp1;
+                middleLines = clearedLine;
             }
 
             foreach (IList subline in topLine)
@@ -199,7 +199,7 @@ namespace ALDEREN.KSketch.Util
             ArrayList actualResult = new ArrayList(result.Count);
             foreach (int id in result)
             {
-                FilterContext context = (FilterContext)intMultiMap[id];
+                FilterContext context = (FilterContext)contextsById[id];
                 actualResult.Add(context.Model);
             }
             return actualResult;
@@ -236,8 +236,8 @@ namespace ALDEREN.KSketch.Util
                 {
                     foreach (object element in matrix.MatrixReference.Elements)
                     {
-                        float value1 = (float)element;
-                        boxValues[addr++] = (float)(boxSize * Math.Round(value1 / boxSize));
+                        float value = (float)element;
+                        boxValues[addr++] = (float)(boxSize * Math.Round(value / boxSize));
                     }
                 }
 
@@ -255,12 +255,12 @@ namespace ALDEREN.KSketch.Util
                     boxValues = _boxValues;
                     hash = 0;
 
-                    foreach (object value in boxValues)
+                    foreach (object element in boxValues)
                     {
-                        float value1 = (float)value;
+                        float value = (float)element;
                         // The hash follows the rounded values only, so Equals and GetHashCode
                         // agree for boxes holding equal values.
-                        hash = 37 * hash + value1.GetHashCode();
+                        hash = 37 * hash + value.GetHashCode();
                     }
                 }
 
