@@ -208,7 +208,7 @@ namespace ALDEREN.KSketch.Util {
             PointF ink2pixel = data.InkToPixelScale;
             PointF[] result = new PointF [data.Count];
             for (int i = 0; i < data.Count; i++) {
-                PointF pt = (PointF)data.GetPoint (i);
+                PointF pt = data.GetPoint (i);
                 // Ink units are scaled to pixels before any matrix is applied.
                 PointF ptpix = new PointF (pt.X * ink2pixel.X, pt.Y * ink2pixel.Y);
                 if (m == null) {
