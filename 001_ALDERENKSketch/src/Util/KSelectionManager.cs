@@ -660,8 +660,8 @@ namespace ALDEREN.KSketch.Util
             {
                 SelectStart();
             }
-            PStroke[] stokes = appState.Canvas.KObjectsToPStrokes(graphics);
-            appState.Canvas.InkSelectionEventHandler.SelectedStrokes = stokes;
+            PStroke[] strokes = appState.Canvas.KObjectsToPStrokes(graphics);
+            appState.Canvas.InkSelectionEventHandler.SelectedStrokes = strokes;
         }
 
         private void SelectPreviewSave(KGraphic[] graphics, KSelectionType type,
@@ -709,7 +709,7 @@ namespace ALDEREN.KSketch.Util
                     }
                     else
                     {
-                        newlist.Add((KObject)graphic);
+                        newlist.Add(graphic);
                     }
                 }
 
@@ -986,8 +986,8 @@ namespace ALDEREN.KSketch.Util
             }
             else
             {
-                KObjectSet stuff = new KObjectSet();
-                KObjectSet change = new KObjectSet();
+                KObjectSet graphicSet = new KObjectSet();
+                KObjectSet changeSet = new KObjectSet();
 
                 KGraphic stroke = null;
                 int j;
@@ -1008,8 +1008,8 @@ namespace ALDEREN.KSketch.Util
                     // which the search above has established.
                     foreach (KChange obj in objs)
                     {
-                        stuff.AddRange(obj.AffectedGraphics);
-                        change.Add(obj);
+                        graphicSet.AddRange(obj.AffectedGraphics);
+                        changeSet.Add(obj);
                     }
                 }
                 else
@@ -1018,7 +1018,7 @@ namespace ALDEREN.KSketch.Util
                     KChange ch = stroke.GetChange(appState.TimeCtrlr.TimeIndex);
                     if (ch != null)
                     {
-                        stuff.AddRange(ch.AffectedGraphics);
+                        graphicSet.AddRange(ch.AffectedGraphics);
                     }
                     else
                     {
@@ -1026,14 +1026,14 @@ namespace ALDEREN.KSketch.Util
                         {
                             if (o is KGraphic)
                             {
-                                stuff.Add(o);
+                                graphicSet.Add(o);
                             }
                         }
                     }
 
                 }
-                graphics = (KGraphic[])stuff.ToArray(typeof(KGraphic));
-                changes = (KChange[])change.ToArray(typeof(KChange));
+                graphics = (KGraphic[])graphicSet.ToArray(typeof(KGraphic));
+                changes = (KChange[])changeSet.ToArray(typeof(KChange));
             }
         }
         #endregion
