@@ -184,9 +184,9 @@ namespace ALDEREN.KSketch.Util
 
             int i = 0;
             KPossible[] filteredPossibilities = new KPossible[filteredModels.Count];
-            foreach (KModel filteredMode in filteredModels)
+            foreach (KModel filteredModel in filteredModels)
             {
-                filteredPossibilities[i++] = (KPossible)modelsToPossibilities[filteredMode];
+                filteredPossibilities[i++] = (KPossible)modelsToPossibilities[filteredModel];
             }
 
             return filteredPossibilities;
@@ -214,14 +214,14 @@ namespace ALDEREN.KSketch.Util
                 // Reference equality gives a quick zero for a candidate compared with itself.
                 if (A == B) { return 0; }
 
-                int myA = d(A.GetLevelPointer());
-                int myB = d(B.GetLevelPointer());
-                int epsilon = myA - myB;
+                int distanceA = d(A.GetLevelPointer());
+                int distanceB = d(B.GetLevelPointer());
+                int difference = distanceA - distanceB;
 
                 // Smaller distance sorts first. On a tie, candidates that insert a level come
                 // before those that do not, and then candidates that insert above metas come
                 // before those that do not.
-                if (0 != epsilon) { return epsilon; }
+                if (0 != difference) { return difference; }
                 else if (A.InsertLevel != B.InsertLevel) { return !A.InsertLevel ? 1 : -1; }
                 else if (A.InsertAboveMetas != B.InsertAboveMetas) { return !A.InsertAboveMetas ? 1 : -1; }
                 else { return 0; }
