@@ -45,7 +45,7 @@ namespace ALDEREN.KSketch.Util
             KMultiMap childrenToParentsMap = KMultiMap.Reverse(levelParentsToLevelChildrenMap);
             foreach (DictionaryEntry entry in childrenToParentsMap)
             {
-                KObject parentObj = (KObject) entry.Key;
+                KObject childObj = (KObject) entry.Key;
                 KObjectSet parents = (KObjectSet) entry.Value;
                 foreach (KChange parentA in parents)
                 {
@@ -99,7 +99,7 @@ namespace ALDEREN.KSketch.Util
                 if (kobj is KChange && !(kobj is KMetaChange))
                 {
                     KChange change = (KChange)kobj;
-                    IList stripe = model.GetStripe(change.InteractorData, new KObjectSet((ICollection)change.AffectedGraphics));
+                    IList stripe = model.GetStripe(change.InteractorData, new KObjectSet(change.AffectedGraphics));
                     foreach (KChange ch in stripe)
                     {
                         if (!changeSet.Contains(ch)) return false;
@@ -358,7 +358,7 @@ namespace ALDEREN.KSketch.Util
                     if (!visited.Contains(change))
                     {
                         visited.Add(change);
-                        if ((new KObjectSet((ICollection)change.AffectedGraphics)).SameAs(graphics))
+                        if ((new KObjectSet(change.AffectedGraphics)).SameAs(graphics))
                             changes.Add(change);
                         tmpSet.AddRange(change.Changes);
                     }
@@ -706,17 +706,17 @@ namespace ALDEREN.KSketch.Util
                 __ExpandGroup(g, timeIndex, group);
             }
             IList stripes = KUtilities.ComputeStripes(KUtilities.MatchingChangeGraph(group, group));
-            ArrayList nonBlanketStripes = new ArrayList(stripes.Count);
+            ArrayList nonBlankStripes = new ArrayList(stripes.Count);
             foreach (ICollection stripe in stripes)
             {
                 // Stripes in which every change is blank are left out of the cycle. An empty
                 // stripe counts as all blank.
                 if (__AllBlank(stripe)) continue;
-                nonBlanketStripes.Add(stripe);
+                nonBlankStripes.Add(stripe);
             }
             cSTRIPES_FROM_SEED_useSeed = useSeed;
-            cSTRIPES_FROM_SEED = nonBlanketStripes;
-            return nonBlanketStripes;
+            cSTRIPES_FROM_SEED = nonBlankStripes;
+            return nonBlankStripes;
         }
         private static bool __AllBlank(ICollection changes)
         {
