@@ -273,10 +273,10 @@ namespace ALDEREN.KSketch.Util {
                 upper.Prev.Delete ();
             }
 
-            CHPoint[] further_confused = new CHPoint [lower.Size () + upper.Size ()];
-            lower.CopyInto (further_confused, 0);
-            upper.CopyInto (further_confused, lower.Size ());
-            return CHPointsToPointFs (further_confused);
+            CHPoint[] hull = new CHPoint [lower.Size () + upper.Size ()];
+            lower.CopyInto (hull, 0);
+            upper.CopyInto (hull, lower.Size ());
+            return CHPointsToPointFs (hull);
         }
 
         private void eliminate (CDLL start) {
