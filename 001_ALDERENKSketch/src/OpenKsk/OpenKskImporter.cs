@@ -290,9 +290,9 @@ namespace ALDEREN.KSketch.OpenKsk
 		/// </summary>
 		private KObject GetObject(int id, Type type)
 		{
-            KObject obj1 = model.IDToKObject(id);
-			object obj2 = objectBag[id];
-            object obj = (obj1 == null ? (KObject)( obj2 ) : obj1);
+            KObject modelObj = model.IDToKObject(id);
+			object bagObj = objectBag[id];
+            object obj = (modelObj == null ? (KObject)( bagObj ) : modelObj);
 
 			if ( obj == null )
 			{
@@ -335,10 +335,10 @@ namespace ALDEREN.KSketch.OpenKsk
 			string version = GetAttribute("version");
 
 			StepIn();
-			object kskDocChilden = StartLevel();
+			object kskDocChildren = StartLevel();
 			// Each branch steps in to the section's children and back out, keeping targetLevel
 			// balanced for the next section.
-			while ( Next(kskDocChilden) )
+			while ( Next(kskDocChildren) )
 			{
 				string name = Name;
 
@@ -537,9 +537,9 @@ namespace ALDEREN.KSketch.OpenKsk
 		/// </summary>
 		public void ImportObjects()
 		{
-            object obejctHolder = StartLevel();
+            object objectHolder = StartLevel();
 
-            while (Next(obejctHolder))
+            while (Next(objectHolder))
 			{
                 string tag = Name;
 
@@ -570,8 +570,8 @@ namespace ALDEREN.KSketch.OpenKsk
 					int id = int.Parse(GetAttribute("id"));
 
 					StepIn();
-						KInteractorData id1 = this.GetInteractorData(id);
-						id1.OpenKskImport(this);
+						KInteractorData idata = this.GetInteractorData(id);
+						idata.OpenKskImport(this);
 					StepOut();
 				}
 			}
@@ -635,7 +635,7 @@ namespace ALDEREN.KSketch.OpenKsk
 					StepIn();
 						// Attributes are written into the shared instance through an importer
 						// wrapper created by the environment.
-						env.CreateImportable((PInkAttributes) inkAttributes).OpenKskImport(this);
+						env.CreateImportable(inkAttributes).OpenKskImport(this);
 					StepOut();
 				}
 			}
@@ -655,7 +655,7 @@ namespace ALDEREN.KSketch.OpenKsk
 
 					StepIn();
 						PTabletProperties tabletProperties = this.GetTabletProperties(id);
-						env.CreateImportable((PTabletProperties) tabletProperties).OpenKskImport(this);
+						env.CreateImportable(tabletProperties).OpenKskImport(this);
 					StepOut();
 				}
 			}
@@ -663,9 +663,9 @@ namespace ALDEREN.KSketch.OpenKsk
 
 		public void ImportImageHolders()
 		{
-			object tabletPropertiesHolder = StartLevel();
+			object imageHoldersHolder = StartLevel();
 
-			while ( Next(tabletPropertiesHolder) )
+			while ( Next(imageHoldersHolder) )
 			{
 				string tag = Name;
 
@@ -675,7 +675,7 @@ namespace ALDEREN.KSketch.OpenKsk
 
 					StepIn();
 						KImageHolder holder = this.GetImageHolder(id);
-						env.CreateImportable((KImageHolder) holder).OpenKskImport(this);
+						env.CreateImportable(holder).OpenKskImport(this);
 					StepOut();
 				}
 			}
