@@ -110,7 +110,7 @@ namespace ALDEREN.KSketch.Export
 
 				switch (state)
 				{
-					case 0:	// move
+					case SWFGraphicsPath.MOVE_TO:	// move
 						// A move is absolute, so last keeps the subpath start for a later close.
 						last = ToSWFPoint(pts[0]);
 						prev.X = last.X;
@@ -124,7 +124,7 @@ namespace ALDEREN.KSketch.Export
 							shapeRecords.AddStyleChange(last, lineStyleIdx, NLineBits.Value);
 						break;
 
-					case 1:	// line
+					case SWFGraphicsPath.LINE_TO:	// line
 						// Delta is taken between rounded twip points, so each segment lands
 						// exactly on the next rounded point.
 						delta = SWFDelta(prev, ToSWFPoint(pts[0]));
@@ -133,7 +133,7 @@ namespace ALDEREN.KSketch.Export
 
 						shapeRecords.AddStraightEdge(delta); break;
 
-					case 2:	// quadratic curve
+					case SWFGraphicsPath.QUAD_TO:	// quadratic curve
 						delta = SWFDelta(prev, ToSWFPoint(pts[0]));
 						prev.X += delta.X;
 						prev.Y += delta.Y;
@@ -147,7 +147,7 @@ namespace ALDEREN.KSketch.Export
 						shapeRecords.AddQuadCurve(delta, delta2);
 						break;
 
-					case 3:	// close
+					case SWFGraphicsPath.CLOSE:	// close
 						// Close is written as a straight edge back to the subpath start;
 						// zero-length closes are dropped by AddStraightEdge.
 						delta = SWFDelta(prev, last);
