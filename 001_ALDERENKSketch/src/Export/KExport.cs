@@ -287,11 +287,10 @@ public class KExport {
                 startTime = ks.StartTime;
             }
 
-            // Despite the Ms names, m is milliseconds per frame, and startAtMs is a frame count
-            // that is rounded up.
+            // m is milliseconds per frame, and startFrame is a frame count that is rounded up.
             double m = speed * 1000 / fps;
-            double startAtMs = Math.Ceiling(startTime / m);
-            double viewAtMs = startAtMs * m;
+            double startFrame = Math.Ceiling(startTime / m);
+            double viewAtMs = startFrame * m;
             int curView = ks.GetView((int)Math.Ceiling(viewAtMs));
             int prevView = 0;
 

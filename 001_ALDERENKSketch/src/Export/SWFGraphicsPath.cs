@@ -64,12 +64,12 @@ namespace ALDEREN.KSketch.Export {
     /// because the close holds no points.
     /// </summary>
     public PointF GetStartPoint(int index) {
-      _Frame frameIndex = ((_Frame)frames[index]);
-      if(MOVE_TO == frameIndex.type) {
+      _Frame frame = ((_Frame)frames[index]);
+      if(MOVE_TO == frame.type) {
         return ((_Frame)frames[index]).icontrols[0];
       } else {
-        _Frame previousFrameIndex = ((_Frame)frames[index-1]);
-        return previousFrameIndex.icontrols[previousFrameIndex.Dimension-1];
+        _Frame previousFrame = ((_Frame)frames[index-1]);
+        return previousFrame.icontrols[previousFrame.Dimension-1];
       }
     }
     public RectangleF BoundingBox() {
