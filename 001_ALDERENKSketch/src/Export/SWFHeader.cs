@@ -9,7 +9,7 @@ namespace ALDEREN.KSketch.Export
 		/// <summary>
 		/// Frame rate in 8.8 fixed point; the constructor sets it.
 		/// </summary>
-		private SWF_FIXED8	fps = new SWF_FIXED8((float)1);
+		private SWF_FIXED8	fps = new SWF_FIXED8(1);
 		
 		/// <summary>
 		/// Must be set to the total byte count of the file before the header is written.

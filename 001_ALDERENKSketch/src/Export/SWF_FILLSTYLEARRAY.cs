@@ -87,7 +87,7 @@ namespace ALDEREN.KSketch.Export
 
 			if (fillStyles != null)
 				for (int i = 0; i < fillStyles.Count; i++)
-					ret += string.Format("\n               {0}: {1}", i, (SWF_FILLSTYLE)fillStyles[i]);
+					ret += string.Format("\n               {0}: {1}", i, fillStyles[i]);
 
 			return ret;
 		}

@@ -95,7 +95,7 @@ namespace ALDEREN.KSketch.Export
 
 			if (lineStyles != null)
 				for (int i = 0; i < lineStyles.Count; i++)
-					ret += string.Format("\n               {0}: {1}", i, (SWF_LINESTYLE)lineStyles[i]);
+					ret += string.Format("\n               {0}: {1}", i, lineStyles[i]);
 
 			return ret;
 		}
