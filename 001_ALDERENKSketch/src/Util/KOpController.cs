@@ -687,15 +687,15 @@ namespace ALDEREN.KSketch.Util
             // stay visible before it.
             hideObjects.Difference(removeObjects);
 
-            KHide change2 = null;
+            KHide hideChange = null;
             // A KHide is returned only when at least one stroke had to be hidden. When every
             // stroke was removed, the method returns null even though the erase succeeded.
             if (hideObjects.Count != 0)
             {
-                change2 = new KHide(appState.Model.GenerateUniqueID(), startTime, startTime, null);
+                hideChange = new KHide(appState.Model.GenerateUniqueID(), startTime, startTime, null);
                 ApplyOperation(PlanChangeOperation(
                     new KSelection(appState.Model, KSelectionType.STROKES,
-                        (KObject[])hideObjects.ToArray(typeof(KObject))), change2));
+                        (KObject[])hideObjects.ToArray(typeof(KObject))), hideChange));
             }
 
             // selOnApply is false, so after the erase the selection becomes empty rather than
@@ -704,7 +704,7 @@ namespace ALDEREN.KSketch.Util
 
             PostManipulation(selection);
 
-            return change2;
+            return hideChange;
         }
 
         public void SetEndTime(int newEndTime, KLEntryType logEntryType)
@@ -1211,12 +1211,12 @@ namespace ALDEREN.KSketch.Util
                     newInstant.InteractorData = change.InteractorData;
 
                     // Unlink the old change from each of its parents.
-                    foreach (KChange child in change.Changes)
+                    foreach (KChange parent in change.Changes)
                     {
                         // Parents are unlinked from the old change before it is removed, then
                         // linked to the new instant after it is added. This keeps the links
                         // consistent throughout.
-                        op.Add(new KOpModifyChange(child, child.Model, null, new KChange[] { change }, child.Center, child.InteractorData, child.StartingMatrix));
+                        op.Add(new KOpModifyChange(parent, parent.Model, null, new KChange[] { change }, parent.Center, parent.InteractorData, parent.StartingMatrix));
                     }
 
                     //Remove the old instant and set in the new.
@@ -1848,8 +1848,8 @@ namespace ALDEREN.KSketch.Util
                 IList generallySelectedGraphics = (selectedGraphics is IList) ? (IList)selectedGraphics : new ArrayList(selectedGraphics);
                 // With no parents and mixed children, the blank is centred on the selected
                 // graphics' positions at blankTime, with zero rotation.
-                PointF sportnalCenter = KGeometry.Centroid(KGeometry.KObjectsToPointFs(generallySelectedGraphics, blankTime));
-                idata = new KInteractorData(new PointF(sportnalCenter.X, sportnalCenter.Y), 0);
+                PointF selectedCenter = KGeometry.Centroid(KGeometry.KObjectsToPointFs(generallySelectedGraphics, blankTime));
+                idata = new KInteractorData(new PointF(selectedCenter.X, selectedCenter.Y), 0);
             }
 
             //Select the minimum time if we have some parents.  If the blank is being
@@ -3293,11 +3293,11 @@ namespace ALDEREN.KSketch.Util
                     pathClone.StartingMatrix = candidate.GetLevelMatrix(record.NewEndTime);
                     if (typeof(KPathTransRot).IsInstanceOfType(candidate))
                     {
-                        KPathTransRot pathTransRotClone = (KPathTransRot)candidate;
-                        PointF[] forwardTranslations = pathTransRotClone.PartialTranslationsClone(0, firstindex, null);
-                        PointF[] backTranslations = pathTransRotClone.PartialTranslationsClone(firstindex, lastindex, matrix);
-                        double[] forwardRotations = pathTransRotClone.PartialRotationsClone(0, firstindex);
-                        double[] backRotations = pathTransRotClone.PartialRotationsClone(firstindex, lastindex);
+                        KPathTransRot pathTransRot = (KPathTransRot)candidate;
+                        PointF[] forwardTranslations = pathTransRot.PartialTranslationsClone(0, firstindex, null);
+                        PointF[] backTranslations = pathTransRot.PartialTranslationsClone(firstindex, lastindex, matrix);
+                        double[] forwardRotations = pathTransRot.PartialRotationsClone(0, firstindex);
+                        double[] backRotations = pathTransRot.PartialRotationsClone(firstindex, lastindex);
                         
                         ((KPathTransRot)pathClone).Translations = backTranslations;
                         ((KPathTransRot)pathClone).Rotations = backRotations;
@@ -3317,11 +3317,11 @@ namespace ALDEREN.KSketch.Util
                     KOpAddObject addCloneOp = new KOpAddObject(pathClone, model);
                     operations.Add(addCloneOp);
                     // Each parent of the original also gets the clone as a target.
-                    foreach (KChange childseo in candidate.Changes)
+                    foreach (KChange parent in candidate.Changes)
                     {
-                        KOpModifyChange removeOp = new KOpModifyChange(
-                            childseo, model, new KObject[] { pathClone }, null, childseo.Center, childseo.InteractorData, childseo.StartingMatrix);
-                        operations.Add(removeOp);
+                        KOpModifyChange linkCloneOp = new KOpModifyChange(
+                            parent, model, new KObject[] { pathClone }, null, parent.Center, parent.InteractorData, parent.StartingMatrix);
+                        operations.Add(linkCloneOp);
                     }
 
                     //Reclone interactor data before truncating a meta change.
@@ -3837,7 +3837,7 @@ namespace ALDEREN.KSketch.Util
             }
             
             KObjectSet activeParents = new KObjectSet();
-            KObjectSet satllyDepleted = new KObjectSet();
+            KObjectSet nextActiveParents = new KObjectSet();
             KObjectSet swap;
             foreach (KObject kobj in objectsToRemove)
             {
@@ -3862,18 +3862,18 @@ namespace ALDEREN.KSketch.Util
                 {
                     if (selection.GetDepth(parent) != maxParentDepth)
                     {
-                        satllyDepleted.Add(parent);
+                        nextActiveParents.Add(parent);
                     }
                     else if (!suppressRemoval.Contains(parent) && objectsToRemove.ContainsAll(parent.Targets))
                     {
                         objectsToRemove.Add(parent);
-                        satllyDepleted.AddRange(parent.Changes);
+                        nextActiveParents.AddRange(parent.Changes);
                     }
                 }
                 activeParents.Clear();
                 swap = activeParents;
-                activeParents = satllyDepleted;
-                satllyDepleted = swap;
+                activeParents = nextActiveParents;
+                nextActiveParents = swap;
             }
 
             //FIND THE PARENTS OF THE TARGETS, REMOVE TARGETS FROM PARENTS
@@ -3961,16 +3961,16 @@ namespace ALDEREN.KSketch.Util
                 // the parents can take its targets directly. Otherwise a zero-length meta change
                 // at the removed change's start stands in for it, which keeps the targets'
                 // ordering under parents that extend past it.
-                bool foundTooBigNonremovedChange = true;
+                bool noTooBigNonremovedChange = true;
                 foreach (KChange possibleCoveringChange in changesForCover)
                 {
                     if (!interval.Contains(possibleCoveringChange.GetInterval()))
                     {
-                        foundTooBigNonremovedChange = false;
+                        noTooBigNonremovedChange = false;
                         break;
                     }
                 }
-                if (foundTooBigNonremovedChange)
+                if (noTooBigNonremovedChange)
                 {
                     //Push off subchanges
                     foreach (KChange subchange in changesForCover)

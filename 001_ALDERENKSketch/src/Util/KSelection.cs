@@ -1907,14 +1907,14 @@ namespace ALDEREN.KSketch.Util
 
             if (linkedChildren != null)
             {
-                KObjectSet temp = new KObjectSet();
+                KObjectSet mappedChildren = new KObjectSet();
                 IDictionaryEnumerator parentIter = levelParentsToLevelChildrenMap.GetEnumerator();
-                while (parentIter.MoveNext()) { temp.AddRange((KObjectSet)parentIter.Value); }
+                while (parentIter.MoveNext()) { mappedChildren.AddRange((KObjectSet)parentIter.Value); }
                 // linkedChildren may be the same set as children, as in
-                // CheckNewParentsAndChildren. The union is collected into temp before clearing, so
+                // CheckNewParentsAndChildren. The union is collected into mappedChildren before clearing, so
                 // the set is refilled correctly.
                 linkedChildren.Clear();
-                linkedChildren.AddRange(temp);
+                linkedChildren.AddRange(mappedChildren);
             }
 
             return levelParentsToLevelChildrenMap;
@@ -2126,10 +2126,10 @@ namespace ALDEREN.KSketch.Util
                     // If all of the parents overlap, arbitrarily take the first.
                     if (filteredKeyParents.Count <= 0)
                     {
-                        IEnumerator child = (IEnumerator)keyParents.GetEnumerator();
-                        if (child.MoveNext())
+                        IEnumerator keyParentIter = (IEnumerator)keyParents.GetEnumerator();
+                        if (keyParentIter.MoveNext())
                         {
-                            filteredKeyParents.Add(child.Current);
+                            filteredKeyParents.Add(keyParentIter.Current);
                         }
                     }
 
