@@ -796,7 +796,7 @@ namespace ALDEREN.KSketch.Util
                     appState.Model.GenerateUniqueID(),
                     startTime,
                     center,
-                    (IList)selection.Graphics,
+                    selection.Graphics,
                     new KInteractorData(center, handleRotation),
                     "ChangeInteractorDataCenter");
                 Operations.KOperation moveOp = PlanChangeOperation(selection, change);
@@ -827,7 +827,7 @@ namespace ALDEREN.KSketch.Util
                         appState.Model.GenerateUniqueID(),
                         startTime,
                         center,
-                        (IList)selection.Graphics,
+                        selection.Graphics,
                         new KInteractorData(center, handleRotation),
                         "ChangeInteractorDataCenter");
                     Operations.KOperation moveOp = PlanChangeOperation(selection, change);
@@ -3642,9 +3642,8 @@ namespace ALDEREN.KSketch.Util
             }
             // The index is advanced before the read, so lastSessionEvent always points at the
             // entry just returned.
-            KLEntry entry = appState.Model.GetSessionEvent(
+            return appState.Model.GetSessionEvent(
                 lastSessionEvent = lastSessionEvent + 1);
-            return entry;
         }
 
         /// <summary>
@@ -3683,9 +3682,8 @@ namespace ALDEREN.KSketch.Util
             {
                 return null;
             }
-            KLEntry entry = appState.Model.GetSessionEvent(
+            return appState.Model.GetSessionEvent(
                 lastSessionEvent = lastSessionEvent - 1);
-            return entry;
         }
         
         /// <summary>

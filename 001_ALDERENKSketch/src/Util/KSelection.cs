@@ -462,8 +462,7 @@ namespace ALDEREN.KSketch.Util
             Sync();
             if (EnsureCatalogsCreated())
             {
-                KObjectSet result = selectionTable[obj];
-                return result;
+                return selectionTable[obj];
             }
             return new KObjectSet();
         }
@@ -474,8 +473,7 @@ namespace ALDEREN.KSketch.Util
             Sync();
             if (EnsureCatalogsCreated())
             {
-                KObjectSet result = unselectionTable[obj];
-                return result;
+                return unselectionTable[obj];
             }
             return new KObjectSet();
         }
@@ -486,8 +484,7 @@ namespace ALDEREN.KSketch.Util
             Sync();
             if (EnsureCatalogsCreated())
             {
-                int result = selectionTable.CountValues(obj);
-                return result;
+                return selectionTable.CountValues(obj);
             }
             return 0;
         }
@@ -498,8 +495,7 @@ namespace ALDEREN.KSketch.Util
             Sync();
             if (EnsureCatalogsCreated())
             {
-                int result = unselectionTable.CountValues(obj);
-                return result;
+                return unselectionTable.CountValues(obj);
             }
             return 0;
         }
@@ -569,8 +565,7 @@ namespace ALDEREN.KSketch.Util
             {
                 return -1;
             }
-            int answer = (int)obj;
-            return answer;
+            return (int)obj;
         }
 
         /// Return the meta depth of changes found at the given depth. If there are no changes at
@@ -679,7 +674,7 @@ namespace ALDEREN.KSketch.Util
                 }
                 else if (obj is KGraphic && Contains(obj))
                 {
-                    filtered.Add((KGraphic)obj);
+                    filtered.Add(obj);
                 }
             }
             return filtered;
@@ -1676,7 +1671,7 @@ namespace ALDEREN.KSketch.Util
             {
                 if (descendent is KChange)
                 {
-                    result |= IsDescendent_Internal((KChange)descendent, kobjs, ancestors, true, minConsiderMetaDepth, maxConsiderMetaDepth);
+                    result |= IsDescendent_Internal(descendent, kobjs, ancestors, true, minConsiderMetaDepth, maxConsiderMetaDepth);
                 }
             }
             return result;
@@ -2043,8 +2038,7 @@ namespace ALDEREN.KSketch.Util
             ICollection parents = levelParentsToLevelChildrenMap.Keys;
             if (parents.Count <= 0)
             {
-                KHookupSet[] empty = new KHookupSet[0];
-                return empty;
+                return new KHookupSet[0];
             }
 
             // Non-overlapping parents give a single combined hookup. Overlapping ones give one
@@ -2126,7 +2120,7 @@ namespace ALDEREN.KSketch.Util
                     // If all of the parents overlap, arbitrarily take the first.
                     if (filteredKeyParents.Count <= 0)
                     {
-                        IEnumerator keyParentIter = (IEnumerator)keyParents.GetEnumerator();
+                        IEnumerator keyParentIter = keyParents.GetEnumerator();
                         if (keyParentIter.MoveNext())
                         {
                             filteredKeyParents.Add(keyParentIter.Current);
