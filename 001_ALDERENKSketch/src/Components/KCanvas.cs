@@ -320,7 +320,7 @@ namespace ALDEREN.KSketch.Components
 			// included.
 			groupLayer.Pickable = false;
 			groupLayer.ChildrenPickable = false;
-			((PNode)Layer).AddChild(groupLayer);
+			Layer.AddChild(groupLayer);
 			
 			// CreateRecordingFeedback reads brush and visibility from the node at
 			// RecordingFeedbackNode's index and then replaces it, so that index must already be
@@ -355,15 +355,15 @@ namespace ALDEREN.KSketch.Components
 			PNode groupFeedbackNode = new PNode();
 			groupFeedbackNode.Pickable = false;
 			groupFeedbackNode.ChildrenPickable = false;
-			((PNode)Layer).AddChild(groupFeedbackNode);
+			Layer.AddChild(groupFeedbackNode);
 			
 			PNode foregroundNode = new PNode();
 			foregroundNode.Pickable = false;
 			foregroundNode.ChildrenPickable = false;
-			((PNode)Layer).AddChild(foregroundNode);
+			Layer.AddChild(foregroundNode);
 			
 			PNode inkForegroundNode = new PNode();
-			((PNode)Layer).AddChild(inkForegroundNode);
+			Layer.AddChild(inkForegroundNode);
 		}
 		#endregion
 
@@ -1281,8 +1281,7 @@ namespace ALDEREN.KSketch.Components
 		{
 			base.OnPaint (e);
 			// Stamped in milliseconds, after the base paint has finished.
-			long current = PUtil.CurrentTimeMillis;
-			appState.WindowPaintTime = current;
+			appState.WindowPaintTime = PUtil.CurrentTimeMillis;
 		}
 		#endregion
 
