@@ -1479,7 +1479,7 @@ namespace ALDEREN.KSketch.Components
 			// For condition when the head of the array needs to be skipped like
 			//  [ 2 0 1 ]
 			// The next stoke with index "0" should not be moved to the right place
-			int temp = -1;
+			int stuckIndex = -1;
 			
 			// Call the updated method "MoveUp()" appropriately;
 			// not only replaces the stroke's parent
@@ -1496,12 +1496,12 @@ namespace ALDEREN.KSketch.Components
 				
 				// Occurs when at least one item in the selection
 				// was shown to be unable to be reparented.
-				if (temp + 1 == index)
+				if (stuckIndex + 1 == index)
 				{
 					// A selected node directly after one that stayed put stays as well, because
 					// passing it would break the selection's order. With selected indices 0, 1 and
 					// 3, nodes 0 and 1 stay and 3 moves to 2.
-					temp = index;
+					stuckIndex = index;
 
 					continue;
 				}
@@ -1511,7 +1511,7 @@ namespace ALDEREN.KSketch.Components
 				{
 					// A failed move makes this index the new stop, so the node right after it is
 					// skipped too.
-					temp = index;
+					stuckIndex = index;
 
 					continue;
 				}
@@ -1519,7 +1519,7 @@ namespace ALDEREN.KSketch.Components
 				success = true;
 				// After a successful move the chain is broken, so the next node is tried on its
 				// own.
-				temp = -1;
+				stuckIndex = -1;
 			}
 			
 			return success;
@@ -1596,7 +1596,7 @@ namespace ALDEREN.KSketch.Components
 			// For condition when the head of the array needs to be skipped like
 			//  [ 2 0 1 ]
 			// The next stoke with index "0" should not be moved to the right place
-			int temp = -1;
+			int stuckIndex = -1;
 			
 			// Call the updated method "MoveDown()" appropriately;
 			// not only replaces the stroke's parent
@@ -1610,12 +1610,12 @@ namespace ALDEREN.KSketch.Components
 				
 				// Occurs when at least one item in the selection
 				// was shown to be unable to be reparented.
-				if (temp - 1 == index)
+				if (stuckIndex - 1 == index)
 				{
 					// This mirrors MoveUp with indices taken from the top down. The last child
 					// fails in MoveDown and so starts the chain: with five children and selected
 					// 4, 3 and 1, nodes 4 and 3 stay and 1 moves to 2.
-					temp = index;
+					stuckIndex = index;
 
 					continue;
 				}
@@ -1623,13 +1623,13 @@ namespace ALDEREN.KSketch.Components
 				// Move the K-Sketch object down or return false if failed to reparent.
 				if (!MoveDown(kobj))
 				{
-					temp = index;
+					stuckIndex = index;
 
 					continue;
 				}
 				
 				success = true;
-				temp = -1;
+				stuckIndex = -1;
 			}
 			
 			return success;
