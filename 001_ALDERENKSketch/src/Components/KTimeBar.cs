@@ -245,7 +245,7 @@ namespace ALDEREN.KSketch.Components
 			{
 				if (this.events != null)
 				{
-					IList evts = (IList)this.events.GetTimeList();
+					IList evts = this.events.GetTimeList();
 					// Assumes GetTimeList is sorted ascending. It returns the first time after
 					// Time, or -1.
 					for (int i = 0; i < evts.Count; ++i)
@@ -266,7 +266,7 @@ namespace ALDEREN.KSketch.Components
 			{
 				if (this.events != null)
 				{
-					IList evts = (IList)this.events.GetTimeList();
+					IList evts = this.events.GetTimeList();
 					for (int i = evts.Count - 1; i >= 0; --i)
 					{
 						if ((int)evts[i] < this.Time)
