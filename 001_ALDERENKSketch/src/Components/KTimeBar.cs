@@ -929,24 +929,24 @@ namespace ALDEREN.KSketch.Components
 		private void DrawGutter(Graphics g)
 		{
 			Pen pLightGrey = new Pen(Color.FromKnownColor(KnownColor.Control), 1);
-			Pen pDarkGrey = new Pen(Color.FromKnownColor(KnownColor.ControlLight), 1);
+			Pen pLight = new Pen(Color.FromKnownColor(KnownColor.ControlLight), 1);
 			Pen pLight2 = new Pen(Color.FromKnownColor(KnownColor.ControlLightLight), 1);
-			Pen pBlack = new Pen(Color.FromKnownColor(KnownColor.ControlDark), 1);
-			Pen pWhite = new Pen(Color.FromKnownColor(KnownColor.ControlDarkDark), 1);
+			Pen pDark = new Pen(Color.FromKnownColor(KnownColor.ControlDark), 1);
+			Pen pDarkDark = new Pen(Color.FromKnownColor(KnownColor.ControlDarkDark), 1);
 
-			g.DrawLine(pBlack,  this.channelLeft, this.channelTop, this.channelRight, this.channelTop);
-			g.DrawLine(pWhite,  this.channelLeft, this.channelTop + 1,  this.channelRight, this.channelTop + 1);
-			g.DrawLine(pDarkGrey, this.channelLeft,  this.channelTop + 2, this.channelRight,  this.channelTop + 2);
+			g.DrawLine(pDark,  this.channelLeft, this.channelTop, this.channelRight, this.channelTop);
+			g.DrawLine(pDarkDark,  this.channelLeft, this.channelTop + 1,  this.channelRight, this.channelTop + 1);
+			g.DrawLine(pLight, this.channelLeft,  this.channelTop + 2, this.channelRight,  this.channelTop + 2);
 			g.DrawLine(pLight2,  this.channelLeft, this.channelTop + 3, this.channelRight, this.channelTop + 3);
-			g.DrawLine(pBlack, this.channelLeft, this.channelTop, this.channelLeft, this.channelTop + 2);
-			g.DrawLine(pDarkGrey,  this.channelRight - 1, this.channelTop + 1, this.channelRight - 1, this.channelTop + 2);
+			g.DrawLine(pDark, this.channelLeft, this.channelTop, this.channelLeft, this.channelTop + 2);
+			g.DrawLine(pLight,  this.channelRight - 1, this.channelTop + 1, this.channelRight - 1, this.channelTop + 2);
 			g.DrawLine(pLight2,  this.channelRight, this.channelTop,  this.channelRight, this.channelTop + 3);
 
 			pLightGrey.Dispose();
-			pDarkGrey.Dispose();
+			pLight.Dispose();
 			pLight2.Dispose();
-			pBlack.Dispose();
-			pWhite.Dispose();
+			pDark.Dispose();
+			pDarkDark.Dispose();
 		}
 		#endregion
 
