@@ -784,30 +784,30 @@ namespace ALDEREN.KSketch.Components
 			{
 				// Get all of the information for this event
 				KEvent evt = new KEvent(-1);
-				KEvent nextEvt = null;
-				KEvent invisibleEvt = new KEvent(-1);
+				KEvent curEvt = null;
+				KEvent nextEvt = new KEvent(-1);
 				int curX = 0, nextX = 0;
-				nextEvt = drawSelectionEvents.GetByIndex(0);
+				curEvt = drawSelectionEvents.GetByIndex(0);
 				// Each box is drawn at its event, and the bar after it runs to the next event's
 				// position, capped at maxTime.
-				curX = this.TimeToX(Math.Min(nextEvt.Time, maxTime));
+				curX = this.TimeToX(Math.Min(curEvt.Time, maxTime));
 				for (int i = 0; i < drawSelectionEvents.Count; ++i)
 				{
 					if (i + 1 < drawSelectionEvents.Count)
 					{
 						// Normal Case
-						invisibleEvt = drawSelectionEvents.GetByIndex(i + 1);
+						nextEvt = drawSelectionEvents.GetByIndex(i + 1);
 					}
 					else
 					{
 						// The last event is always invisible
-						invisibleEvt = new KEvent(maxTime);
+						nextEvt = new KEvent(maxTime);
 					}
-					nextX = this.TimeToX(Math.Min(invisibleEvt.Time, maxTime));
+					nextX = this.TimeToX(Math.Min(nextEvt.Time, maxTime));
 
-					this.DrawSelectionEvent(g, pLine, bLine, pSymbol, bSymbol, nextEvt, curX, invisibleEvt, nextX);
+					this.DrawSelectionEvent(g, pLine, bLine, pSymbol, bSymbol, curEvt, curX, nextEvt, nextX);
 
-					nextEvt = invisibleEvt;
+					curEvt = nextEvt;
 					curX = nextX;
 				}
 			}
