@@ -90,7 +90,7 @@ namespace ALDEREN.KSketch.Components{
 
             Graphics g = e.Graphics;
             // Made and disposed but never drawn with.
-            Pen black = new Pen( Color.FromKnownColor( KnownColor.Control ), 1 );
+            Pen control = new Pen( Color.FromKnownColor( KnownColor.Control ), 1 );
             Pen plight = new Pen( Color.FromKnownColor( KnownColor.ControlLight ), 1 );
             Pen splight = new Pen( Color.FromKnownColor( KnownColor.ControlLightLight ), 1 );
             Pen slight = new Pen( Color.FromKnownColor( KnownColor.ControlDark ), 1 );
@@ -104,7 +104,7 @@ namespace ALDEREN.KSketch.Components{
             g.DrawLines( slight, KThumb.INSIDE_BR );
 
             // Pens are disposed on every paint because each paint creates new ones.
-            black.Dispose();
+            control.Dispose();
             plight.Dispose();
             splight.Dispose();
             slight.Dispose();
