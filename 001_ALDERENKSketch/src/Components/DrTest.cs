@@ -86,14 +86,14 @@ namespace ALDEREN.KSketch.Components
 			{
 				double t = (double) step / (double) numSteps;
 
-				double angleRad = (double) t * angle;
+				double angleRad = t * angle;
 				PMatrix m = new PMatrix();
 				m.RotateBy( (float)angleRad );
 				PointF start2 = new PointF( start.X - center.X, start.Y - center.Y );
 				start2 = m.Transform( start2 );
 
-				array.Add( (int)Math.Round( (double) ( ( center.X + start2.X ) / InkSpaceToPixelScale.X ) ) );
-				array.Add( (int)Math.Round( (double) ( ( center.Y + start2.Y ) / InkSpaceToPixelScale.Y ) ) );
+				array.Add( (int)Math.Round( ( center.X + start2.X ) / InkSpaceToPixelScale.X ) );
+				array.Add( (int)Math.Round( ( center.Y + start2.Y ) / InkSpaceToPixelScale.Y ) );
 				if ( tabletProperties.NormalPressureIndex != -1 ) {
 					array.Add( 127 );
 				}
