@@ -924,7 +924,7 @@ namespace ALDEREN.KSketch
                 return;
 
             // Only a canvas whose bounds overlap its parent's client area advances the clock.
-            bool shouldTick = ((Control)timeController.AppState.Canvas).Parent.ClientRectangle.IntersectsWith(((Control)timeController.AppState.Canvas).Bounds);
+            bool shouldTick = timeController.AppState.Canvas.Parent.ClientRectangle.IntersectsWith(timeController.AppState.Canvas.Bounds);
             if (shouldTick)
             {
                 timeController.thread_timer_Tick_Winform(); // HACK how to make this happen not back to the main thread.
