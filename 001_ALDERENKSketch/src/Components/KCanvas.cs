@@ -40,7 +40,7 @@ namespace ALDEREN.KSketch.Components
 		private bool allowInteraction;
 
 		///<summary>
-		///for UMD.HCIL.PiccoLoX.Util.PInkAttributes ink pen for use with feedback
+		///for UMD.HCIL.PiccoloX.Util.PInkAttributes ink pen for use with feedback
 		///</summary>
 		private PInkAttributes feedbackPen;
 		
