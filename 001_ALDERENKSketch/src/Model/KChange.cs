@@ -361,7 +361,7 @@ namespace ALDEREN.KSketch.Model
 		public override bool GetVisible(int time)
 		{
 			// This is a little bit of a cheat on definition
-			KChange change = (KChange)Changes.GetByTime(time);
+			KChange change = Changes.GetByTime(time);
 			if (null != change)
 			{
 				return change.GetVisible(time);
@@ -632,7 +632,7 @@ namespace ALDEREN.KSketch.Model
 				
 				// If any object has no change at this time, there is no change that can match them
 				// all.
-				KChange found = (KChange)o.Changes.GetByTime(time);
+				KChange found = o.Changes.GetByTime(time);
 				if(found == null)
 					return null;
 

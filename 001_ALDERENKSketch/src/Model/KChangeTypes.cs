@@ -46,7 +46,7 @@ namespace ALDEREN.KSketch.Model
         /// </summary>
         protected override KChange CloneCreate(int cloneId)
         {
-            return new KHide(cloneId, StartTime, EndTime, (IList)Targets);
+            return new KHide(cloneId, StartTime, EndTime, Targets);
         }
 
         public override void OpenKskExport(OpenKskExporter exporter)
@@ -116,7 +116,7 @@ namespace ALDEREN.KSketch.Model
 
         protected override KChange CloneCreate(int cloneId)
         {
-            return new KReveal(cloneId, StartTime, EndTime, Center, (IList)Targets, InteractorData);
+            return new KReveal(cloneId, StartTime, EndTime, Center, Targets, InteractorData);
         }
 
         public override void OpenKskExport(OpenKskExporter exporter)
@@ -183,7 +183,7 @@ namespace ALDEREN.KSketch.Model
 
         protected override KChange CloneCreate(int cloneId)
         {
-            return new KPathTranslate(cloneId, StartTime, EndTime, (IList)Targets, StrokeData);
+            return new KPathTranslate(cloneId, StartTime, EndTime, Targets, StrokeData);
         }
 
         public override void OpenKskExport(OpenKskExporter exporter)
@@ -262,7 +262,7 @@ namespace ALDEREN.KSketch.Model
 
         protected override KChange CloneCreate(int cloneId)
         {
-            return new KPathRotate(cloneId, StartTime, EndTime, (IList)Targets, StrokeData);
+            return new KPathRotate(cloneId, StartTime, EndTime, Targets, StrokeData);
         }
 
         public override void OpenKskExport(OpenKskExporter exporter)

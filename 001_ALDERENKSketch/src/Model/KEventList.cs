@@ -119,7 +119,7 @@ namespace ALDEREN.KSketch.Model {
 		}
 
 		public IDictionaryEnumerator GetEnumerator() {
-			return (IDictionaryEnumerator)list.GetEnumerator();
+			return list.GetEnumerator();
 		}
 
 		public override string ToString() {

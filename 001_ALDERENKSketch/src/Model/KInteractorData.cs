@@ -70,7 +70,7 @@ namespace ALDEREN.KSketch.Model
                     }
                     else if ("rotation" == key)
                     {
-                        this.Rotation = (float)OpenKskEnvironment.UnFormatFloat(importer.ReadBody());
+                        this.Rotation = OpenKskEnvironment.UnFormatFloat(importer.ReadBody());
                     }
                     else
                     {

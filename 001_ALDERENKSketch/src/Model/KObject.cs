@@ -458,8 +458,7 @@ namespace ALDEREN.KSketch.Model
 		{
 			if (GetActive(time))
 			{
-				// The cast never fails, because GetByTime already returns a KChange.
-				KChange change = (KChange)changes.GetByTime(time);
+				KChange change = changes.GetByTime(time);
 				if (change != null)
 				{
 					return change.GetVisible(time);
