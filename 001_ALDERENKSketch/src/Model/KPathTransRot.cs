@@ -109,8 +109,6 @@ namespace ALDEREN.KSketch.Model {
 
 		protected override KChange CloneCreate(int cloneId) {
 			// The clone shares these arrays with this change.
-			System.Drawing.PointF[] translations=this.translations;
-			double[] rotations=this.rotations;
 			return new KPathTransRot(cloneId,StartTime,EndTime,Targets,StrokeData,translations,rotations);
 		}
 

@@ -472,8 +472,7 @@ namespace ALDEREN.KSketch.Model
 		
 		public KStrokeData Derive( PMatrix matrix )
 		{
-			KStrokeData data = new KStrokeData( this, matrix );
-			return data;
+			return new KStrokeData( this, matrix );
 		}
 
 		/// <summary>
@@ -483,8 +482,7 @@ namespace ALDEREN.KSketch.Model
 		/// <returns></returns>
 		public KStrokeData DeriveFromSource( PMatrix matrix )
 		{
-			KStrokeData data = new KStrokeData( SourceData, SourceData, Bounds, InkAttributes, TabletProperties, InkToPixelScale, matrix );
-			return data;
+			return new KStrokeData( SourceData, SourceData, Bounds, InkAttributes, TabletProperties, InkToPixelScale, matrix );
 		}
 
 
