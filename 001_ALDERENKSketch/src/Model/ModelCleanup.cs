@@ -162,7 +162,7 @@ namespace ALDEREN.KSketch.Model
 					centroidPt = KGeometry.Centroid( KGeometry.KStrokeDataToPointFs( ((KStroke) graph).Data ) );
 				}
 				
-				KChange hideChange = KChange.createBlank( 
+				KChange blankChange = KChange.createBlank( 
 					model.GenerateUniqueID(),
 					graph.StartTime,
 					centroidPt,
@@ -171,7 +171,7 @@ namespace ALDEREN.KSketch.Model
 					"Cleanup_Orphaned_Graphic"
 					);
 				
-				model.AddObject( hideChange );
+				model.AddObject( blankChange );
 			}
 		}
 		
