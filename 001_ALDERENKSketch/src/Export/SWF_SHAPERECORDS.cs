@@ -45,25 +45,25 @@ namespace ALDEREN.KSketch.Export
 
 			// The move flag is left out only for a move to the origin in the first record, where
 			// the pen already is.
-			SWF_UB patternBit		= new SWF_UB(delta == Point.Empty && count == 0 ? 0u : 1u, 1);
+			SWF_UB moveToFlag		= new SWF_UB(delta == Point.Empty && count == 0 ? 0u : 1u, 1);
 			SWF_UB nBitsValue		= new SWF_UB((uint)nBits, 5);
-			SWF_UB fillStyle0Active = new SWF_UB(0, 1);
+			SWF_UB newStylesFlag = new SWF_UB(0, 1);
 			// A line index equal to NEG_ONE leaves the line style unchanged and writes no line
 			// index bits.
 			SWF_UB lineStyleActive	= new SWF_UB(KExport.NEG_ONE == lineStyleIdx ? 0u : 1u, 1);
-			SWF_UB moveAgain1		= new SWF_UB(0, 1);
-			SWF_UB moveAgain2		= new SWF_UB(0, 1);
+			SWF_UB fillStyle1Flag		= new SWF_UB(0, 1);
+			SWF_UB fillStyle0Flag		= new SWF_UB(0, 1);
 
 			// The five flag bits must stay in this order, as the reader decodes fields by
 			// position.
-			bitChain.Add(fillStyle0Active);
+			bitChain.Add(newStylesFlag);
 			bitChain.Add(lineStyleActive);
 
-			bitChain.Add(moveAgain1);
-			bitChain.Add(moveAgain2);
+			bitChain.Add(fillStyle1Flag);
+			bitChain.Add(fillStyle0Flag);
 
-			bitChain.Add(patternBit);
-			if (patternBit.Value == 1)
+			bitChain.Add(moveToFlag);
+			if (moveToFlag.Value == 1)
 			{
 				bitChain.Add(nBitsValue);
 				bitChain.Add(dx);
@@ -95,24 +95,24 @@ namespace ALDEREN.KSketch.Export
 			dx.Bits = nBits;
 			dy.Bits = nBits;
 
-			SWF_UB patternBit		= new SWF_UB(delta == Point.Empty && count == 0 ? 0u : 1u, 1);
+			SWF_UB moveToFlag		= new SWF_UB(delta == Point.Empty && count == 0 ? 0u : 1u, 1);
 			SWF_UB nBitsValue		= new SWF_UB((uint)nBits, 5);
-			SWF_UB fillStyle0Active = new SWF_UB(0, 1);
+			SWF_UB newStylesFlag = new SWF_UB(0, 1);
 			SWF_UB lineStyleActive	= new SWF_UB(KExport.NEG_ONE == lineStyleIdx ? 0u : 1u, 1);
 			// This flag bit is set so a fill index always follows the move fields.
-			SWF_UB moveAgain1		= new SWF_UB(1, 1);
-			SWF_UB moveAgain2		= new SWF_UB(fill1 ? 1u : 0u, 1);
+			SWF_UB fillStyle1Flag		= new SWF_UB(1, 1);
+			SWF_UB fillStyle0Flag		= new SWF_UB(fill1 ? 1u : 0u, 1);
 			SWF_UB fillIdx			= new SWF_UB(fillStyleIdx, (int)nFillBits);
 			SWF_UB fillIdx2			= new SWF_UB(fillStyleIdx, (int)nFillBits);
 
-			bitChain.Add(fillStyle0Active);
+			bitChain.Add(newStylesFlag);
 			bitChain.Add(lineStyleActive);
 
-			bitChain.Add(moveAgain1);
-			bitChain.Add(moveAgain2);
+			bitChain.Add(fillStyle1Flag);
+			bitChain.Add(fillStyle0Flag);
 
-			bitChain.Add(patternBit);
-			if (patternBit.Value == 1u)
+			bitChain.Add(moveToFlag);
+			if (moveToFlag.Value == 1u)
 			{
 				bitChain.Add(nBitsValue);
 				bitChain.Add(dx);
