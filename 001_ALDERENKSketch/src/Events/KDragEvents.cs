@@ -169,7 +169,7 @@ namespace ALDEREN.KSketch.Events
 						if (canvas.AppState.TimeCtrlr.TimeIndex == stroke.StartTime)
 						{
 							DrawingAttributes da = new DrawingAttributes();
-							da.Transparency=((byte)(255));
+							da.Transparency=255;
 							pstroke.AttributesOverride = new PInkAttributes(da);
 						}
 						else

@@ -163,8 +163,8 @@ public class KWTransRotEventHandler : KWidgetEventHandler {
                         deltaRot = lastRot + Math.IEEERemainder(curAngle - prevAngle, 2 * Math.PI);
                     }
 
-                    translations.Add((object)deltaTrans);
-                    rotations.Add((object)deltaRot);
+                    translations.Add(deltaTrans);
+                    rotations.Add(deltaRot);
 
                     prevPt = curPt;
                 }
