@@ -1084,7 +1084,7 @@ namespace ALDEREN.KSketch.Events
 			kswin.Show();
 		}
 
-		private void AcceptPossibility(KSuggestionWindow kswin, KCanvas __kpos_canvas, KPossible kpos)
+		private void AcceptPossibility(KSuggestionWindow kswin, KCanvas kposCanvas, KPossible kpos)
 		{
 			KAppState appState = canvas.AppState;
 			appState.Log.Add(KLEntryType.OperationFixChoose, kpos.Depth.ToString(), kpos.InsertLevel.ToString(), kpos.InsertAboveMetas.ToString());
@@ -1392,7 +1392,7 @@ namespace ALDEREN.KSketch.Events
 			KStartMatrixModInfo[] mods = selection.ComputeStartMatrixModInfo(time, center, null);
 			for (int i = 0; i < mods.Length; i++)
 			{
-				KChange tbm = (KChange) mods[i].Change;
+				KChange tbm = mods[i].Change;
 				IntrMoveChange intrChange = new IntrMoveChange(id.GenerateUniqueID(), mods[i], this);
 				overrides[tbm] = intrChange;
 			}
