@@ -239,16 +239,16 @@ namespace ALDEREN.KSketch.CutCopyPaste
                 Hashtable pasteStrokes = this.Model.Strokes;
                 Hashtable pasteChanges = this.Model.Changes;
                 
-                ICollection clonedStrokes = pasteStrokes.Keys;
+                ICollection sourceStrokes = pasteStrokes.Keys;
                 
                 Hashtable pasteTable = new Hashtable();
                 IDictionaryEnumerator ie = pasteChanges.GetEnumerator();
                 while (ie.MoveNext())
                 {
-                    KChange cloneChange = (KChange)((KChange)ie.Value).Clone((KIdGenerator)model);
+                    KChange cloneChange = (KChange)((KChange)ie.Value).Clone(model);
                     pasteTable[ie.Key] = cloneChange;
                 }
-                __CorrectCloneTable(pasteTable, clonedStrokes, targetStrokes, pasteTime);
+                __CorrectCloneTable(pasteTable, sourceStrokes, targetStrokes, pasteTime);
                 {
                     KInsertChangeInfo insertInfo = new KInsertChangeInfo(pasteTime);
                     int pasteDepth = this.Model.MaxTransferDepth;
@@ -394,7 +394,7 @@ namespace ALDEREN.KSketch.CutCopyPaste
                 Hashtable startTransformTable = new Hashtable();
                 foreach (KStroke rawStroke in pasteStrokes.Values)
                 {
-                    KStroke handleStroke =(KStroke) rawStroke.Clone((KIdGenerator) appState.Model);
+                    KStroke handleStroke =(KStroke) rawStroke.Clone(appState.Model);
                     PMatrix startMatrix = new PMatrix(
                             ((PMatrix) prevTransformTable[rawStroke]).Matrix);
                     startMatrix.TranslateBy(pasteTranslation.X, pasteTranslation.Y);
@@ -403,16 +403,16 @@ namespace ALDEREN.KSketch.CutCopyPaste
                 }
                 // Retime all of the clones so that min time is pasteTime.
                 {
-                    int timeAdjustment;
+                    int duration;
                     {
                         int endTime=-1;
                         // Every clone starts at pasteTime and keeps its own duration. Example: a
                         // clone spanning 10..25 pasted at 100 becomes 100..115.
                         foreach (KStroke clone in pasteClones)
                         {
-                            timeAdjustment = clone.EndTime - clone.StartTime;
+                            duration = clone.EndTime - clone.StartTime;
                             clone.StartTime = pasteTime;
-                            clone.EndTime = pasteTime + timeAdjustment;
+                            clone.EndTime = pasteTime + duration;
                             if (endTime < clone.EndTime)
                             {
                                 endTime = clone.EndTime;
@@ -506,7 +506,7 @@ namespace ALDEREN.KSketch.CutCopyPaste
                 // Clone the paste graph.
                 foreach (KObject rawObject in pasteGraph.Values)
                 {
-                    KObject handleObject = (KObject)rawObject.Clone((KIdGenerator)handleModel);
+                    KObject handleObject = (KObject)rawObject.Clone(handleModel);
                     pasteTable[rawObject] = handleObject;
                 }
                 // Move interactor data.
@@ -527,9 +527,9 @@ namespace ALDEREN.KSketch.CutCopyPaste
                         else if (clone is KChange) changeClones.Add(clone);
                     }
                     // Add the objects first to establish an order in the operation list.
-                    foreach (KObject rawObject in pasteTable.Values)
+                    foreach (KObject handleObject in pasteTable.Values)
                     {
-                        KOpAddObject addObjOp = new KOpAddObject(rawObject, handleModel);
+                        KOpAddObject addObjOp = new KOpAddObject(handleObject, handleModel);
                         addOp.Add(addObjOp);
                     }
 
@@ -570,11 +570,11 @@ namespace ALDEREN.KSketch.CutCopyPaste
                                 graphicsClones,
                                 changeClones);
                             PointF refPoint;
-                            float refTime;
+                            float refRotation;
                             bool refWithinF;
                             // The reference point comes from the pasted selection at pasteTime.
                             // The move is made about that point using the paste translation.
-                            preselection.GetInteractionInfo(pasteTime, out refPoint, out refTime, out refWithinF);
+                            preselection.GetInteractionInfo(pasteTime, out refPoint, out refRotation, out refWithinF);
                             PMatrix matrix = new PMatrix(1, 0, 0, 1, pasteTranslation.X, pasteTranslation.Y);
                             opCtrlr.MoveChanges(moveOp, preselection, pasteTime, refPoint, matrix);
                         }
