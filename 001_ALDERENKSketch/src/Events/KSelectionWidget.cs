@@ -513,7 +513,7 @@ namespace ALDEREN.KSketch.Events
 				{
 					// A copy is stored, so later edits to the caller's matrix do not leak into the
 					// preview.
-					intrMatrix = (Matrix) value.Clone();
+					intrMatrix = value.Clone();
 				}
 			}
 		}
@@ -1276,7 +1276,7 @@ namespace ALDEREN.KSketch.Events
 
 			intrStartWidgetMatrix = MatrixReference.Matrix;
 			intrStartWidgetHandleRotation = HandleRotation;
-			intrDeltaToWorldMatrix = (Matrix) worldToDeltaMatrix.Clone();
+			intrDeltaToWorldMatrix = worldToDeltaMatrix.Clone();
 			intrDeltaToWorldMatrix.Invert();
 			
 			intrGhostAncestorMatrix = null;
@@ -1408,7 +1408,7 @@ namespace ALDEREN.KSketch.Events
 			// The delta is first mapped into world space, then appended as a pure translation to
 			// the widget's matrix from the start of the drag. The widget therefore follows the
 			// total drag, not the per-event step.
-			Matrix m = (Matrix) intrStartWidgetMatrix.Clone();
+			Matrix m = intrStartWidgetMatrix.Clone();
 			m.Translate(pt[0].X, pt[0].Y, MatrixOrder.Append);
 			Matrix = new PMatrix(m);
 			if (intrFlipThetaSign)
