@@ -58,14 +58,14 @@ namespace ALDEREN.KSketch.Events
 		// |-manipulatorNode
 		//     |-handleNode
 		//     |-oneButtonNode
-		//     |-theeButtonNode
+		//     |-threeButtonNode
 		//     |-trackingNode
 		
 		private PNode mainNode;
 		private PNode manipulatorNode;
 		private PNode handleNode;
 		private PNode oneButtonNode;
-		private PNode theeButtonNode;
+		private PNode threeButtonNode;
 		private PPath trackingNode;
 		private RectangleF trackingRect;
 		
@@ -289,10 +289,10 @@ namespace ALDEREN.KSketch.Events
 
 			oneButtonNode = new PNode();
 			oneButtonNode.AddChild(mboDisk);
-			theeButtonNode = new PNode();
-			theeButtonNode.AddChild(mbDisk);
-			theeButtonNode.AddChild(nbDisk);
-			theeButtonNode.AddChild(rbDisk);
+			threeButtonNode = new PNode();
+			threeButtonNode.AddChild(mbDisk);
+			threeButtonNode.AddChild(nbDisk);
+			threeButtonNode.AddChild(rbDisk);
 
 			// The tracking area only takes input in floating mode; the canvas hands it its pen
 			// handlers.
@@ -302,7 +302,7 @@ namespace ALDEREN.KSketch.Events
 			manipulatorNode = new PNode();
 			manipulatorNode.AddChild(handleNode);
 			manipulatorNode.AddChild(oneButtonNode);
-			manipulatorNode.AddChild(theeButtonNode);
+			manipulatorNode.AddChild(threeButtonNode);
 			manipulatorNode.AddChild(trackingNode);
 
 			// The outline ring is round, so it need not turn with the handle.
@@ -767,8 +767,8 @@ namespace ALDEREN.KSketch.Events
 				{
 					oneButtonNode.Visible = false;
 					oneButtonNode.ChildrenPickable = false;
-					theeButtonNode.Visible = true;
-					theeButtonNode.ChildrenPickable = true;
+					threeButtonNode.Visible = true;
+					threeButtonNode.ChildrenPickable = true;
 
 					menuHandler.Enabled = true;
 					nextHandler.Enabled = true;
@@ -778,8 +778,8 @@ namespace ALDEREN.KSketch.Events
 				{
 					oneButtonNode.Visible = true;
 					oneButtonNode.ChildrenPickable = true;
-					theeButtonNode.Visible = false;
-					theeButtonNode.ChildrenPickable = false;
+					threeButtonNode.Visible = false;
+					threeButtonNode.ChildrenPickable = false;
 
 					oldMenuHandler.Enabled = true;
 				}
